@@ -1,0 +1,18 @@
+using FluentMigrator.Builders.Create.Table;
+using Nop.Data.Mapping.Builders;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
+
+namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Data.Builders;
+
+public class MigrationLogBuilder : NopEntityBuilder<MigrationLog>
+{
+   #region Methods
+   public override void MapEntity(CreateTableExpressionBuilder table)
+   {
+      table
+         .WithColumn(nameof(MigrationLog.ExternalKey)).AsString(255).Nullable()
+         .WithColumn(nameof(MigrationLog.ErrorMessage)).AsString(4000).NotNullable()
+         .WithColumn(nameof(MigrationLog.Details)).AsString(int.MaxValue).Nullable();
+   }
+   #endregion
+}

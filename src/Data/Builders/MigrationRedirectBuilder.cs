@@ -1,0 +1,19 @@
+using FluentMigrator.Builders.Create.Table;
+using Nop.Data.Mapping.Builders;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
+
+namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Data.Builders;
+
+public class MigrationRedirectBuilder : NopEntityBuilder<MigrationRedirect>
+{
+   #region Methods
+   public override void MapEntity(CreateTableExpressionBuilder table)
+   {
+      table
+         .WithColumn(nameof(MigrationRedirect.FromPath)).AsString(2000).NotNullable()
+         .WithColumn(nameof(MigrationRedirect.PlatformSlug)).AsString(64).NotNullable()
+         .WithColumn(nameof(MigrationRedirect.TargetPath)).AsString(2000).NotNullable()
+         .WithColumn(nameof(MigrationRedirect.EntityTypeHint)).AsString(100).Nullable();
+   }
+   #endregion
+}

@@ -1,0 +1,113 @@
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Topics;
+using Nop.Data;
+
+namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
+
+public partial class MigrationClearService
+{
+    /// <summary>
+    /// Deletes all migrated pages: topics with system name starting with the page prefix.
+    /// Also removes legacy policy topics (privacyinfo, shippinginfo, conditionsinfo)
+    /// that may have been created by earlier versions of this plugin.
+    /// Hard deletes topic entities.
+    /// </summary>
+    public async Task ClearPagesTopicsAsync(MigrationContext context)
+    {
+        //also clear legacy hard-coded policy topics from previous plugin versions
+        var policyNames = new List<string>
+        {
+            SquarespaceMigrationDefaults.PolicyTopicSystemNames.PrivacyInfo,
+            SquarespaceMigrationDefaults.PolicyTopicSystemNames.ShippingInfo,
+            SquarespaceMigrationDefaults.PolicyTopicSystemNames.ConditionsInfo
+        };
+
+        var pageTopics = (await _dataProvider.GetTable<Topic>()
+                .Where(t => t.SystemName.StartsWith(SquarespaceMigrationDefaults.PageTopicSystemNamePrefix))
+                .OrderBy(t => t.Id)
+                .ToListAsync())
+            .Where(topic =>
+                topic.SystemName.StartsWith(SquarespaceMigrationDefaults.PageTopicSystemNamePrefix, StringComparison.Ordinal) ||
+                policyNames.Any(name => topic.SystemName == name ||
+                                        topic.SystemName.StartsWith(name + "_", StringComparison.Ordinal)))
+            .ToList();
+
+        foreach (var topic in pageTopics)
+        {
+            await CheckRequestsAsync(context);
+            await _topicService.DeleteTopicAsync(topic);
+            Count(SquarespaceMigrationDefaults.AssetTypes.Topic, 1);
+        }
+    }
+
+    /// <summary>
+    /// Deletes migrated pages based on the stored maps.
+    /// </summary>
+    private async Task ClearPagesTopicsUsingJsonAsync(MigrationContext context, List<MigrationMap> pageMaps)
+    {
+        // Remove topics
+        foreach (var map in pageMaps)
+            await ClearTopicAsync(context, map);
+    }
+
+    /// <summary>
+    /// Deletes migrated menus based on the stored maps.
+    /// </summary>
+    private async Task ClearMenusUsingJsonAsync(MigrationContext context, List<MigrationMap> groupMaps)
+    {
+        foreach (var map in groupMaps)
+            await ClearMenuAsync(context, map);
+    }
+
+    /// <summary>
+    /// Collects address and download ids linked to the given orders
+    /// </summary>
+    private async Task CollectOrderReferencesAsync(IList<int> ids)
+    {
+        //collect FK ids from Order (no navigation properties — only scalar columns)
+        var addresses = await _dataProvider.GetTable<Order>()
+            .Where(o => ids.Contains(o.Id))
+            .Select(o => new { o.BillingAddressId, o.ShippingAddressId, o.PickupAddressId })
+            .ToListAsync();
+
+        foreach (var x in addresses)
+        {
+            _addressIds.Add(x.BillingAddressId);
+            if (x.ShippingAddressId > 0)
+                _addressIds.Add(x.ShippingAddressId.Value);
+
+            if (x.PickupAddressId > 0)
+                _addressIds.Add(x.PickupAddressId.Value);
+        }
+
+        var downloadIds = _downloadIds;
+
+        var fromItems = await _dataProvider.GetTable<OrderItem>()
+            .Where(oi => ids.Contains(oi.OrderId) && oi.LicenseDownloadId > 0)
+            .Select(oi => oi.LicenseDownloadId.Value)
+            .ToListAsync();
+
+        downloadIds.UnionWith(fromItems);
+
+        downloadIds = _downloadIds;
+
+        var fromNotes = await _dataProvider.GetTable<OrderNote>()
+            .Where(n => ids.Contains(n.OrderId) && n.DownloadId > 0)
+            .Select(n => n.DownloadId)
+            .ToListAsync();
+
+        downloadIds.UnionWith(fromNotes);
+    }
+
+    /// <summary>
+    /// Deletes addresses and downloads collected during orders
+    /// </summary>
+    private async Task DeleteOrderReferencesAsync(MigrationContext context)
+    {
+        await DeleteAddressesAsync(context);
+        await DeleteDownloadsAsync(context);
+    }
+}

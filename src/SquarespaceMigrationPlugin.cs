@@ -218,13 +218,13 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit
         public override async Task UninstallAsync()
         {
             // Generic attributes
-            await _genericAttributeRepository.DeleteAsync(c => c.Key.StartsWith(SquarespaceMigrationDefaults.SystemName));
+            await _genericAttributeRepository.DeleteAsync(c => c.Key.StartsWith("Squarespace."));
 
             //settings
             await _settingService.DeleteSettingAsync<SquarespaceMigrationSettings>();
 
             // Remove scheduled task
-            var task = await _scheduleTaskService.GetTaskByTypeAsync(SquarespaceMigrationDefaults.WatchdogTask.type);
+            var task = await _scheduleTaskService.GetTaskByTypeAsync(SquarespaceMigrationDefaults.WatchdogTask.Type);
             if (task is not null)
                 await _scheduleTaskService.DeleteTaskAsync(task);
 

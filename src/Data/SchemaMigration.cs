@@ -8,12 +8,12 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Data;
 [NopMigration("2026/10/25 17:08:41:3926174", "MelveVo.SquarespaceMigrationToolkit base schema", MigrationProcessType.Installation)]
 public class SchemaMigration : Migration
 {
-	private const string RunTable = "ZENDATRA_SquarespaceMigration_Run";
-	private const string StepTable = "ZENDATRA_SquarespaceMigration_Step";
-	private const string StagingTable = "ZENDATRA_SquarespaceMigration_Staging";
-	private const string MapTable = "ZENDATRA_SquarespaceMigration_Map";
-	private const string RedirectTable = "ZENDATRA_SquarespaceMigration_Redirect";
-	private const string LogTable = "ZENDATRA_SquarespaceMigration_Log";
+	private const string RunTable = "SquarespaceMigrationRun";
+	private const string StepTable = "SquarespaceMigrationStep";
+	private const string StagingTable = "SquarespaceMigrationStaging";
+	private const string MapTable = "SquarespaceMigrationMap";
+	private const string RedirectTable = "SquarespaceMigrationRedirect";
+	private const string LogTable = "SquarespaceMigrationLog";
 
 	// ---- helper: checks whether an index already exists ----------
 	bool Exists(string table, string index) => Schema.Table(table).Index(index).Exists();
@@ -21,130 +21,130 @@ public class SchemaMigration : Migration
 	public override void Up()
 	{
 		//tables
-		if (!Schema.Table(nameof(MigrationRun)).Column(nameof(MigrationRun.Id)).Exists())
+		if (!Schema.Table(RunTable).Column(nameof(MigrationRun.Id)).Exists())
 			this.TableFor<MigrationRun>();
-		if (!Schema.Table(nameof(MigrationStep)).Column(nameof(MigrationStep.Id)).Exists())
+		if (!Schema.Table(StepTable).Column(nameof(MigrationStep.Id)).Exists())
 			this.TableFor<MigrationStep>();
-		if (!Schema.Table(nameof(MigrationStaging)).Column(nameof(MigrationStaging.Id)).Exists())
+		if (!Schema.Table(StagingTable).Column(nameof(MigrationStaging.Id)).Exists())
 			this.TableFor<MigrationStaging>();
-		if (!Schema.Table(nameof(MigrationMap)).Column(nameof(MigrationMap.Id)).Exists())
+		if (!Schema.Table(MapTable).Column(nameof(MigrationMap.Id)).Exists())
 			this.TableFor<MigrationMap>();
-		if (!Schema.Table(nameof(MigrationRedirect)).Column(nameof(MigrationRedirect.Id)).Exists())
+		if (!Schema.Table(RedirectTable).Column(nameof(MigrationRedirect.Id)).Exists())
 			this.TableFor<MigrationRedirect>();
-		if (!Schema.Table(nameof(MigrationLog)).Column(nameof(MigrationLog.Id)).Exists())
+		if (!Schema.Table(LogTable).Column(nameof(MigrationLog.Id)).Exists())
 			this.TableFor<MigrationLog>();
 
 		// Indexes
-		if (!Exists(nameof(MigrationRun), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRun_ResourceType_State"))
+		if (!Exists(RunTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRun_ResourceType_State"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRun_ResourceType_State")
-				.OnTable(nameof(MigrationRun))
-				.OnColumn(nameof(MigrationRun.ResourceType)).Ascending()
-				.OnColumn(nameof(MigrationRun.State)).Ascending()
+				.OnTable(RunTable)
+				.OnColumn(nameof(MigrationRun.StoreId)).Ascending()
+				.OnColumn(nameof(MigrationRun.StatusId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationRun), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRun_CreatedOnUtc"))
+		if (!Exists(RunTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRun_CreatedOnUtc"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRun_CreatedOnUtc")
-				.OnTable(nameof(MigrationRun))
+				.OnTable(RunTable)
 				.OnColumn(nameof(MigrationRun.CreatedOnUtc)).Descending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationStep), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStep_RunId_StepOrder"))
+		if (!Exists(StepTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStep_RunId_StepOrder"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStep_RunId_StepOrder")
-				.OnTable(nameof(MigrationStep))
-				.OnColumn(nameof(MigrationStep.MigrationRunId)).Ascending()
-				.OnColumn(nameof(MigrationStep.StepOrder)).Ascending()
+				.OnTable(StepTable)
+				.OnColumn(nameof(MigrationStep.RunId)).Ascending()
+				.OnColumn(nameof(MigrationStep.StepTypeId)).Ascending()
 				.WithOptions().Unique()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationStaging), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_ResourceType_State_BatchNumber"))
+		if (!Exists(StagingTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_ResourceType_State_BatchNumber"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_ResourceType_State_BatchNumber")
-				.OnTable(nameof(MigrationStaging))
-				.OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-				.OnColumn(nameof(MigrationStaging.ResourceType)).Ascending()
-				.OnColumn(nameof(MigrationStaging.State)).Ascending()
+				.OnTable(StagingTable)
+				.OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+				.OnColumn(nameof(MigrationStaging.StepTypeId)).Ascending()
+				.OnColumn(nameof(MigrationStaging.StatusId)).Ascending()
 				.OnColumn(nameof(MigrationStaging.Id)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationStaging), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_EntityKind_NaturalKey"))
+		if (!Exists(StagingTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_EntityKind_NaturalKey"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_EntityKind_NaturalKey")
-				.OnTable(nameof(MigrationStaging))
-				.OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-				.OnColumn(nameof(MigrationStaging.EntityKind)).Ascending()
+				.OnTable(StagingTable)
+				.OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+				.OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationStaging), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_EntityKind_TargetEntityId"))
+		if (!Exists(StagingTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_EntityKind_TargetEntityId"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationStaging_RunId_EntityKind_TargetEntityId")
-				.OnTable(nameof(MigrationStaging))
-				.OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-				.OnColumn(nameof(MigrationStaging.EntityKind)).Ascending()
+				.OnTable(StagingTable)
+				.OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+				.OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationMap), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceSystem_EntityKind_SourceNaturalKey"))
+		if (!Exists(MapTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceSystem_EntityKind_SourceNaturalKey"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceSystem_EntityKind_SourceNaturalKey")
-				.OnTable(nameof(MigrationMap))
-				.OnColumn(nameof(MigrationMap.SourceSystem)).Ascending()
-				.OnColumn(nameof(MigrationMap.SourceNaturalKey)).Ascending()
+				.OnTable(MapTable)
+				.OnColumn(nameof(MigrationMap.StoreId)).Ascending()
+				.OnColumn(nameof(MigrationMap.SourceKey)).Ascending()
 				.WithOptions().Unique()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationMap), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_TargetEntityKind_TargetEntityId"))
+		if (!Exists(MapTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_TargetEntityKind_TargetEntityId"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_TargetEntityKind_TargetEntityId")
-				.OnTable(nameof(MigrationMap))
-				.OnColumn(nameof(MigrationMap.TargetEntityKind)).Ascending()
-				.OnColumn(nameof(MigrationMap.TargetEntityId)).Ascending()
+				.OnTable(MapTable)
+				.OnColumn(nameof(MigrationMap.NopEntityName)).Ascending()
+				.OnColumn(nameof(MigrationMap.NopEntityId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationMap), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceSystem_TargetEntityKind_EntityKind"))
+		if (!Exists(MapTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceSystem_TargetEntityKind_EntityKind"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceSystem_TargetEntityKind_EntityKind")
-				.OnTable(nameof(MigrationMap))
-				.OnColumn(nameof(MigrationMap.SourceSystem)).Ascending()
-				.OnColumn(nameof(MigrationMap.TargetEntityKind)).Ascending()
-				.OnColumn(nameof(MigrationMap.EntityKind)).Ascending()
+				.OnTable(MapTable)
+				.OnColumn(nameof(MigrationMap.StoreId)).Ascending()
+				.OnColumn(nameof(MigrationMap.NopEntityName)).Ascending()
+				.OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationMap), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceId"))
+		if (!Exists(MapTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceId"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_SourceId")
-				.OnTable(nameof(MigrationMap))
-				.OnColumn(nameof(MigrationMap.SourceSystem)).Ascending()
-				.OnColumn(nameof(MigrationMap.SourceId)).Ascending()
+				.OnTable(MapTable)
+				.OnColumn(nameof(MigrationMap.StoreId)).Ascending()
+				.OnColumn(nameof(MigrationMap.SourcePathHash)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationMap), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_RunId"))
+		if (!Exists(MapTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_RunId"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_RunId")
-				.OnTable(nameof(MigrationMap))
-				.OnColumn(nameof(MigrationMap.MigrationRunId)).Ascending()
+				.OnTable(MapTable)
+				.OnColumn(nameof(MigrationMap.RunId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationMap), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_PrimarySlug"))
+		if (!Exists(MapTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_PrimarySlug"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationMap_PrimarySlug")
-				.OnTable(nameof(MigrationMap))
-				.OnColumn(nameof(MigrationMap.PrimarySlug)).Ascending()
+				.OnTable(MapTable)
+				.OnColumn(nameof(MigrationMap.Slug)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationRedirect), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRedirect_FromPath_FromMethod"))
+		if (!Exists(RedirectTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRedirect_FromPath_FromMethod"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRedirect_FromPath_FromMethod")
-				.OnTable(nameof(MigrationRedirect))
-				.OnColumn(nameof(MigrationRedirect.FromPath)).Ascending()
-				.OnColumn(nameof(MigrationRedirect.FromMethod)).Ascending()
+				.OnTable(RedirectTable)
+				.OnColumn(nameof(MigrationRedirect.SourcePathHash)).Ascending()
+				.OnColumn(nameof(MigrationRedirect.StoreId)).Ascending()
 				.WithOptions().Unique()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationRedirect), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRedirect_RunId"))
+		if (!Exists(RedirectTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRedirect_RunId"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationRedirect_RunId")
-				.OnTable(nameof(MigrationRedirect))
-				.OnColumn(nameof(MigrationRedirect.MigrationRunId)).Ascending()
+				.OnTable(RedirectTable)
+				.OnColumn(nameof(MigrationRedirect.RunId)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationLog), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationLog_RunId_CreatedOnUtc"))
+		if (!Exists(LogTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationLog_RunId_CreatedOnUtc"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationLog_RunId_CreatedOnUtc")
-				.OnTable(nameof(MigrationLog))
-				.OnColumn(nameof(MigrationLog.MigrationRunId)).Ascending()
+				.OnTable(LogTable)
+				.OnColumn(nameof(MigrationLog.RunId)).Ascending()
 				.OnColumn(nameof(MigrationLog.CreatedOnUtc)).Ascending()
 				.WithOptions().NonClustered();
 
-		if (!Exists(nameof(MigrationLog), "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationLog_RunId_Level"))
+		if (!Exists(LogTable, "IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationLog_RunId_Level"))
 			Create.Index("IX_ZENDATRAMig_ZENDATRA_SquarespaceMigrationLog_RunId_Level")
-				.OnTable(nameof(MigrationLog))
+				.OnTable(LogTable)
 				.OnColumn(nameof(MigrationLog.CreatedOnUtc)).Descending()
 				.WithOptions().NonClustered();
 	}
@@ -153,12 +153,12 @@ public class SchemaMigration : Migration
 	{
 		var tables = new[]
 		{
-			nameof(MigrationMap),
-			nameof(MigrationRedirect),
-			nameof(MigrationLog),
-			nameof(MigrationStaging),
-			nameof(MigrationStep),
-			nameof(MigrationRun)
+			MapTable,
+			RedirectTable,
+			LogTable,
+			StagingTable,
+			StepTable,
+			RunTable
 		};
 		foreach (var t in tables)
 			if (Schema.Table(t).Column("Id").Exists()) Delete.Table(t);

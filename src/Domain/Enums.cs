@@ -18,6 +18,7 @@ public enum MatchExistingProductsBy
 /// </summary>
 public enum MigrationLogLevel
 {
+    Debug = 5,
     Info = 10,
     Warning = 20,
     Error = 30,
@@ -164,7 +165,8 @@ public enum SquarespaceEntityType
     PlaceholderProduct = 22,
     NopMenu = 23,
     ProductOption = 24,
-    ProductOptionValue = 25
+    ProductOptionValue = 25,
+    Blog = 26
 }
 
 public enum StagingStatus

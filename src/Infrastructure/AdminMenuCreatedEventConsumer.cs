@@ -61,11 +61,11 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure
 
             var subMenus = new[]
             {
-                ("Dashboard", "/Admin/SquarespaceMigration/Index", "SquarespaceMigration.DashboardMenuItem"),
-                ("Migration", "/Admin/SquarespaceMigration/Migration", "SquarespaceMigration.MigrationMenuItem"),
-                ("Redirects", "/Admin/SquarespaceMigration/Redirects", "SquarespaceMigration.RedirectsMenuItem"),
-                ("Configuration", "/Admin/SquarespaceMigration/Configure", "SquarespaceMigration.ConfigurationMenuItem"),
-                ("Logs", "/Admin/SquarespaceMigration/Logs", "SquarespaceMigration.LogsMenuItem")
+                ("Dashboard", "/Admin/SquarespaceMigrationRun/Index", "SquarespaceMigration.DashboardMenuItem"),
+                ("Migration", "/Admin/SquarespaceMigrationMap/List", "SquarespaceMigration.MigrationMenuItem"),
+                ("Redirects", "/Admin/SquarespaceMigrationRedirect/List", "SquarespaceMigration.RedirectsMenuItem"),
+                ("Configuration", "/Admin/SquarespaceMigrationSettings/Configure", "SquarespaceMigration.ConfigurationMenuItem"),
+                ("Logs", "/Admin/SquarespaceMigrationLog/List", "SquarespaceMigration.LogsMenuItem")
             };
 
             foreach (var (key, url, systemName) in subMenus)

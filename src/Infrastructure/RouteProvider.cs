@@ -10,13 +10,18 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure
     public class RouteProvider : IRouteProvider
     {
         /// <summary>
+        /// Base path of the plug-in's files, under which the job runner's synthetic request is placed
+        /// </summary>
+        public static string PluginBasePath => "Plugins/Misc.SquarespaceMigrationToolkit";
+
+        /// <summary>
         /// Register routes
         /// </summary>
         /// <param name="endpointRouteBuilder">Route builder</param>
         public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
         {
-            endpointRouteBuilder.MapControllerRoute(SquarespaceMigrationDefaults.ConfigurationRouteName, "Plugins/SquarespaceMigration/Configure", new { controller = "SquarespaceMigration", action = "Configure", area = "Admin" });
-            endpointRouteBuilder.MapControllerRoute(SquarespaceMigrationDefaults.DashboardRouteName, "Admin/SquarespaceMigration/Index", new { controller = "SquarespaceMigration", action = "Index", area = "Admin" });
+            endpointRouteBuilder.MapControllerRoute(SquarespaceMigrationDefaults.ConfigurationRouteName, "Admin/SquarespaceMigrationSettings/Configure", new { controller = "SquarespaceMigrationSettings", action = "Configure", area = "Admin" });
+            endpointRouteBuilder.MapControllerRoute(SquarespaceMigrationDefaults.DashboardRouteName, "Admin/SquarespaceMigrationRun/Index", new { controller = "SquarespaceMigrationRun", action = "Index", area = "Admin" });
         }
 
         /// <summary>

@@ -45,6 +45,7 @@ public class ZENDATRALogger
         var systemName = PluginLog.SystemName.Replace(PluginLog.AppNamePrefix, string.Empty);
         if (systemName.Length == 0) systemName = "app";
         _logFilePath = EngineContext.Current.Resolve<INopFileProvider>().MapPath(PluginLog.DirectoryPath + "/log-" + systemName + PluginLog.Extension);
+        Directory.CreateDirectory(Path.GetDirectoryName(_logFilePath));
         return _logFilePath;
     }
 

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 using Nop.Core.Domain.Media;
@@ -72,7 +73,7 @@ public class ContentImageService
     /// Downloads each image referenced by <c>&lt;img src&gt;</c> in the given HTML, registers it as a media-library
     /// picture, and returns the HTML with those <c>src</c> values replaced by the stored media URLs. Duplicate
     /// source URLs share one picture (downloaded once, rewritten once); downloads run in parallel, capped by
-    /// <see cref="SquarespaceMigrationSettings.MaxDownloadParallelism"/>. Images that can't be resolved or
+    /// <see cref="SquarespaceMigrationSettings.ImageDownloadParallelism"/>. Images that can't be resolved or
     /// downloaded are flagged publish and left as-is (non-fatal).
     /// </summary>
     public virtual async Task<string> ProcessAsync(MigrationContext context, string html, string name)
@@ -80,17 +81,17 @@ public class ContentImageService
         if (string.IsNullOrEmpty(html))
             return html;
 
-        var imgs = SquarespaceHtml.ExtractImgMatches(html);
+        var imgs = HtmlHelper.ExtractImageUrls(html);
         if (imgs.Count == 0)
             return html;
 
         var settings = context.Settings;
-        var siteUrl = context.QueryClient.GetSiteData()?.Website?.BaseUrl;
+        var siteUrl = context.Site?.SiteUrl ?? settings.SiteUrl;
 
         // Known-but-undownloaded sizes (e.g. an editor/video thumbnail) are skipped silently — migrating them would
         // flag the import for publish for a file that isn't really there. We fetch everything else and let a 404
-        // surface the normal "source image not found" report. baseUrlOf normalizes size variants to one base URL.
-        var skipped = context.Data?.MissingImageUrls;
+        // surface the normal "source image not found" report once. The URL path alone names the image across size variants.
+        var skipped = await context.GetOrAddAsync("#missing-image-urls", () => Task.FromResult(new HashSet<string>(StringComparer.OrdinalIgnoreCase)));
 
         var replacements = new Dictionary<string, string>();
         var pending = new List<(string src, string url, string key)>();
@@ -105,14 +106,14 @@ public class ContentImageService
             if (SquarespaceMigrationDefaults.NonImageAssetExtensions.Contains(Path.GetExtension(image.uri.AbsolutePath)))
                 continue;
 
-            if (skipped is { Count: > 0 } && skipped.Contains(SquarespaceFileDownloader.BaseUrlOf(image.uri)))
+            if (skipped is { Count: > 0 } && skipped.Contains(image.uri.GetLeftPart(UriPartial.Path)))
                 continue;
 
             // an already-mapped URL reuses its picture without downloading it again
-            var existing = await _mapService.GetByUrlAsync(source);
+            var existing = await _mapService.GetAsync(context.StoreId, SquarespaceKey.ForContentImage(source));
             if (existing is not null)
             {
-                var mapped = await _pictureService.GetPictureByIdAsync(existing.NewImageId);
+                var mapped = await _pictureService.GetPictureByIdAsync(existing.NopEntityId);
                 if (mapped is not null)
                 {
                     replacements[image.url] = await _pictureService.GetPictureUrlAsync(mapped.Id, 2048, false);
@@ -130,9 +131,9 @@ public class ContentImageService
             .ToList();
 
         // download identical source URLs in parallel (bounded degree), then register the picture + map serially
-        var maxDegree = Math.Max(1, settings.MaxDownloadParallelism);
+        var maxDegree = Math.Max(1, settings.ImageDownloadParallelism);
         using var gate = new SemaphoreSlim(maxDegree);
-        long maxBytes = settings.MaxInlineImageBytes;
+        long maxBytes = settings.SkipImagesLargerThanMb * 1024L * 1024L;
         var downloadTasks = downloadable.Select(async group =>
         {
             await gate.WaitAsync(context.CancellationToken);
@@ -150,14 +151,14 @@ public class ContentImageService
         });
         var downloaded = await Task.WhenAll(downloadTasks);
 
-        foreach (var (group, (data, contentType, _)) in downloaded)
+        foreach (var (group, (data, contentType, error)) in downloaded)
         {
             var rep = group.Key;
-            var validation = SuploadDownloadedImageValidator.Validate(data, settings.SuploadMaxUploadBytes);
-            if (!validation.IsValid)
+            if (data == null)
             {
-                await _logService.LogImportLineAsync(context.LogItem, MigrationStatus.PublishLater, SuploadImportReason.InvalidImage, rep, name: name,
-                    extra: $"skipped unsuitable image from \"{rep}\": {validation.Reason}");
+                skipped.Add(new Uri(rep).GetLeftPart(UriPartial.Path));
+                await _logService.LogAsync(settings, context.Run.Id, context.Step?.StepType, MigrationLogLevel.Warning, $"{name}: skipped unsuitable image from \"{rep}\": {error}",
+                    null, SquarespaceEntityType.ContentImage, rep);
                 continue;
             }
 
@@ -167,7 +168,8 @@ public class ContentImageService
             {
                 await _pictureService.SetSeoFilenameAsync(picture.Id, await _pictureService.GetPictureSeNameAsync(Path.GetFileNameWithoutExtension(rep)));
 
-                await _mapService.InsertAsync(new MigrationMap { Url = rep, CheckSum = SquarespaceFileDownloader.Checksum(data), NewImageId = picture.Id });
+                await _mapService.SaveAsync(context.StoreId, SquarespaceEntityType.ContentImage, SquarespaceKey.ForContentImage(rep), nameof(Picture), picture.Id, context.Run.Id, true,
+                    contentHash: Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)));
             }
 
             var replacementUrl = picture is null ? rep : await _pictureService.GetPictureUrlAsync(picture.Id, 2048, false);
@@ -175,6 +177,6 @@ public class ContentImageService
                 replacements[image.src] = replacementUrl; // every img tag for this URL points at the one stored picture
         }
 
-        return html.WithPayload(TextPayload.Replacements.JsonHtmlText, new TextPayload.HtmlTextReplacements(replacements));
+        return HtmlHelper.ReplaceImageUrls(html, replacements);
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Migrations;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
 using LinqToDB;
 using LinqToDB.Data;

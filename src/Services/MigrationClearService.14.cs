@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Models;
 using LinqToDB;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;

@@ -81,7 +81,7 @@ public partial class MigrationClearService
         _pictureIds.Clear();
         _downloadIds.Clear();
 
-        var (keptCustomers, deletedCustomers) = await GetCustomerFiltersAsync(run.StartedByCustomerId);
+        var (keptCustomers, deletedCustomers) = await BuildAdminSafeCustomerPredicatesAsync(run.StartedByCustomerId);
         var remaining = await CountObjectsAsync(deletedCustomers);
 
         step.Status = MigrationStepStatus.Loading;
@@ -93,14 +93,14 @@ public partial class MigrationClearService
         step.Expected ??= step.Extracted;
 
         await SaveProgressAsync(context);
-        await LogAsync(context, MigrationLogLevel.Information, $"Clear remaining object count is {remaining:N0}.");
+        await LogAsync(context, MigrationLogLevel.Info, $"Clear remaining object count is {remaining:N0}.");
 
         foreach (var openRun in await _runService.GetRunsByStatusAsync(MigrationRunStatus.Paused, MigrationRunStatus.Interrupted))
         {
             if (openRun.Id != run.Id && openRun.Mode == MigrationRunMode.Import)
             {
                 await _runService.MarkCancelledAsync(openRun.Id);
-                await LogAsync(context, MigrationLogLevel.Information, $"Cancelled {openRun.Status.ToString().ToLowerInvariant()} import run #{openRun.Id} before clearing.");
+                await LogAsync(context, MigrationLogLevel.Info, $"Cancelled {openRun.Status.ToString().ToLowerInvariant()} import run #{openRun.Id} before clearing.");
             }
         }
 
@@ -119,12 +119,12 @@ public partial class MigrationClearService
         _mapService.ClearCache();
         await _redirectService.ClearCacheAsync();
 
-        step.Status = step.Failed > 0 ? MigrationStepStatus.Warning : MigrationStepStatus.Completed;
+        step.Status = step.Failed > 0 ? MigrationStepStatus.CompletedWithErrors : MigrationStepStatus.Completed;
         step.FinishedOnUtc = DateTime.UtcNow;
         step.Message = $"Deleted {step.Succeeded:N0}; updated {step.Updated:N0}; failed {step.Failed:N0}.";
 
         await SaveProgressAsync(context);
-        await LogAsync(context, step.Failed > 0 ? MigrationLogLevel.Warning : MigrationLogLevel.Information, $"Clear completed. {step.Message}");
+        await LogAsync(context, step.Failed > 0 ? MigrationLogLevel.Warning : MigrationLogLevel.Info, $"Clear completed. {step.Message}");
         return step.Failed == 0;
     }
 

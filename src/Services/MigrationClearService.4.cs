@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
                 if (beforeDelete != null)
                     await beforeDelete(ids);
 
-                var deleted = await _dataProvider.BulkDeleteEntitiesAsync<TEntity>(entity => ids.Contains(entity.Id));
+                var deleted = await _dataProvider.BulkDeleteAsync<TEntity>(entity => ids.Contains(entity.Id));
                 afterId = ids[ids.Count - 1];
 
                 Count(name, deleted);

@@ -20,9 +20,9 @@ public partial class MigrationClearService
         //also clear legacy hard-coded policy topics from previous plugin versions
         var policyNames = new List<string>
         {
-            SquarespaceMigrationDefaults.PolicyTopicSystemNames.PrivacyInfo,
-            SquarespaceMigrationDefaults.PolicyTopicSystemNames.ShippingInfo,
-            SquarespaceMigrationDefaults.PolicyTopicSystemNames.ConditionsInfo
+            SquarespaceMigrationDefaults.PolicyTopicSystemNames.Privacy,
+            SquarespaceMigrationDefaults.PolicyTopicSystemNames.Shipping,
+            SquarespaceMigrationDefaults.PolicyTopicSystemNames.Returns
         };
 
         var pageTopics = (await _dataProvider.GetTable<Topic>()
@@ -39,7 +39,7 @@ public partial class MigrationClearService
         {
             await CheckRequestsAsync(context);
             await _topicService.DeleteTopicAsync(topic);
-            Count(SquarespaceMigrationDefaults.AssetTypes.Topic, 1);
+            Count(SquarespaceMigrationDefaults.TopicEntityType, 1);
         }
     }
 

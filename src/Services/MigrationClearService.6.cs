@@ -1,10 +1,7 @@
 using System.Globalization;
 using FluentMigrator.Runner;
 using FluentMigrator.Runner.VersionTableInfo;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Extensions;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure.Db;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Payloads;
 using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Authentication.External;
 using Nop.Core.Domain.Catalog;
@@ -29,7 +26,6 @@ using Nop.Core.Domain.Media;
 using Nop.Services.Logging;
 using Nop.Services.Media;
 using Nop.Services.Seo;
-using Nop.Web.Areas.Admin.Factories;
 
 namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
 {
@@ -39,11 +35,11 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
         {
             var emptyForums = await _dataProvider.GetTable<Forum>()
                 .Where(f =>
-                    f.NumTopics != 0 ||
-                    f.NumPosts != 0 ||
-                    f.LastTopicId != 0 ||
-                    f.LastPostId != 0 ||
-                    f.LastPostCustomerId != 0
+                    f.NumTopics == 0 &&
+                    f.NumPosts == 0 &&
+                    f.LastTopicId == 0 &&
+                    f.LastPostId == 0 &&
+                    f.LastPostCustomerId == 0
                 )
                 .ToListAsync();
 
@@ -59,15 +55,13 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
             }
 
             if (emptyForums.Any())
-                await _dataProvider.UpdateEntitiesAsync(emptyForums);
+                await _dataProvider.BulkDeleteEntitiesAsync(emptyForums);
         }
 
 
         async Task DeleteCustomerAddressesAsync(MigrationContext context)
         {
-            await DeleteCustomerPlannedDatesAsync();
-
-            var keptCustomers = await _payloadsService.GetKeptCustomersAsync(context.CurrentShopId);
+            var (keptCustomers, deletedCustomers) = await BuildAdminSafeCustomerPredicatesAsync(context.Run.StartedByCustomerId);
             var kept = _dataProvider.GetTable<Customer>().Where(keptCustomers);
 
             // Collect kept picture IDs before addresses are deleted — GenericAttributes still exist
@@ -87,7 +81,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
 
             // Build set of address IDs to keep (billing/shipping of kept customers)
             var customerAddresses = _dataProvider.GetTable<CustomerAddressMapping>();
-            var ids = context.Customers.Select(p => p!.Id).ToList();
+            var ids = await _dataProvider.GetTable<Customer>().Where(deletedCustomers).Select(p => p!.Id).ToListAsync();
 
             _addressIds.UnionWith(await customerAddresses
                 .Where(m => ids.Contains(m.CustomerId))

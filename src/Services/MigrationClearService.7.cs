@@ -38,7 +38,7 @@ public partial class MigrationClearService
         }
     }
 
-    private async Task ClearContentAsync(MigrationContext context)
+    private async Task ClearCommunityContentAsync(MigrationContext context)
     {
         await DeleteWhereAsync<BlogPost>(context, nameof(BlogPost), null, null, null);
         await DeleteTracesAsync<BlogPost>(context, false);
@@ -51,7 +51,7 @@ public partial class MigrationClearService
         await DeleteWhereAsync<ForumSubscription>(context, nameof(ForumSubscription), null, null, null);
         await DeleteWhereAsync<PrivateMessage>(context, nameof(PrivateMessage), null, null, null);
 
-        await TryAsync(context, nameof(Customer), () => ClearCustomerAsync());
+        await TryAsync(context, nameof(Customer), () => ClearVendorAsync());
 
         string customerGroup = "migration";
         string postCountKey = NopCustomerDefaults.ForumPostCountAttribute;

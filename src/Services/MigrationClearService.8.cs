@@ -9,15 +9,13 @@ using Nop.Services.ExportImport;
 using Nop.Services.Media;
 using Nop.Services.Seo;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Models;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Validation;
 
 namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
 
 public partial class MigrationClearService
 {
-    public async Task ClearAsync(MigrationContext context)
+    public async Task ClearRedirectsAndMenusAsync(MigrationContext context)
     {
         await DeleteWhereAsync<MigrationRedirect>(context, "redirects", null, null, null);
         await _redirectService.ClearCacheAsync();
@@ -34,13 +32,12 @@ public partial class MigrationClearService
             await CheckRequestsAsync(context);
             await TryAsync(context, $"URL record {map.NopEntityId}", async () =>
             {
-                await DeleteUrlRecordAsync(map.NopEntityId);
-                await _dataProvider.BulkDeleteEntitiesAsync<UrlRecord>(
-                    record => record.EntityId == map.NopEntityId && record.EntityName == EntityName.Product);
+                await _dataProvider.BulkDeleteAsync<UrlRecord>(
+                    record => record.EntityId == map.NopEntityId && record.EntityName == SquarespaceMigrationDefaults.ProductEntityName);
             });
         }
 
-        await TryAsync(context, "static URL records", async () => await RemoveStaticUrlAsync(context));
+        await TryAsync(context, "static URL records", async () => await WipeTargetStoreAsync<Nop.Core.Domain.Catalog.Product>(context));
 
         foreach (var map in maps.Where(map => map.EntityTypeId == 23)
             .OrderBy(map => map.NopEntityName == nameof(MenuItem) ? 1 : 0))
@@ -71,7 +68,7 @@ public partial class MigrationClearService
                 if (map.NopEntityName == nameof(Nop.Core.Domain.Menus.Menu) && map.CreatedByPlugin)
                 {
                     var menuId = map.NopEntityId;
-                    var deleted = await _dataProvider.BulkDeleteEntitiesAsync<Nop.Core.Domain.Menus.Menu>(menu => menu.Id == menuId);
+                    var deleted = await _dataProvider.BulkDeleteAsync<Nop.Core.Domain.Menus.Menu>(menu => menu.Id == menuId);
                     Count("menu deleted", deleted);
                 }
             });

@@ -16,7 +16,6 @@ using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Logging;
 using Nop.Services.Media;
-using Nop.Services.News;
 using Nop.Services.Seo;
 using Nop.Services.Shipping;
 using Nop.Services.Topics;
@@ -32,7 +31,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
     /// </summary>
     public partial class MigrationClearService
     {
-        public async Task ClearAsync(MigrationContext context)
+        public async Task ClearMigrationDataAsync(MigrationContext context)
         {
             var runId = context.Run.Id;
             await DeleteWhereAsync<MigrationStaging>(context, "Deleting staging rows");
@@ -54,13 +53,6 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
                 context, 
                 "Deleting runs rows",
                 x => x.Id != runId);
-
-            await TryAsync(context, "Rollback migrations ", async () => 
-            {
-                var sp = context.Sp;
-                var runner = sp.GetRequiredService<IMigrationRunner>();
-                runner.MigrateDown(0);
-            });            
         }
 
         /// <summary>

@@ -204,7 +204,7 @@ public partial class MigrationClearService
                 if (counted)
                     Count(name, deleted);
                 step.Updated += deleted;
-                step.Message = $"{name}: {step.Updated}/{step.Total}.";
+                step.Message = $"{name}: {step.Updated}/{step.Expected}.";
 
                 read += ids.Count;
 
@@ -222,12 +222,12 @@ public partial class MigrationClearService
             ? $"{typeof(TEntity).Name} traces deleted"
             : $"{_phase}: {typeof(TEntity).Name} traces deleted";
 
-        return DeleteWhereAsync<MigrationMap>(context, name, map => map.EntityType == typeof(TEntity).Name && map.Status == MigrationMapStatus.Migrated && map.MappedNopId.HasValue,
+        return DeleteWhereAsync<MigrationMap>(context, name, map => map.NopEntityName == typeof(TEntity).Name && map.NopEntityId > 0,
             beforeDelete: async ids =>
             {
                 if (genericAttributes)
                 {
-                    var entityIds = await _dataProvider.GetTable<MigrationMap>().Where(map => ids.Contains(map.Id) && map.MappedNopId.HasValue).Select(map => map.MappedNopId!.Value).ToListAsync();
+                    var entityIds = await _dataProvider.GetTable<MigrationMap>().Where(map => ids.Contains(map.Id) && map.NopEntityId > 0).Select(map => map.NopEntityId).ToListAsync();
                     await _dataProvider.GetTable<GenericAttribute>().Where(item => item.KeyGroup == typeof(TEntity).Name && item.EntityId > 0 && entityIds.Contains(item.EntityId)).DeleteAsync();
                 }
             });
@@ -320,9 +320,8 @@ public partial class MigrationClearService
         Expression<Func<Customer, bool>> importedCustomer(string mappedEntityType)
         {
             return customer => customer.Id != keptCustomerId
-                && _dataProvider.GetTable<MigrationMap>().Any(map => map.MappedNopId == customer.Id
-                    && map.EntityType == mappedEntityType
-                    && map.Status == MigrationMapStatus.Migrated);
+                && _dataProvider.GetTable<MigrationMap>().Any(map => map.NopEntityId == customer.Id
+                    && map.NopEntityName == mappedEntityType);
         }
 
         var deletedCustomers = importedCustomer(nameof(Customer));
@@ -362,79 +361,68 @@ public partial class MigrationClearService
 
     protected Task ClearTopicAsync(MigrationContext context, MigrationMap map)
     {
-        return TryAsync(context, $"Imported content block reset: {map.SourceId}", async () =>
+        return TryAsync(context, $"Imported content block reset: {map.SourceKey}", async () =>
         {
-            if (!map.MappedNopId.HasValue)
+            if (map.NopEntityId <= 0)
                 return;
 
             await CheckRequestsAsync(context);
-            var topic = await _topicService.GetTopicByIdAsync(map.MappedNopId.Value);
+            var topic = await _topicService.GetTopicByIdAsync(map.NopEntityId);
 
             if (topic is null)
             {
-                map.Status = MigrationMapStatus.Cleared;
+                // already gone: only the map is left to remove
             }
-            else if (topic.SystemName.StartsWith($"{MskDefaults.ContentBlockSystemPrefix}{map.SourceId}.", StringComparison.Ordinal))
+            else if (map.CreatedByPlugin)
             {
                 await _topicService.DeleteTopicAsync(topic);
-                map.Status = MigrationMapStatus.Cleared;
             }
             else
             {
                 topic.Body = null;
                 await _topicService.UpdateTopicAsync(topic);
-                map.Status = MigrationMapStatus.Cleared;
             }
 
-            map.ClearedUtc = DateTime.UtcNow;
-            await _mapService.SaveAsync(map);
-            context.Step.Deleted++;
+            await _mapService.DeleteAsync(map);
+            context.Step.Succeeded++;
         });
     }
 
     protected Task ClearMenuAsync(MigrationContext context, MigrationMap map)
     {
-        return TryAsync(context, $"Imported menu reset: {map.SourceId}", async () =>
+        return TryAsync(context, $"Imported menu reset: {map.SourceKey}", async () =>
         {
-            if (!map.MappedNopId.HasValue)
+            if (map.NopEntityId <= 0)
                 return;
 
             await CheckRequestsAsync(context);
-            var menu = await _menuService.GetMenuByIdAsync(map.MappedNopId.Value);
+            var menu = await _menuService.GetMenuByIdAsync(map.NopEntityId);
 
             if (menu is null)
             {
-                map.Status = MigrationMapStatus.Cleared;
+                // already gone: only the map is left to remove
             }
-            else if (!string.Equals(menu.SystemName, $"{MskDefaults.MenuSystemPrefix}{map.SourceId}", StringComparison.OrdinalIgnoreCase))
+            else if (!map.CreatedByPlugin)
             {
-                menu.Description = map.TargetSlug;
-                menu.DisplayOrder = map.DisplayOrder ?? 0;
-                menu.Deleted = true;
-                menu.LimitedToStores = false;
-                menu.SubjectToAcl = false;
-                menu.UpdatedOnUtc = DateTime.UtcNow;
-                await _menuService.UpdateMenuAsync(menu);
-                map.Status = MigrationMapStatus.Cleared;
-                context.State.Statistics["Cleared menus"] = (context.State.Statistics.TryGetValue("Cleared menus", out var current) ? current : 0) + 1;
+                // a menu of the store: back to the state it had before the first run
+                await _menuHelper.RestoreAsync(map, false);
+                Count("Cleared menus", 1);
             }
             else
             {
                 await _menuService.DeleteMenuAsync(menu);
-                map.Status = MigrationMapStatus.Cleared;
-                context.State.Statistics["Cleared menus"] = (context.State.Statistics.TryGetValue("Cleared menus", out var current) ? current : 0) + 1;
+                Count("Cleared menus", 1);
             }
 
-            map.ClearedUtc = DateTime.UtcNow;
-            await _mapService.SaveAsync(map);
-            context.Step.Deleted++;
+            await _mapService.DeleteAsync(map);
+            context.Step.Succeeded++;
         });
     }
 
     protected async Task DeleteMenuItemsOfDeletedEntitiesAsync()
     {
         var deleted = await _dataProvider.GetTable<MenuItem>().Where(item => item.EntityId != null
-                && _dataProvider.GetTable<Menu>().Any(menu => menu.Id == item.MenuId && menu.SystemName == MskDefaults.MenuSystemName)
+                && _dataProvider.GetTable<MigrationMap>().Any(map => map.NopEntityName == nameof(Menu) && map.NopEntityId == item.MenuId)
                 && ((item.EntityName == "BlogPost" && !_dataProvider.GetTable<BlogPost>().Any(entity => entity.Id == item.EntityId))
                     || (item.EntityName == "NewsItem" && !_dataProvider.GetTable<NewsItem>().Any(entity => entity.Id == item.EntityId))
                     || (item.EntityName == "Category" && !_dataProvider.GetTable<Category>().Any(entity => entity.Id == item.EntityId))
@@ -453,23 +441,22 @@ public partial class MigrationClearService
             async () =>
             {
                 var topicMaps = await _dataProvider.GetTable<MigrationMap>()
-                    .Where(map => map.MigrationJobId == context.State.JobId
-                        && (map.EntityType == nameof(Topic) || map.EntityType == nameof(Menu))
-                        && (map.Status == MigrationMapStatus.Migrated || map.Status == MigrationMapStatus.Skipped)
-                        && map.MappedNopId.HasValue)
+                    .Where(map => map.StoreId == context.StoreId
+                        && (map.NopEntityName == nameof(Topic) || map.NopEntityName == nameof(Menu))
+                        && map.NopEntityId > 0)
                     .ToListAsync();
 
                 foreach (var map in topicMaps)
                 {
                     await CheckRequestsAsync(context);
 
-                    if (map.EntityType == nameof(Menu))
+                    if (map.NopEntityName == nameof(Menu))
                         await ClearMenuAsync(context, map);
                     else
                         await ClearTopicAsync(context, map);
                 }
 
-                context.Step.Total = topicMaps.Count;
+                context.Step.Expected = topicMaps.Count;
             });
     }
 
@@ -508,7 +495,7 @@ public partial class MigrationClearService
 
     protected async Task ClearCatalogAsync(MigrationContext context)
     {
-        await TryAsync(context, "Migrated customer address links cleared", async () => await DeleteMigratedCustomerAddressLinksAsync());
+        await TryAsync(context, "Migrated customer address links cleared", async () => await DeleteCustomerAddressesAsync(context));
         await DeletePicturesAsync(context);
         await DeleteDownloadsAsync(context);
         await DeleteAddressesAsync(context);

@@ -198,7 +198,7 @@ public class MigrationMapService
         var value = slug.Trim();
 
         if (entityType != SquarespaceEntityType.Profile
-            && entityType is not (SquarespaceEntityType.CustomerAddress or SquarespaceEntityType.BillingAddress)
+            && entityType != SquarespaceEntityType.ProfileAddress
             && entityType != SquarespaceEntityType.OrderCustomer)
         {
             // Decode before normalizing so an already-percent-encoded slug does not double-encode.
@@ -432,7 +432,7 @@ public class MigrationMapService
         _cache.Clear();
 
         foreach (var chunk in ids.Chunk(SquarespaceMigrationDefaults.SqlInChunk))
-            await _mapRepository.DeleteAsync(map => chunk.Contains(map.Id), false);
+            await _mapRepository.DeleteAsync(map => chunk.Contains(map.Id));
     }
 
     public virtual async Task<IDictionary<SquarespaceEntityType, int>> CountByRunAsync(int runId)

@@ -479,7 +479,7 @@ public class MigrationRedirectService
         if (segments.Length == 1)
         {
             var record = await _urlRecordService.GetBySlugAsync(segments[0]);
-            var claimed = row is not null && row.KindId is (int)RedirectKind.Import or (int)RedirectKind.Manual;
+            var claimed = row is not null && row.KindId is (int)RedirectKind.UrlMapping or (int)RedirectKind.Manual;
             if (record is not null && (!claimed || !string.Equals(record.EntityName, nameof(Product), StringComparison.InvariantCultureIgnoreCase)))
                 return null;
         }

@@ -101,7 +101,7 @@ public partial class MigrationSettingsService
     /// Load the settings for the store scope
     /// </summary>
     /// <param name="storeId">Store identifier</param>
-    public virtual async Task<SquarespaceMigrationSettings> LoadAsync(int storeId)
+    public virtual async Task<SquarespaceMigrationSettings> LoadAsync(int storeId = 0)
     {
         return await _settingService.LoadSettingAsync<SquarespaceMigrationSettings>(storeId);
     }
@@ -120,6 +120,56 @@ public partial class MigrationSettingsService
             .OrderBy(store => store.DisplayOrder)
             .ThenBy(store => store.Id)
             .FirstOrDefault()?.Id ?? 0;
+    }
+
+    /// <summary>
+    /// Read the site details and probe every API the migration reads
+    /// </summary>
+    /// <param name="settings">Settings</param>
+    /// <param name="storeId">Store identifier</param>
+    /// <param name="cancellationToken">Cancellation token</param>
+    public virtual async Task<SiteInfo> GetSiteInfoAsync(SquarespaceMigrationSettings settings, int storeId, CancellationToken cancellationToken)
+    {
+        var site = new SiteInfo
+        {
+            SiteUrl = NormalizeSiteUrl(settings.SiteUrl),
+            ProductsApiVersion = settings.ProductsApiVersion,
+            HasSiteExport = storeId > 0 && _uploadedFileService.Exists(storeId, UploadKind.SiteExport),
+            HasProductsCsv = storeId > 0 && _uploadedFileService.Exists(storeId, UploadKind.ProductsCsv),
+            HasUrlMappings = UrlMappingParser.Parse(settings.UrlMappingsText).Rules.Any()
+        };
+
+        var website = await _client.SendAsync(settings, SquarespaceEndpoints.Website, null, cancellationToken);
+        if (website.IsSuccess)
+            site.ReadWebsite(website.Json);
+
+        //a refused key or a missing endpoint denies the API, anything else (rejected parameters, rate limit, outage) leaves it unknown
+        foreach (var requirement in SquarespaceEndpoints.ApiRequirements)
+        {
+            var (path, query, _) = SquarespaceEndpoints.GetProbe(requirement, settings.ProductsApiVersion);
+            var response = await _client.SendAsync(settings, path, query, cancellationToken);
+
+            if (response.IsSuccess)
+                site.GrantedApis.Add(requirement);
+            else if (response.StatusCode is 401 or 403 or 404)
+                site.DeniedApis[requirement] = response.Error;
+            else
+                site.UnknownApis[requirement] = response.Error;
+        }
+
+        if (site.Satisfies(StepRequirement.ProductsApi))
+        {
+            try
+            {
+                site.StorePagesCount = (await _pagedReader.ReadAllAsync(settings, SquarespaceEndpoints.StorePages, null, SquarespaceEndpoints.StorePagesList, cancellationToken)).Count;
+            }
+            catch (SquarespaceApiException)
+            {
+                //the count stays unknown, the categories step reads the pages again
+            }
+        }
+
+        return site;
     }
 
     #endregion
@@ -173,7 +223,7 @@ public partial class MigrationSettingsService
     public static IDictionary<string, string> BuildProductsQuery(SquarespaceMigrationSettings settings)
     {
         if (settings.ProductsApiVersion == ProductsApiVersion.V11)
-            return null;
+            return new Dictionary<string, string> { [SquarespaceQueryParameters.Types] = SquarespaceQueryValues.Physical + "," + SquarespaceQueryValues.Download };
 
         var types = new List<string> { SquarespaceQueryValues.Physical };
 
@@ -329,10 +379,10 @@ public partial class MigrationSettingsService
             null,
             product =>
             {
-                if (SquarespaceJson.TryGet(product, SquarespaceProductFields.Variants, out var productVariants)
+                if (SquarespaceJson.TryGet(product, SquarespaceFields.Product.VariantsNamed, out var productVariants)
                     && productVariants.ValueKind == JsonValueKind.Array)
                     variants += Math.Max(1, productVariants.GetArrayLength());
-                else if (string.Equals(SquarespaceJson.Str(product, SquarespaceProductFields.Type), SquarespaceProductTypes.Physical, StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(SquarespaceJson.Str(product, SquarespaceFields.Product.TypeField), SquarespaceTypes.PhysicalProduct, StringComparison.OrdinalIgnoreCase))
                     variants++;
                 else
                     variantsKnown = false;
@@ -363,22 +413,22 @@ public partial class MigrationSettingsService
         var exportInfo = storeId > 0 ? await _uploadedFileService.GetInfoAsync(storeId, UploadKind.SiteExport) : new UploadInfoModel();
         counts.Add(new ConnectionCountModel
         {
-            StepTypeId = (int)MigrationStepType.Comments,
-            Name = await _localizationService.GetLocalizedEnumAsync(MigrationStepType.Comments),
+            StepTypeId = (int)MigrationStepType.Posts,
+            Name = await _localizationService.GetLocalizedEnumAsync(MigrationStepType.Posts),
             Count = exportInfo.Exists ? exportInfo.ItemCounts.ElementAtOrDefault(0) : null,
             Error = exportInfo.Exists ? exportInfo.Error : await ResourceAsync("ConnectionTest.CountNeedsExport")
         });
         counts.Add(new ConnectionCountModel
         {
-            StepTypeId = (int)MigrationStepType.Forms,
-            Name = await _localizationService.GetLocalizedEnumAsync(MigrationStepType.Forms),
+            StepTypeId = (int)MigrationStepType.Pages,
+            Name = await _localizationService.GetLocalizedEnumAsync(MigrationStepType.Pages),
             Count = exportInfo.Exists ? exportInfo.ItemCounts.ElementAtOrDefault(1) : null,
             Error = exportInfo.Exists ? exportInfo.Error : await ResourceAsync("ConnectionTest.CountNeedsExport")
         });
         counts.Add(new ConnectionCountModel
         {
-            StepTypeId = (int)MigrationStepType.UrlMappings,
-            Name = await _localizationService.GetLocalizedEnumAsync(MigrationStepType.UrlMappings),
+            StepTypeId = (int)MigrationStepType.Redirects,
+            Name = await _localizationService.GetLocalizedEnumAsync(MigrationStepType.Redirects),
             Count = UrlMappingParser.Parse(settings.UrlMappingsText).Rules.Count
         });
 
@@ -431,7 +481,7 @@ public partial class MigrationSettingsService
             result.Apis.Add(new ConnectionApiModel
             {
                 RequirementId = (int)requirement,
-                Name = SquarespaceEndpoints.GetProbe(requirement, settings.ProductsApiVersion).name,
+                Name = SquarespaceEndpoints.GetProbe(requirement, settings.ProductsApiVersion).Path,
                 Granted = site.GrantedApis.Contains(requirement),
                 Unknown = site.UnknownApis.ContainsKey(requirement),
                 Reason = site.DeniedApis.TryGetValue(requirement, out var reason)

@@ -402,7 +402,7 @@ public class MigrationUndoService
         else if (hardDelete)
         {
             await _genericAttributeRepository.DeleteAsync(g =>
-                g.KeyGroup == "User" && g.EntityId == customer.Id);
+                g.KeyGroup == nameof(Customer) && g.EntityId == customer.Id);
             await _customerRepository.DeleteAsync(c => c.Id == customer.Id);
         }
 

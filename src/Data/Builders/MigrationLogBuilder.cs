@@ -10,8 +10,8 @@ public class MigrationLogBuilder : NopEntityBuilder<MigrationLog>
    public override void MapEntity(CreateTableExpressionBuilder table)
    {
       table
-         .WithColumn(nameof(MigrationLog.ExternalKey)).AsString(255).Nullable()
-         .WithColumn(nameof(MigrationLog.ErrorMessage)).AsString(4000).NotNullable()
+         .WithColumn("ExternalKey").AsString(255).Nullable()
+         .WithColumn("ErrorMessage").AsString(4000).NotNullable()
          .WithColumn(nameof(MigrationLog.Details)).AsString(int.MaxValue).Nullable();
    }
    #endregion

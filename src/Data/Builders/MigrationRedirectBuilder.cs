@@ -10,10 +10,10 @@ public class MigrationRedirectBuilder : NopEntityBuilder<MigrationRedirect>
    public override void MapEntity(CreateTableExpressionBuilder table)
    {
       table
-         .WithColumn(nameof(MigrationRedirect.FromPath)).AsString(2000).NotNullable()
-         .WithColumn(nameof(MigrationRedirect.PlatformSlug)).AsString(64).NotNullable()
-         .WithColumn(nameof(MigrationRedirect.TargetPath)).AsString(2000).NotNullable()
-         .WithColumn(nameof(MigrationRedirect.EntityTypeHint)).AsString(100).Nullable();
+         .WithColumn("FromPath").AsString(2000).NotNullable()
+         .WithColumn("PlatformSlug").AsString(64).NotNullable()
+         .WithColumn("TargetPath").AsString(2000).NotNullable()
+         .WithColumn("EntityTypeHint").AsString(100).Nullable();
    }
    #endregion
 }

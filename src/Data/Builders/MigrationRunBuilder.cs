@@ -10,11 +10,11 @@ public class MigrationRunBuilder : NopEntityBuilder<MigrationRun>
    public override void MapEntity(CreateTableExpressionBuilder table)
    {
       table
-         .WithColumn(nameof(MigrationRun.FileStamp)).AsString(400).Nullable()
-         .WithColumn(nameof(MigrationRun.FilePath)).AsString(int.MaxValue).Nullable()
+         .WithColumn("FileStamp").AsString(400).Nullable()
+         .WithColumn("FilePath").AsString(int.MaxValue).Nullable()
          .WithColumn(nameof(MigrationRun.SummaryJson)).AsString(4000).Nullable()
-         .WithColumn(nameof(MigrationRun.DetailsJson)).AsString(int.MaxValue).Nullable()
-         .WithColumn(nameof(MigrationRun.PackageType)).AsString(100).Nullable();
+         .WithColumn("DetailsJson").AsString(int.MaxValue).Nullable()
+         .WithColumn("PackageType").AsString(100).Nullable();
    }
    #endregion
 }

@@ -11,9 +11,9 @@ public class MigrationStagingBuilder : NopEntityBuilder<MigrationStaging>
    {
       table
          .WithColumn(nameof(MigrationStaging.RunId)).AsString(255).NotNullable()
-         .WithColumn(nameof(MigrationStaging.RowHash)).AsString(255).Nullable()
-         .WithColumn(nameof(MigrationStaging.SourceFileJson)).AsString(int.MaxValue).NotNullable()
-         .WithColumn(nameof(MigrationStaging.RawUrl)).AsString(4000).Nullable();
+         .WithColumn("RowHash").AsString(255).Nullable()
+         .WithColumn("SourceFileJson").AsString(int.MaxValue).NotNullable()
+         .WithColumn("RawUrl").AsString(4000).Nullable();
    }
    #endregion
 }

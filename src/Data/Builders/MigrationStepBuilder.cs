@@ -10,9 +10,9 @@ public class MigrationStepBuilder : NopEntityBuilder<MigrationStep>
    public override void MapEntity(CreateTableExpressionBuilder table)
    {
       table
-         .WithColumn(nameof(MigrationStep.Note)).AsString(1000).Nullable()
-         .WithColumn(nameof(MigrationStep.MessageJson)).AsString(4000).Nullable()
-         .WithColumn(nameof(MigrationStep.Level)).AsString(1000).Nullable();
+         .WithColumn("Note").AsString(1000).Nullable()
+         .WithColumn("MessageJson").AsString(4000).Nullable()
+         .WithColumn("Level").AsString(1000).Nullable();
    }
    #endregion
 }

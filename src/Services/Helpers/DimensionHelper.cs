@@ -77,6 +77,7 @@ public class DimensionHelper
         ["mm"] = 0.001m,
         ["m"] = 0.001m,
         ["in"] = 0.0254m,
+        ["inch"] = 0.0254m,
         ["i"] = 0.0254m,
         ["ft"] = 0.3048m,
         ["f"] = 0.3048m,

@@ -16,6 +16,14 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
 /// </summary>
 public partial class MenuHelper
 {
+    #region Constants
+
+    protected const string PublishedBeforeKey = "publishedBefore";
+    protected const string LastBeforeKey = "lastBefore";
+    protected const string PublishedAfterKey = "publishedAfter";
+
+    #endregion
+
     #region Fields
 
     protected readonly ICategoryService _categoryService;
@@ -97,7 +105,7 @@ public partial class MenuHelper
         extra[PublishedAfterKey] = published;
         menu.Published = published;
         await _menuService.UpdateMenuAsync(menu);
-        await _mapService.SaveAsync(storeId, SquarespaceEntityType.NopMenu, gid, nameof(Menu), menu.Id, runId, extraJson: extra.ToJsonString());
+        await _mapService.SaveAsync(storeId, SquarespaceEntityType.NopMenu, gid, nameof(Menu), menu.Id, runId, false, extraJson: extra.ToJsonString());
         return true;
     }
 

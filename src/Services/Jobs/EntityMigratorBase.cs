@@ -34,7 +34,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
     public virtual Task<int?> CountAsync(MigrationContext context)
     {
-        return Task.FromResult(context.GetCount(StepType).Processed);
+        return Task.FromResult(context.GetCount(StepType).count);
     }
 
     public virtual async Task ExtractAsync(MigrationContext context)
@@ -131,16 +131,16 @@ public abstract class EntityMigratorBase : IEntityMigrator
     #region Log
 
     protected Task LogAsync(MigrationContext context, MigrationLogLevel level, string message,
-        string details = null, SquarespaceEntityType? entityType = null, string key = null, int nopEntityId = 0)
+        string details = null, SquarespaceEntityType? entityType = null, string sourceKey = null, int nopEntityId = 0)
     {
         return _services.LogService.LogAsync(context.Settings, context.Run.Id, context.Step?.StepType,
-            level, message, details, entityType, key, nopEntityId);
+            level, message, details, entityType, sourceKey, nopEntityId);
     }
 
     protected Task WarnAsync(MigrationContext context, string message,
-        SquarespaceEntityType? entityType = null, string key = null, int nopEntityId = 0)
+        SquarespaceEntityType? entityType = null, string sourceKey = null, int nopEntityId = 0)
     {
-        return LogAsync(context, MigrationLogLevel.Warning, message, entityType: entityType, key: key, nopEntityId: nopEntityId);
+        return LogAsync(context, MigrationLogLevel.Warning, message, entityType: entityType, sourceKey: sourceKey, nopEntityId: nopEntityId);
     }
 
     /// <summary>
@@ -187,6 +187,17 @@ public abstract class EntityMigratorBase : IEntityMigrator
         step.Message = null;
 
         await SaveStepAsync(context);
+    }
+
+    /// <summary>
+    /// Runs an extract between <see cref="BeginExtractAsync"/> and <see cref="EndExtractAsync"/>;
+    /// the action keeps the step's extract counters itself.
+    /// </summary>
+    protected async Task ExecuteStepAsync(MigrationContext context, Func<MigrationStep, Task> action)
+    {
+        await BeginExtractAsync(context);
+        await action(context.Step);
+        await EndExtractAsync(context);
     }
 
     /// <summary>
@@ -442,6 +453,100 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
     #region Load: shared
 
+    /// <summary>
+    /// The load loop shared by the migrators: pages through the pending staging rows of the given
+    /// types in id order, lets <paramref name="prepare"/> look at each batch first, loads every row
+    /// with <paramref name="load"/> and records the row's state, the step counters and the
+    /// nopCommerce id. After each batch the error threshold is checked and the progress saved;
+    /// pause and cancel are honoured between rows.
+    /// </summary>
+    protected async Task LoadRootsAsync(MigrationContext context, SquarespaceEntityType[] entityTypes, int batchSize,
+        Func<IList<MigrationStaging>, Task> prepare, Func<MigrationStaging, JsonElement, Task<LoadResult>> load)
+    {
+        var step = context.Step;
+
+        if (step.Status != MigrationStepStatus.Loading)
+        {
+            step.Status = MigrationStepStatus.Loading;
+            step.LastStagingId = 0;
+            await SaveStepAsync(context);
+        }
+
+        while (true)
+        {
+            var batch = await _services.StagingService.GetPendingBatchAsync(context.Run.Id, step.StepType, entityTypes,
+                step.LastStagingId, batchSize);
+
+            if (!batch.Any())
+                break;
+
+            if (prepare != null)
+                await prepare(batch);
+
+            var done = new List<MigrationStaging>();
+
+            try
+            {
+                foreach (var row in batch)
+                {
+                    await CheckRequestsAsync(context);
+
+                    try
+                    {
+                        var result = await load(row, SquarespaceJson.Parse(row.Json));
+
+                        row.NopEntityId = result.NopEntityId;
+                        row.Error = result.Message;
+
+                        switch (result.Outcome)
+                        {
+                            case LoadOutcome.Inserted:
+                                row.Status = StagingStatus.Loaded;
+                                step.Succeeded++;
+                                break;
+                            case LoadOutcome.Updated:
+                                row.Status = StagingStatus.Loaded;
+                                step.Updated++;
+                                break;
+                            default:
+                                row.Status = StagingStatus.Skipped;
+                                step.Skipped++;
+
+                                if (!string.IsNullOrEmpty(result.Message))
+                                    await LogAsync(context, MigrationLogLevel.Info, $"Пропущено: {result.Message}",
+                                        entityType: row.EntityType, sourceKey: row.SourceKey, nopEntityId: result.NopEntityId);
+                                break;
+                        }
+                    }
+                    catch (Exception exception) when (exception is not (OperationCanceledException or MigrationPausedException
+                        or MigrationStepAbortedException or MigrationStepSkippedException))
+                    {
+                        row.Status = StagingStatus.Failed;
+                        row.Error = exception.Message;
+                        step.Failed++;
+
+                        await LogAsync(context, MigrationLogLevel.Error, exception.Message, exception.ToString(),
+                            row.EntityType, row.SourceKey);
+                    }
+
+                    step.Processed++;
+                    step.LastStagingId = row.Id;
+                    done.Add(row);
+                }
+            }
+            finally
+            {
+                // Rows and counters are saved together, so a paused or cancelled step resumes where it stopped.
+                await _services.StagingService.UpdateAsync(done);
+                step.Message = $"Обработано записей: {step.Processed.ToString(SquarespaceMigrationDefaults.Culture)}.";
+                await SaveStepAsync(context);
+            }
+
+            CheckErrorThreshold(context);
+            await CheckRequestsAsync(context);
+        }
+    }
+
     protected static bool ShouldUpdate(MigrationContext context, MigrationMap map, DateTime? modifiedOnUtc, string contentHash)
     {
         if (map == null)
@@ -510,7 +615,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         var hasEmail = !string.IsNullOrEmpty(email) && CommonHelper.IsValidEmail(email);
         var key = hasEmail
             ? SquarespaceKey.ForGuest(email)
-            : SquarespaceKey.For(SquarespaceEntityType.Customer,
+            : SquarespaceKey.For(SquarespaceEntityType.OrderCustomer,
                 SquarespaceKey.Hash((firstName + " " + lastName).Trim()).Substring(0, 32).ToLowerInvariant());
 
         var mapped = await _services.MapService.GetAsync(context.StoreId, key);
@@ -545,7 +650,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
             await _services.CustomerService.UpdateCustomerAsync(customer);
         }
 
-        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Customer, key, null, customer.Id, context.Run.Id, createdByPlugin, sourceEmail: hasEmail ? email : null);
+        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.OrderCustomer, key, null, customer.Id, context.Run.Id, createdByPlugin, slug: hasEmail ? email : null);
 
         return customer;
     }

@@ -11,7 +11,6 @@ using Nop.Services.Stores;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Importing;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 
 namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
@@ -103,7 +102,7 @@ public class MigrationEngine
     protected static IList<MigrationStepType> GetStepOrder(MigrationRun run)
     {
         var order = Enum.GetValues<MigrationStepType>()
-            .Where(type => type != MigrationStepType.Site && type is not (MigrationStepType.TargetProductsClear or MigrationStepType.TargetCustomersClear) && MigrationRunService.HasStep(run, type))
+            .Where(type => type != MigrationStepType.Site && type is not (MigrationStepType.Undo or MigrationStepType.Clear) && MigrationRunService.HasStep(run, type))
             .OrderBy(type => (int)type)
             .ToList();
 

@@ -71,7 +71,7 @@ public record LoadResult(LoadOutcome Outcome, int NopEntityId = 0, string Messag
 {
     public static LoadResult Inserted(int id) => new(LoadOutcome.Inserted, id);
     public static LoadResult Updated(int id) => new(LoadOutcome.Updated, id);
-    public static LoadResult Skipped(string message = null, int id = 0) => new(LoadOutcome.Skipped, id, message);
+    public static LoadResult Skipped(string message = null, int entityId = 0) => new(LoadOutcome.Skipped, entityId, message);
 }
 
 /// <summary>
@@ -129,7 +129,7 @@ public class MigrationJobRunner
             context.Request.Host = new HostString(authority);
 
         context.Request.PathBase = string.IsNullOrEmpty(pathBase) ? PathString.Empty : new PathString(pathBase);
-        context.Request.Path = new PathString($"/{MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Controllers.RouteProvider.PluginBasePath}/{Nop.Services.ScheduleTasks.NopTaskDefaults.ScheduleTaskPath}");
+        context.Request.Path = new PathString($"/{MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure.RouteProvider.PluginBasePath}/{Nop.Services.ScheduleTasks.NopTaskDefaults.ScheduleTaskPath}");
         context.Request.Method = HttpMethods.Post;
 
         return context;

@@ -4,13 +4,13 @@ using Newtonsoft.Json.Linq;
 namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
 
 /// <summary>
-/// Reads the UndoRunId (and optional UndoHardDelete) out of an undo step's
+/// Reads the undoRunId (and optional hardDelete) out of an undo step's
 /// OptionsJson.
 /// </summary>
 public static class MigrationUndoOptions
 {
-    public const string UndoRunIdKey = "UndoRunId";
-    public const string HardDeleteKey = "UndoHardDelete";
+    public const string UndoRunIdKey = "undoRunId";
+    public const string HardDeleteKey = "hardDelete";
 
     public static (int UndoRunId, bool HardDelete) Read(string optionsJson)
     {

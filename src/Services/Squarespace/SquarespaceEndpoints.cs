@@ -7,37 +7,37 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 
 public static class SquarespaceEndpoints
 {
-    public static string ProductsV2 => "";
+    public static string ProductsV2 => "v2/commerce/products";
 
-    public static string ProductsV11 => "";
+    public static string ProductsV11 => "1.1/commerce/products";
 
-    public static string StorePages => "";
+    public static string StorePages => "1.0/commerce/store_pages";
 
-    public static string Inventory => "";
+    public static string Inventory => "1.0/commerce/inventory";
 
-    public static string Orders => "";
+    public static string Orders => "1.0/commerce/orders";
 
-    public static string Profiles => "";
+    public static string Profiles => "1.0/profiles";
 
-    public static string Transactions => "";
+    public static string Transactions => "1.0/commerce/transactions";
 
-    public static string Discounts => "";
+    public static string Discounts => "1.0/commerce/discounts";
 
-    public static string Website => "";
+    public static string Website => "1.0/authorization/website";
 
-    public static string ProductsList => "";
+    public static string ProductsList => "products";
 
-    public static string StorePagesList => "";
+    public static string StorePagesList => "storePages";
 
-    public static string InventoryList => "";
+    public static string InventoryList => "inventory";
 
-    public static string OrdersList => "";
+    public static string OrdersList => "result";
 
-    public static string ProfilesList => "";
+    public static string ProfilesList => "profiles";
 
-    public static string TransactionsList => "";
+    public static string TransactionsList => "documents";
 
-    public static string DiscountsList => "";
+    public static string DiscountsList => "discounts";
 
     /// <summary>The current Products slug — V2 or V1.1 per <see cref="ProductsApiVersion"/>.</summary>
     public static string GetProductsPath(ProductsApiVersion version) =>
@@ -47,7 +47,7 @@ public static class SquarespaceEndpoints
     /// Multi-get — comma-separated ids, URL-encoded.
     /// </summary>
     public static string GetProductsByIdsPath(ProductsApiVersion version, IEnumerable<string> ids) =>
-        $"{GetProductsPath(version)}?ids=" + string.Join(",", ids.Select(Uri.EscapeDataString));
+        $"{GetProductsPath(version)}/" + string.Join(",", ids.Select(Uri.EscapeDataString));
 
     /// <summary>Connectivity probe (path, query params, key) for a wizard step.</summary>
     public static (string Path, IDictionary<string, string> Params, string Key) GetProbe(StepRequirement requirement, ProductsApiVersion productsVersion) =>
@@ -55,9 +55,9 @@ public static class SquarespaceEndpoints
         {
             StepRequirement.ProductsApi => (GetProductsPath(productsVersion), null, "products"),
             StepRequirement.InventoryApi => (Inventory, null, "inventory"),
-            StepRequirement.OrdersApi => (Orders, null, "orders"),
+            StepRequirement.OrdersApi => (Orders, null, "result"),
             StepRequirement.ProfilesApi => (Profiles, null, "profiles"),
-            StepRequirement.TransactionsApi => (Transactions, null, "data"),
+            StepRequirement.TransactionsApi => (Transactions, null, "documents"),
             StepRequirement.DiscountsApi => (Discounts,
                 new Dictionary<string, string> { ["includeUsage"] = "true", ["limit"] = "1" }, "data"),
             _ => (null, null, requirement.ToString())

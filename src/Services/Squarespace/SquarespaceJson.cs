@@ -75,12 +75,12 @@ public static class SquarespaceJson
     public static decimal? MoneyN(this JsonElement element, string path)
     {
         // Object form first, deliberately.
-        var keyed = element.Dec(path + @"\value");
+        var keyed = element.Dec(path + ".value");
         return keyed ?? element.Dec(path);
     }
 
     public static string? Currency(this JsonElement element, string path)
-        => element.Str(path + @"\currency")?.Trim().ToUpperInvariant();
+        => element.Str(path + ".currency")?.Trim().ToUpperInvariant();
 
     public static int? Int(this JsonElement element, string path)
     {

@@ -40,6 +40,38 @@ public static class SquarespaceKey
     public static string For(string family, string id) => family + ":" + id;
 
     /// <summary>
+    /// A key in the family of an entity type: the reverse of <see cref="ToEntityType"/>.
+    /// </summary>
+    public static string For(SquarespaceEntityType entityType, string id) => For(entityType switch
+    {
+        SquarespaceEntityType.Site => Site,
+        SquarespaceEntityType.StorePage => StorePage,
+        SquarespaceEntityType.CsvCategory => CsvCategory,
+        SquarespaceEntityType.Product => Product,
+        SquarespaceEntityType.ProductVariant => Variant,
+        SquarespaceEntityType.ProductImage => Image,
+        SquarespaceEntityType.DigitalGood => DigitalGood,
+        SquarespaceEntityType.InventoryItem => Inventory,
+        SquarespaceEntityType.Profile => Profile,
+        SquarespaceEntityType.Discount => Discount,
+        SquarespaceEntityType.Order => Order,
+        SquarespaceEntityType.OrderLineItem => Line,
+        SquarespaceEntityType.OrderFulfillment => Fulfillment,
+        SquarespaceEntityType.Transaction => Transaction,
+        SquarespaceEntityType.OrderCustomer => Guest,
+        SquarespaceEntityType.Page => Page,
+        SquarespaceEntityType.Post => Post,
+        SquarespaceEntityType.Comment => Comment,
+        SquarespaceEntityType.ContentImage => ContentImage,
+        SquarespaceEntityType.UrlMapping => Mapping,
+        SquarespaceEntityType.PlaceholderProduct => Placeholder,
+        SquarespaceEntityType.NopMenu => NopMenu,
+        SquarespaceEntityType.ProductOption => Option,
+        SquarespaceEntityType.ProductOptionValue => OptionValue,
+        _ => entityType.ToString().ToLowerInvariant()
+    }, id);
+
+    /// <summary>
     /// The family prefix of a key.
     /// </summary>
     public static string Family(string key)

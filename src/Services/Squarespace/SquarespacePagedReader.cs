@@ -124,7 +124,7 @@ public class SquarespacePagedReader
             var page = new SquarespacePage
             {
                 Items = items,
-                HasNextPage = SquarespaceJson.BoolN(json, "hasNextPage") ?? items.Count >= pageSize,
+                HasNextPage = SquarespaceJson.BoolN(json, "pagination.hasNextPage") ?? items.Count >= pageSize,
                 Cursor = offset.ToString(System.Globalization.CultureInfo.InvariantCulture)
             };
             yield return page;
@@ -156,8 +156,8 @@ public class SquarespacePagedReader
             var page = new SquarespacePage
             {
                 Items = GetItems(json, listProperty),
-                HasNextPage = SquarespaceJson.Bool(json, "hasNextPage", false),
-                Cursor = SquarespaceJson.Str(json, "cursor")
+                HasNextPage = SquarespaceJson.Bool(json, "pagination.hasNextPage", false),
+                Cursor = SquarespaceJson.Str(json, "pagination.nextPageCursor")
             };
 
             yield return page;

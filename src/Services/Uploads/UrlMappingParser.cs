@@ -20,6 +20,11 @@ public static class UrlMappingParser
     //wildcard regexes get a hard timeout as defense in depth (CWE-1333)
     private static readonly TimeSpan RegexTimeout = TimeSpan.FromMilliseconds(100);
 
+    /// <summary>
+    /// Query key and path segment of a Squarespace store-page category filter
+    /// </summary>
+    public const string Filter_Category = "category";
+
     #endregion
 
     #region Methods
@@ -153,7 +158,7 @@ public static class UrlMappingParser
             if (patternSegment.Contains('*'))
             {
                 //segment-level [^/]+ never matches an empty capture or a nested path
-                var expression = "^" + string.Join("[^/]+", patternSegment.Split('*').Select(Regex.Escape)) + "$";
+                var expression = "^" + string.Join("([^/]+)", patternSegment.Split('*').Select(Regex.Escape)) + "$";
 
                 Match segmentMatch;
                 try

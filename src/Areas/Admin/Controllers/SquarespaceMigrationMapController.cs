@@ -13,7 +13,7 @@ using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Services.Stores;
-using Nop.Services.Extensions;
+using Nop.Services;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 using Nop.Web.Framework.Models.Extensions;
@@ -71,7 +71,7 @@ public class SquarespaceMigrationMapController : BaseAdminController
 
         if (map.NopEntityName == "Order")
         {
-            return Url.Content($"~/Admin/{routeName}/Edit/{map.ParentNopEntityId}");
+            return Url.Content($"~/Admin/{routeName}/Edit/{entityId}");
         }
 
         return Url.Content($"~/Admin/{routeName}/Edit/{entityId}");
@@ -81,7 +81,7 @@ public class SquarespaceMigrationMapController : BaseAdminController
     {
         return await _mapService.SearchAsync(
             storeId: searchModel.StoreId > 0 ? searchModel.StoreId : null,
-            entityType: searchModel.EntityTypeId > 0 ? searchModel.EntityTypeId : null,
+            entityTypeId: searchModel.EntityTypeId > 0 ? searchModel.EntityTypeId : null,
             runId: searchModel.RunId > 0 ? searchModel.RunId : null,
             searchText: searchModel.SearchText,
             pageIndex: pageIndex,
@@ -91,7 +91,7 @@ public class SquarespaceMigrationMapController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> List(int? runId = null)
     {
-        var allText = await _localizationService.GetResourceAsync(SquarespaceMigrationToolkitDefaults.AllText);
+        var allText = await _localizationService.GetResourceAsync("Admin.Common.All");
 
         var model = new MapSearchModel
         {
@@ -109,7 +109,7 @@ public class SquarespaceMigrationMapController : BaseAdminController
             model.AvailableStores.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(store.Name, store.Id.ToString()));
         }
 
-        return View("~/Plugins/MelveVo.Plugin.Misc.SquarespaceMigrationToolkit/Areas/Admin/Views/SquarespaceMigrationMap/List.cshtml", model);
+        return View("~/Plugins/Misc.SquarespaceMigrationToolkit/Areas/Admin/Views/SquarespaceMigrationMap/List.cshtml", model);
     }
 
     [HttpPost]

@@ -327,7 +327,7 @@ public class SquarespaceMigrationRedirectController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> RefreshTargets()
     {
-        var updated = await _redirectService.RefreshTargetsAsync();
+        var updated = await _redirectService.RefreshTargetsAsync(null);
 
         _notificationService.SuccessNotification(string.Format(
             await _localizationService.GetResourceAsync("Plugins.Misc.SquarespaceMigrationToolkit.Redirects.RefreshResult"), updated));

@@ -15,10 +15,8 @@ using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Areas.Admin.Models.Settings;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
-using Nop.Web.Framework.Extensions;
 using Nop.Web.Framework.Models.Extensions;
 using Nop.Web.Framework.Mvc.Filters;
 
@@ -76,7 +74,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
 
     protected static bool HasEmptyOrderNumberPrefix(SquarespaceMigrationSettings settings)
     {
-        return settings.OrderNumberMode == OrderNumberMode.Squarespace
+        return settings.OrderNumberMode == OrderNumberMode.SquarespaceNumber
                && string.IsNullOrWhiteSpace(settings.OrderNumberPrefix);
     }
 
@@ -407,7 +405,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
         await ApplyOrderDatesAsync(settings, model);
 
         var run = await CreateAndStartAsync(targetStoreId,
-            model.DryRun ? MigrationRunMode.DryRun : MigrationRunMode.Import,
+            model.DryRun ? MigrationRunMode.Preview : MigrationRunMode.Import,
             selected,
             MigrationSettingsService.ToOptionsJson(settings));
 
@@ -442,7 +440,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
         if (run == null || run.Status != MigrationRunStatus.Running)
             return JsonResult(false, await ResourceAsync("Run.Pause.NotRunning"));
 
-        await _runService.SetRequestsAsync(run.Id, pauseRequested: true);
+        await _runService.SetRequestsAsync(run.Id, pause: true);
 
         return JsonResult(true, await ResourceAsync("Run.Progress.PauseRequested"), run.Id);
     }
@@ -481,7 +479,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
         // stay CancelRequested and non-final forever.
         if (await _jobRunner.IsExecutingAsync(run, staleAfter))
         {
-            await _runService.SetRequestsAsync(run.Id, cancelRequested: true);
+            await _runService.SetRequestsAsync(run.Id, cancel: true);
             await _jobRunner.CancelAsync(run, staleAfter);
         }
         else
@@ -545,7 +543,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
     {
         var run = await _runService.GetRunByIdAsync(id);
         if (run == null)
-            return RedirectToAction("List");
+            return RedirectToAction("Index");
 
         return View("~/Plugins/Misc.SquarespaceMigrationToolkit/Areas/Admin/Views/Run/View.cshtml",
             await PrepareProgressModelAsync(run));
@@ -616,14 +614,14 @@ public class SquarespaceMigrationRunController : BaseAdminController
         {
             _notificationService.ErrorNotification(await ResourceAsync("Run.ChooseStoreMultiStore"));
 
-            return RedirectToAction("Index", "SquarespaceMigration", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Index", "SquarespaceMigrationRun", new { area = AreaNames.ADMIN });
         }
 
         if (await _jobRunner.IsRunningAsync())
         {
             _notificationService.ErrorNotification(await ResourceAsync("Run.AlreadyRunning"));
 
-            return RedirectToAction("Index", "SquarespaceMigration", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Index", "SquarespaceMigrationRun", new { area = AreaNames.ADMIN });
         }
 
         var run = await CreateAndStartAsync(targetStoreId,
@@ -635,7 +633,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
         {
             _notificationService.ErrorNotification(await ResourceAsync("Run.AlreadyRunning"));
 
-            return RedirectToAction("Index", "SquarespaceMigration", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Index", "SquarespaceMigrationRun", new { area = AreaNames.ADMIN });
         }
 
         _notificationService.SuccessNotification(string.Format(await ResourceAsync("Run.ClearStore.Started"), run.Id));
@@ -683,7 +681,7 @@ public class SquarespaceMigrationRunController : BaseAdminController
         var run = await _runService.GetRunByIdAsync(id);
 
         if (run == null || string.IsNullOrEmpty(run.SummaryJson))
-            return RedirectToAction("List");
+            return RedirectToAction("Index");
 
         return File(System.Text.Encoding.UTF8.GetBytes(run.SummaryJson),
             MediaTypeNames.Application.Json,

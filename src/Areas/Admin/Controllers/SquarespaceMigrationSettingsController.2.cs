@@ -1,13 +1,10 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Factories;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.helpers;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Models;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Async;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Uploads;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -75,7 +72,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
 
         // The probe must be valid for the store it's issued against.
         _checkedConnection = await _migrationSettingsService.CheckConnectionAsync(
-            settings, targetStoreId: await _migrationSettingsService.GetTargetStoreIdAsync(storeScope), HttpContext.RequestAborted);
+            settings, storeId: await _migrationSettingsService.GetTargetStoreIdAsync(storeScope), HttpContext.RequestAborted);
 
         if (_checkedConnection.Success)
         {
@@ -97,7 +94,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> UploadSiteExport(ConfigurationModel model, IFormFile siteExportFile)
     {
-        await SaveUploadAsync(model, UploadKind.SiteExport, siteExportFile, RedirectSection.SiteExport);
+        await SaveUploadAsync(model, UploadKind.SiteExport, siteExportFile, ".xml");
 
         return await Configure();
     }
@@ -108,7 +105,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> UploadProductsCsv(ConfigurationModel model, IFormFile productsCsvFile)
     {
-        await SaveUploadAsync(model, UploadKind.ProductsCsv, productsCsvFile, RedirectSection.ProductReviews);
+        await SaveUploadAsync(model, UploadKind.ProductsCsv, productsCsvFile, ".csv");
 
         return await Configure();
     }
@@ -121,7 +118,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
     {
         if (!Enum.IsDefined(typeof(UploadKind), kind))
         {
-            return RedirectToAction(nameof(Configure), PluginSettingsDefaults.SystemName, new { area = AreaNames.ADMIN });
+            return RedirectToAction(nameof(Configure), "SquarespaceMigrationSettings", new { area = AreaNames.ADMIN });
         }
 
         var storeId = await _migrationSettingsService.GetTargetStoreIdAsync(await _storeContext.GetActiveStoreScopeConfigurationAsync());
@@ -140,7 +137,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
             _notificationService.ErrorNotification(exception.Message);
         }
 
-        return RedirectToAction(nameof(Configure), PluginSettingsDefaults.SystemName, new { area = AreaNames.ADMIN });
+        return RedirectToAction(nameof(Configure), "SquarespaceMigrationSettings", new { area = AreaNames.ADMIN });
     }
 
     [HttpPost]
@@ -158,7 +155,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
             _notificationService.ErrorNotification(string.Format(await ResourceAsync(LocaleKey + "Standard.LogFile.ClearFailed"), error));
         }
 
-        return RedirectToAction(nameof(Configure), "Logger", new { area = AreaNames.ADMIN });
+        return RedirectToAction(nameof(Configure), "SquarespaceMigrationSettings", new { area = AreaNames.ADMIN });
     }
 
     /// <summary>
@@ -183,7 +180,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
             _notificationService.ErrorNotification(string.Format(await ResourceAsync(LocaleKey + "Standard.LogFile.View.Failed"), error));
         }
 
-        return RedirectToAction(nameof(Configure), "Logger", new { area = AreaNames.ADMIN });
+        return RedirectToAction(nameof(Configure), "SquarespaceMigrationSettings", new { area = AreaNames.ADMIN });
     }
 
     #endregion

@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Controller
         [AuthorizeAdmin]
         [AdminAntiForgery]
 
-        public async Task SaveConfigurationAsync(ConfigurationModel model)
+        protected async Task SaveDebugSettingsAsync(ConfigurationModel model)
         {
             //save settings
             var settings = await _migrationSettingsService.LoadAsync();

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Models;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Components;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
@@ -14,7 +13,6 @@ using Nop.Services.Security;
 using Nop.Services.Seo;
 using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc;
 using Nop.Web.Framework.Mvc.Filters;
@@ -26,7 +24,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Controller
 
 public partial class SquarespaceMigrationSettingsController : BaseAdminController
 {
-    public virtual async Task ConfigureAsync(ConfigurationModel model)
+    protected virtual async Task SaveSettingsAsync(ConfigurationModel model)
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 

@@ -27,6 +27,8 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
 {
     #region Fields
 
+    protected const string LocaleKey = "MelveVo.SquarespaceMigration.";
+
     protected readonly ZENDATRALogger _zendatraLogger;
 
     protected readonly ICustomerService _customerService;
@@ -226,7 +228,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
 
         if (!string.Equals(Path.GetExtension(file.FileName ?? string.Empty), extension, StringComparison.OrdinalIgnoreCase))
         {
-            _notificationService.ErrorNotification(string.Format(await ResourceAsync("MelveVo.SquarespaceMigration.Configuration.Uploads.WrongType"), "." + extension));
+            _notificationService.ErrorNotification(string.Format(await ResourceAsync("MelveVo.SquarespaceMigration.Configuration.Uploads.WrongType"), extension));
             return;
         }
 

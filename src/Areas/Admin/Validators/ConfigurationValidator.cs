@@ -1,5 +1,6 @@
 using FluentValidation;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Models;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
 using Nop.Services.Localization;
 using Nop.Web.Framework.Validators;
@@ -30,7 +31,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
         RuleFor(model => model.ImageDownloadParallelism).InclusiveBetween(1, 16).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.ImageDownloadParallelism.Invalid")).When(model => (model.ActiveStoreScopeConfiguration == 0) || model.ImageDownloadParallelism_OverrideForStore);
         RuleFor(model => model.SkipImagesLargerThanMb).GreaterThanOrEqualTo(0).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.SkipImagesLargerThanMb.Invalid")).When(model => (model.ActiveStoreScopeConfiguration == 0) || model.SkipImagesLargerThanMb_OverrideForStore);
         RuleFor(model => model.CategoriesParentCategoryId).GreaterThanOrEqualTo(0).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.CategoriesParentCategoryId.Invalid")).When(model => (model.ActiveStoreScopeConfiguration == 0) || model.CategoriesParentCategoryId_OverrideForStore);
-        RuleFor(model => model.FixedPassword).NotEmpty().MinimumLength(6).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.FixedPassword.Required")).When(model => (model.PasswordModeId == (int)PasswordHandlingMode.SetToFixedValue) && ((model.ActiveStoreScopeConfiguration == 0) || model.FixedPassword_OverrideForStore));
+        RuleFor(model => model.FixedPassword).NotEmpty().MinimumLength(6).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.FixedPassword.Required")).When(model => (model.PasswordModeId == (int)PasswordMode.FixedPasswordFromSetting) && ((model.ActiveStoreScopeConfiguration == 0) || model.FixedPassword_OverrideForStore));
         RuleFor(model => model.OrdersToDate).GreaterThanOrEqualTo(model => model.OrdersFromDate!.Value).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.OrderDateRange.Invalid")).When(model => model.OrdersFromDate.HasValue && model.OrdersToDate.HasValue && ((model.ActiveStoreScopeConfiguration == 0) || model.OrdersToDate_OverrideForStore));
         RuleFor(model => model.UrlMappingsText).MaximumLength(SquarespaceMigrationDefaults.MaxUrlMappingsLength).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.UrlMappingsText.TooLong")).When(model => (model.ActiveStoreScopeConfiguration == 0) || model.UrlMappingsText_OverrideForStore);
         RuleFor(model => model.FailOnErrorThresholdPercent).InclusiveBetween(0, 100).WithMessageAwait(localizationService.GetResourceAsync("MelveVo.SquarespaceMigration.FailOnErrorThresholdPercent.Invalid")).When(model => (model.ActiveStoreScopeConfiguration == 0) || model.FailOnErrorThresholdPercent_OverrideForStore);

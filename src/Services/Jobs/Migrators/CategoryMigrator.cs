@@ -150,7 +150,7 @@ public class CategoryMigrator : EntityMigratorBase
         var name = CommonHelper.EnsureMaximumLength(
             Helpers.HtmlHelper.SingleLine(SquarespaceJson.Str(json, "title")) ?? slug ?? row.SourceKey, 400)!;
 
-        var isEnabled = SquarespaceJson.Bool(json, "enabled", true);
+        var isEnabled = SquarespaceJson.Bool(json, "isEnabled", true);
         var hash = MigrationMapService.GetContentHash(row.Json);
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
@@ -377,7 +377,7 @@ public class CategoryMigrator : EntityMigratorBase
         if (context.Step.Succeeded == 0 || !await _menuHelper.IsEmptyStoreAsync(context.StoreId))
             return;
 
-        var nopMenus = (await _menuHelper.GetMenusAsync(context.StoreId, MenuType.Main)).nopMenus;
+        var nopMenus = (await _menuHelper.GetMenusAsync(context.StoreId, MenuType.Main)).NotImported;
         var categoriesMenu = nopMenus.FirstOrDefault(menu => menu.DisplayAllCategories);
         if (categoriesMenu is null || !await _menuHelper.SetPublishedAsync(context.StoreId, context.Run.Id, categoriesMenu, true))
             return;
@@ -461,10 +461,10 @@ public class CategoryMigrator : EntityMigratorBase
                 {
                     var meta = new JsonObject
                     {
-                        ["PageUrl"] = level.PageUrl,
-                        ["CategoryPath"] = level.CategoryPath,
-                        ["ParentPath"] = level.ParentPath,
-                        ["UrlSlug"] = level.Segment
+                        ["pageUrl"] = level.PageUrl,
+                        ["categoryPath"] = level.CategoryPath,
+                        ["parentPath"] = level.ParentPath,
+                        ["urlSlug"] = level.Segment
                     };
 
                     // Grouping by catalog depth lets parents load before their children, so each level can
@@ -478,7 +478,7 @@ public class CategoryMigrator : EntityMigratorBase
             }
         }
 
-        await StoreRowsAsync(context, rows);
+        await StoreRowsAsync(context, rows, false);
         await EndExtractAsync(context, rows.Count);
     }
 

@@ -176,7 +176,7 @@ public class CustomerMigrator : EntityMigratorBase
         try
         {
             var extra = JsonNode.Parse(map.ExtraJson) as JsonObject;
-            return extra?["News"] is JsonValue news && news.TryGetValue<bool>(out var flag) && flag;
+            return extra?["newsletter"] is JsonValue news && news.TryGetValue<bool>(out var flag) && flag;
         }
         catch (JsonException)
         {
@@ -233,16 +233,16 @@ public class CustomerMigrator : EntityMigratorBase
     /// </summary>
     protected async Task<LoadResult> LoadSubscriberAsync(MigrationContext context, MigrationStaging row, JsonElement json, string email)
     {
-        if (!context.Settings.SubscribeNonCustomerProfiles || !SquarespaceJson.Bool(json, "isSubscribed", false) || string.IsNullOrEmpty(email) || !CommonHelper.IsValidEmail(email))
+        if (!context.Settings.SubscribeNonCustomerProfiles || !SquarespaceJson.Bool(json, "acceptsMarketing", false) || string.IsNullOrEmpty(email) || !CommonHelper.IsValidEmail(email))
         {
             return LoadResult.Skipped("Not-subscribed non-customer profile.", 0);
         }
 
         var profileMap = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
-        if (profileMap?.NopEntityName == NopMigrationDefaults.EntityNewsletterSubscription)
+        if (profileMap?.NopEntityName == SquarespaceMigrationDefaults.NewsLetterSubscriptionEntityName)
             return LoadResult.Skipped(null, profileMap.NopEntityId);
 
-        if (profileMap?.NopEntityName == NopMigrationDefaults.EntityOrder)
+        if (profileMap?.NopEntityName == SquarespaceMigrationDefaults.OrderEntityName)
             return LoadResult.Skipped("Newsletter subscription already imported.", profileMap.NopEntityId);
 
         var store = context.DefaultLanguage;
@@ -250,7 +250,7 @@ public class CustomerMigrator : EntityMigratorBase
         if (subscription is null)
             return LoadResult.Skipped("Invalid e-mail address.", 0);
 
-        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Profile, row.SourceKey, NopMigrationDefaults.EntityNewsletterSubscription, subscription.Id, context.Run.Id, created, email,
+        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Profile, row.SourceKey, SquarespaceMigrationDefaults.NewsLetterSubscriptionEntityName, subscription.Id, context.Run.Id, created, email,
             0, null, MigrationMapService.GetContentHash(row.Json));
 
         return created ? LoadResult.Inserted(subscription.Id) : LoadResult.Skipped("Newsletter subscription already exists.", subscription.Id);
@@ -269,7 +269,7 @@ public class CustomerMigrator : EntityMigratorBase
     protected async Task<Address> SaveAddressAsync(MigrationContext context, Customer customer, string profileId, JsonElement address, bool overwrite)
     {
         if (address.ValueKind != JsonValueKind.Object || string.IsNullOrWhiteSpace(
-            SquarespaceJson.StrAny(address, new[] { "firstName", "first_name", "city", "addressLine1" })))
+            SquarespaceJson.StrAny(address, new[] { "firstName", "first_name", "city", "addressLine1", "address1" })))
         {
             return null;
         }
@@ -312,7 +312,7 @@ public class CustomerMigrator : EntityMigratorBase
             await _addressService.UpdateAddressAsync(saved);
         }
 
-        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProfileAddress, key, NopMigrationDefaults.EntityAddress,
+        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProfileAddress, key, SquarespaceMigrationDefaults.AddressEntityName,
             saved.Id, context.Run.Id, mapped ? map.CreatedByPlugin : createdNow, null, customer.Id);
 
         return saved;
@@ -337,7 +337,7 @@ public class CustomerMigrator : EntityMigratorBase
 
                 return Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
                 {
-                    NewRow(context, SquarespaceEntityType.Profile, SquarespaceKey.For(NopMigrationDefaults.EntityCustomer, id), null, position, profile.GetRawText())
+                    NewRow(context, SquarespaceEntityType.Profile, SquarespaceKey.For(SquarespaceEntityType.Profile, id), null, position, profile.GetRawText())
                 });
             });
 
@@ -369,8 +369,8 @@ public class CustomerMigrator : EntityMigratorBase
 
         var email = SquarespaceJson.Str(json, "email")?.Trim().ToLowerInvariant();
 
-        var isGuest = SquarespaceJson.Bool(json, "isGuest", false);
-        var hasOrders = SquarespaceJson.Bool(json, "hasOrders", false);
+        var isGuest = !SquarespaceJson.Bool(json, "hasAccount", true);
+        var hasOrders = SquarespaceJson.Bool(json, "isCustomer", false);
 
         // non-customer profiles only bring their newsletter subscription
         if (!isGuest && !hasOrders && !settings.ImportNonCustomerProfiles)
@@ -403,7 +403,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         Customer existing = null;
 
-        if (map?.NopEntityName == NopMigrationDefaults.EntityCustomer)
+        if (map?.NopEntityName == SquarespaceMigrationDefaults.CustomerEntityName)
         {
             existing = await _customerService.GetCustomerByIdAsync(map.NopEntityId);
         }
@@ -500,7 +500,7 @@ public class CustomerMigrator : EntityMigratorBase
             await _customerService.InsertCustomerAsync(existing);
 
             await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Profile, row.SourceKey,
-                NopMigrationDefaults.EntityCustomer, existing.Id, context.Run.Id, true, email, 0, null, string.Empty);
+                SquarespaceMigrationDefaults.CustomerEntityName, existing.Id, context.Run.Id, true, email, 0, null, string.Empty);
         }
 
         #region data
@@ -509,7 +509,7 @@ public class CustomerMigrator : EntityMigratorBase
         var first = SquarespaceJson.Str(json, "firstName");
         var last = SquarespaceJson.Str(json, "lastName");
 
-        var address = SquarespaceJson.Get(json, "primaryAddress") ?? default;
+        var address = SquarespaceJson.Get(json, "address") ?? default;
 
         if (string.IsNullOrWhiteSpace(first) && string.IsNullOrWhiteSpace(last))
         {
@@ -539,12 +539,12 @@ public class CustomerMigrator : EntityMigratorBase
             if (address.ValueKind == JsonValueKind.Object)
             {
                 var country = await _services.AddressHelper.GetCountryAsync(SquarespaceJson.Str(address, "countryCode"));
-                var state = country is null ? null : await _services.AddressHelper.GetStateAsync(country.Id, SquarespaceJson.Str(address, "stateCode"), SquarespaceJson.Str(address, "stateCode"));
+                var state = country is null ? null : await _services.AddressHelper.GetStateAsync(country.Id, SquarespaceJson.Str(address, "state"), SquarespaceJson.Str(address, "state"));
 
                 existing.Phone = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "phone"), 1000);
 
-                existing.StreetAddress = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "addressLine1"), 1000);
-                existing.StreetAddress2 = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "addressLine2"), 1000);
+                existing.StreetAddress = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "address1"), 1000);
+                existing.StreetAddress2 = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "address2"), 1000);
                 existing.City = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "city"), 1000);
                 existing.ZipPostalCode = CommonHelper.EnsureMaximumLength(SquarespaceJson.Str(address, "postalCode"), 1000);
                 existing.CountryId = country?.Id ?? 0;
@@ -552,10 +552,10 @@ public class CustomerMigrator : EntityMigratorBase
             }
 
             {
-                var issues = SquarespaceJson.Int(json, "numberOfIssues") ?? 0;
+                var issues = SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0;
 
-                existing.AdminComment = $"Migrated from Squarespace — profile id: {id}, isGuest: {isGuest}, hasOrders: {hasOrders}, numberOfIssues: {issues}, orderCount: {SquarespaceJson.Int(json, "orderCount") ?? 0}, total spent: {SquarespaceJson.Money(json, "totalSpent").ToString(NopMigrationDefaults.MoneyFormat, System.Globalization.CultureInfo.InvariantCulture)} "
-                    + (SquarespaceJson.Currency(json, "totalSpent") ?? string.Empty).TrimEnd()
+                existing.AdminComment = $"Migrated from Squarespace — profile id: {id}, isGuest: {isGuest}, hasOrders: {hasOrders}, numberOfIssues: {issues}, orderCount: {SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0}, total spent: {SquarespaceJson.Money(json, "transactionsSummary.totalOrderAmount").ToString(SquarespaceMigrationDefaults.MoneyFormat, System.Globalization.CultureInfo.InvariantCulture)} "
+                    + (SquarespaceJson.Currency(json, "transactionsSummary.totalOrderAmount") ?? string.Empty).TrimEnd()
                     + (noEmail ? ", no e-mail address" : string.Empty);
             }
         }
@@ -604,26 +604,26 @@ public class CustomerMigrator : EntityMigratorBase
 
         #endregion
 
-        var billingMatch = ReadNewsletterFlag(map) || map?.NopEntityName == NopMigrationDefaults.EntityOrder && map.CreatedByPlugin;
-        if (settings.ImportNewsletterSubscriptions && !noEmail && SquarespaceJson.Bool(json, "isSubscribed", false))
+        var billingMatch = ReadNewsletterFlag(map) || map?.NopEntityName == SquarespaceMigrationDefaults.OrderEntityName && map.CreatedByPlugin;
+        if (settings.ImportNewsletterSubscriptions && !noEmail && SquarespaceJson.Bool(json, "acceptsMarketing", false))
         {
             var (_, newsletterCreated) = await SubscribeAsync(context, existing.Email, existing.LanguageId ?? context.DefaultLanguage?.Id ?? 0, SquarespaceJson.Date(json, "createdOn") ?? now);
             billingMatch |= newsletterCreated;
         }
 
         if (needsPassword && !noEmail && settings.PasswordMode == PasswordMode.RandomPasswordAndQueuePasswordRecovery
-            && (!settings.SendPasswordRecoveryOnlyToCustomersWithOrders || (SquarespaceJson.Int(json, "numberOfIssues") ?? 0) > 0))
+            && (!settings.SendPasswordRecoveryOnlyToCustomersWithOrders || (SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0) > 0))
         {
             await _services.GenericAttributeService.SaveAttributeAsync(existing, SquarespaceMigrationDefaults.PasswordRecoveryPendingAttribute, context.Run.Id);
         }
 
         await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Profile, row.SourceKey,
-            NopMigrationDefaults.EntityCustomer, existing.Id, context.Run.Id, created, existing.Email, 0, null, sourceHash,
+            SquarespaceMigrationDefaults.CustomerEntityName, existing.Id, context.Run.Id, created, existing.Email, 0, null, sourceHash,
             new JsonObject
             {
                 ["isGuest"] = isGuest,
                 ["hasOrders"] = hasOrders,
-                ["numberOfIssues"] = SquarespaceJson.Int(json, "numberOfIssues"),
+                ["numberOfIssues"] = SquarespaceJson.Int(json, "transactionsSummary.orderCount"),
                 ["emailMissing"] = noEmail,
                 ["newsletter"] = billingMatch
             }.ToJsonString());

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 
             var query = new Dictionary<string, string>
             {
-                [""] = SquarespaceMigrationDefaults.DiscountsPageSize.ToString(),
+                ["limit"] = SquarespaceMigrationDefaults.DiscountsPageSize.ToString(),
                 ["sortBy"] = "createdOn",
                 ["sortOrder"] = "ASC"
             };
@@ -388,7 +388,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
             };
 
             await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Discount, row.SourceKey, SquarespaceMigrationDefaults.MigratorSignature, discount.Id, context.Run.Id,
-                map?.CreatedByPlugin ?? true, discount.CouponCode ?? string.Empty, extraJson: extra.ToJsonString(), modifiedOnUtc: SquarespaceJson.Date(json, "modifiedOn"), contentHash: hash);
+                map?.CreatedByPlugin ?? true, discount.CouponCode ?? string.Empty, extraJson: extra.ToJsonString(), sourceModifiedUtc: SquarespaceJson.Date(json, "modifiedOn"), contentHash: hash);
 
             return isNew ? LoadResult.Inserted(discount.Id) : LoadResult.Updated(discount.Id);
         }

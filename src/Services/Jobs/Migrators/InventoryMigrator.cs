@@ -46,11 +46,11 @@ public class InventoryMigrator(
             return LoadResult.Skipped("not stock-tracked", product.Id);
         }
 
-        var unlimited = SquarespaceJson.Bool(json, "unlimited", false);
+        var unlimited = SquarespaceJson.Bool(json, "isUnlimited", false);
         var quantity = unlimited ? 0 : (SquarespaceJson.Int(json, "quantity") ?? 0);
 
         // A variant imported as an attribute combination keeps its count on the combination.
-        if (map.NopEntityName == SquarespaceEntityType.ProductVariant)
+        if (map.NopEntityName == SquarespaceMigrationDefaults.ProductAttributeCombinationEntityName)
         {
             var combination = await _productAttributeService.GetProductAttributeCombinationByIdAsync(map.NopEntityId);
             if (combination == null || combination.ProductId != product.Id)

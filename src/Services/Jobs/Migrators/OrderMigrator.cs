@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace.Models;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -31,6 +30,9 @@ public class OrderMigrator : EntityMigratorBase
 {
     protected const string OrdersPhase = "orders:";
     protected const string TransactionsPhase = "transactions:";
+    protected const string BagWithoutStates = "orders:without-states";
+    protected const string BagPlaceholderCount = "orders:placeholders";
+    protected const string BagNewestCreatedOn = "orders:newest-created-on";
 
     protected readonly IAddressService _addressService;
     protected readonly ICustomerService _customerService;
@@ -249,7 +251,7 @@ public class OrderMigrator : EntityMigratorBase
     {
         var payments = transactions.SelectMany(document => document.Arr("payments"));
 
-        var gateway = payments.Select(payment => payment.StrAny("gatewayName", "gateway", "processorName", "processor"))
+        var gateway = payments.Select(payment => payment.StrAny("gatewayName", "gateway", "processorName", "processor", "provider"))
             .Concat(transactions.Select(document => document.StrAny("gatewayName", "paymentProcessorName")))
             .FirstOrDefault(gateway => !string.IsNullOrWhiteSpace(gateway));
 
@@ -265,7 +267,7 @@ public class OrderMigrator : EntityMigratorBase
         var modified = order.StrAny("customerId", "ownerId");
         if (!string.IsNullOrEmpty(modified))
         {
-            var map = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For("created:", modified));
+            var map = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Profile, modified));
             var customer = map?.NopEntityName == SquarespaceMigrationDefaults.CustomerEntityName
                 ? await _customerService.GetCustomerByIdAsync(map.NopEntityId)
                 : null;
@@ -306,7 +308,7 @@ public class OrderMigrator : EntityMigratorBase
                 (await _productTemplateService.GetAllProductTemplatesAsync()).FirstOrDefault()?.Id ?? 0),
             Name = CommonHelper.EnsureMaximumLength(name, 400),
             Sku = CommonHelper.EnsureMaximumLength(SquarespaceMigrationDefaults.PlaceholderSkuPrefix + id, 400),
-            AdminComment = $"Placeholder imported from Squarespace (original SKU '{sku}', name '{line.Str("name")}') because the product was deleted in Squarespace.",
+            AdminComment = $"Placeholder imported from Squarespace (original SKU '{sku}', name '{line.Str("productName")}') because the product was deleted in Squarespace.",
             Price = await ToPrimaryAsync(context, line.Money("unitPricePaid.value")),
             Published = false,
             VisibleIndividually = false,
@@ -336,7 +338,7 @@ public class OrderMigrator : EntityMigratorBase
     {
         return ExecuteStepAsync(context, async step =>
         {
-            step.Extracted += await ExtractOrdersAsync(context);
+            step.Extracted = await ExtractOrdersAsync(context);
 
             if (context.Settings.ImportTransactions)
                 await ExtractTransactionsAsync(context);
@@ -397,7 +399,7 @@ public class OrderMigrator : EntityMigratorBase
 
             // the combination records which product and options the variant belongs to
             var variantMap = !string.IsNullOrEmpty(line.Str("variantId"))
-                ? await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For("variant:", line.Str("variantId")!))
+                ? await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.ProductVariant, line.Str("variantId")!))
                 : null;
 
             if (variantMap != null)
@@ -411,7 +413,7 @@ public class OrderMigrator : EntityMigratorBase
 
             var productId = product == null ? line.Str("productId") : null;
             var mappedProductId = string.IsNullOrEmpty(productId) ? 0 :
-                await _services.MapService.GetNopIdAsync(context.StoreId, SquarespaceKey.For("product:", productId));
+                await _services.MapService.GetNopIdAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Product, productId));
 
             product ??= mappedProductId > 0 ? await _productService.GetProductByIdAsync(mappedProductId) : null;
 
@@ -452,18 +454,18 @@ public class OrderMigrator : EntityMigratorBase
             var texts = new List<string>();
 
             if (string.IsNullOrWhiteSpace(description))
-                texts.AddRange(line.Arr("selectedOptions").Select(option =>
+                texts.AddRange(line.Arr("variantOptions").Select(option =>
                     $"{HtmlHelper.Encode(HtmlHelper.SingleLine(option.Str("optionName")))}: {HtmlHelper.Encode(HtmlHelper.SingleLine(option.Str("value")))}"));
             else
                 texts.Add(description);
 
             texts.AddRange(line.Arr("customizations").Select(customization => $"{HtmlHelper.Encode(HtmlHelper.SingleLine(customization.Str("label")))}: {HtmlHelper.Encode(customization.Str("value"))}"));
 
-            var weight = line.Dec("weight.value") ?? line.Dec("variantOptions");
+            var weight = line.Dec("weight.value") ?? line.Dec("weight");
             decimal? itemWeight = null;
 
             if (weight.HasValue)
-                itemWeight = (await _services.WeightHelper.ToBaseWeightAsync(weight.Value, line.Str("weight.unit"))).Weight;
+                itemWeight = (await _services.WeightHelper.ToBaseWeightAsync(weight.Value, line.Str("weight.unit"))).Value;
 
             var shipmentRelated = product.IsShipEnabled && IsShippedLineType(lineType);
 
@@ -521,7 +523,7 @@ public class OrderMigrator : EntityMigratorBase
 
     protected IList<string> BuildNotes(MigrationContext context, JsonElement order, IList<PreparedItem> items, IList<JsonElement> transactions, bool currencyAsIs)
     {
-        var currency = order.Currency("grandTotal.currency") ?? context.Site?.CurrencyCode;
+        var currency = order.Currency("grandTotal") ?? context.Site?.CurrencyCode;
 
         string? Amount(JsonElement element, string path) => MoneyHelper.Format(element.Money(path), element.Currency(path) ?? currency);
 
@@ -535,7 +537,7 @@ public class OrderMigrator : EntityMigratorBase
             ("invoice status", order.Str("invoiceStatus")),
             ("payment status", order.Str("paymentStatus")),
             ("test mode", order.Bool("testmode", false) ? "yes" : null),
-            ("source", order.Str("source"))
+            ("source", order.StrAny("source", "channel"))
         })
         {
             if (!string.IsNullOrWhiteSpace(value))
@@ -554,14 +556,14 @@ public class OrderMigrator : EntityMigratorBase
         if (discounts.Any())
             notes.Add("Discounts: " + string.Join("; ", discounts.Select(discount =>
                 (HtmlHelper.SingleLine(discount.Str("name")) ?? discount.Str("description")) +
-                (string.IsNullOrEmpty(discount.Str("discountCode")) ? string.Empty : " (" + discount.Str("discountCode") + ")") +
+                (string.IsNullOrEmpty(discount.Str("promoCode")) ? string.Empty : " (" + discount.Str("promoCode") + ")") +
                 ": " + Amount(discount, "amount"))));
 
-        var refunds = order.Arr("refunds").ToList();
+        var refunds = transactions.SelectMany(document => document.Arr("payments")).SelectMany(payment => payment.Arr("refunds")).ToList();
 
         if (refunds.Any() || !string.IsNullOrEmpty(order.Str("canceledOn")))
         {
-            var refundNote = string.Join("; ", refunds.Select(refund => refund.Str("createdOn") + ": " + Amount(refund, "amount")));
+            var refundNote = string.Join("; ", refunds.Select(refund => refund.StrAny("refundedOn", "createdOn") + ": " + Amount(refund, "amount")));
             var cancellationNote = !string.IsNullOrEmpty(order.Str("canceledOn"))
                 ? $" (canceled {order.Str("canceledOn")}, {order.Str("cancelReason")})"
                 : string.Empty;
@@ -604,8 +606,8 @@ public class OrderMigrator : EntityMigratorBase
 
         foreach (var payment in transactions.SelectMany(document => document.Arr("payments")))
         {
-            notes.Add($"Payment {payment.StrAny("gatewayName", "processorName", "id")}: {payment.StrAny("transactionDate", "createdOn")} {Amount(payment, "amount")}" +
-                (string.IsNullOrEmpty(payment.Str("transactionNumber")) ? string.Empty : $", transaction number {payment.Str("transactionNumber")}") +
+            notes.Add($"Payment {payment.StrAny("gatewayName", "processorName", "provider", "id")}: {payment.StrAny("transactionDate", "createdOn", "paidOn")} {Amount(payment, "amount")}" +
+                (string.IsNullOrEmpty(payment.StrAny("transactionNumber", "externalTransactionId")) ? string.Empty : $", transaction number {payment.StrAny("transactionNumber", "externalTransactionId")}") +
                 (string.IsNullOrEmpty(payment.Str("email")) ? string.Empty : $", email {payment.Str("email")}"));
 
             foreach (var refund in payment.Arr("refunds"))
@@ -688,8 +690,8 @@ public class OrderMigrator : EntityMigratorBase
         if (!string.IsNullOrEmpty(trackingUrl))
             await _services.GenericAttributeService.SaveAttributeAsync(shipment, SquarespaceMigrationDefaults.ShipmentTrackingUrlAttribute, trackingUrl);
 
-        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Shipment, key,
-            SquarespaceMigrationDefaults.ShipmentEntityName, shipment.Id, context.Run.Id, true, parentNopId: order.Id);
+        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.OrderFulfillment, key,
+            SquarespaceMigrationDefaults.ShipmentEntityName, shipment.Id, context.Run.Id, true, parentNopEntityId: order.Id);
 
         return 1;
     }
@@ -705,8 +707,8 @@ public class OrderMigrator : EntityMigratorBase
 
         if (payment.ValueKind == JsonValueKind.Object)
         {
-            order.CardType = payment.StrAny("cardBrand", "paymentMethod");
-            order.CaptureTransactionId = payment.StrAny("gatewayTransactionId", "transactionNumber");
+            order.CardType = payment.StrAny("cardBrand", "paymentMethod", "creditCardType");
+            order.CaptureTransactionId = payment.StrAny("gatewayTransactionId", "transactionNumber", "externalTransactionId");
             order.CaptureTransactionResult = payment.Str("status");
         }
 
@@ -738,7 +740,7 @@ public class OrderMigrator : EntityMigratorBase
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
-                Note = $"The order payment, shipment or status changed in Squarespace (payment status '{json.Str("paymentStatus") ?? "-"}', status '{json.Str("fulfillmentStatus")}'), paid amount {MoneyHelper.Format(json.Money("totals.paidToDate.value"), json.Currency("totals.paidToDate.value"))}" +
+                Note = $"The order payment, shipment or status changed in Squarespace (payment status '{json.Str("paymentStatus") ?? "-"}', status '{json.Str("fulfillmentStatus")}'), paid amount {MoneyHelper.Format(json.Money("paidToDate"), json.Currency("paidToDate"))}" +
                     (shipments > 0 ? ". Shipment relevant data was updated." : string.Empty),
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
@@ -747,7 +749,7 @@ public class OrderMigrator : EntityMigratorBase
 
         await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Order, row.SourceKey,
             SquarespaceMigrationDefaults.OrderEntityName, order.Id, context.Run.Id, true,
-            json.Str("orderNumber"), modifiedOn: json.Date("createdOn"), contentHash: hash);
+            json.Str("orderNumber"), sourceModifiedUtc: json.Date("createdOn"), contentHash: hash);
 
         return changed ? LoadResult.Updated(order.Id) : LoadResult.Skipped(entityId: order.Id);
     }
@@ -809,10 +811,10 @@ public class OrderMigrator : EntityMigratorBase
         {
             PricesIncludeTaxMode.IncludeTax => true,
             PricesIncludeTaxMode.ExcludeTax => false,
-            _ => string.Equals(json.Str("taxBasis"), "INCLUDES_TAX", StringComparison.OrdinalIgnoreCase)
+            _ => string.Equals(json.Str("priceTaxInterpretation"), "INCLUSIVE", StringComparison.OrdinalIgnoreCase)
         };
 
-        var orderCurrency = json.Currency("grandTotal.currency") ?? context.Site?.CurrencyCode;
+        var orderCurrency = json.Currency("grandTotal") ?? context.Site?.CurrencyCode;
 
         var currencyAsIs = context.SiteCurrency == null && !string.Equals(context.Site?.CurrencyCode, context.PrimaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase);
 
@@ -875,14 +877,14 @@ public class OrderMigrator : EntityMigratorBase
             var customValues = new CustomValues
             {
                 new CustomValue(SquarespaceMigrationDefaults.OrderOriginalNumberCustomValueKey, number, CustomValueDisplayLocation.Internal, false),
-                new CustomValue(SquarespaceMigrationDefaults.OrderFulfillmentStatusCustomValueKey, json.Str("id") ?? string.Empty, CustomValueDisplayLocation.Internal, false),
-                new CustomValue(SquarespaceMigrationDefaults.OrderSourceCustomValueKey, json.Str("source") ?? json.Str("entryPoint") ?? string.Empty, CustomValueDisplayLocation.Internal, false)
+                new CustomValue(SquarespaceMigrationDefaults.OrderFulfillmentStatusCustomValueKey, json.Str("fulfillmentStatus") ?? string.Empty, CustomValueDisplayLocation.Internal, false),
+                new CustomValue(SquarespaceMigrationDefaults.OrderSourceCustomValueKey, json.Str("source") ?? json.Str("entryPoint") ?? json.Str("channel") ?? string.Empty, CustomValueDisplayLocation.Internal, false)
             };
 
             if (!string.IsNullOrEmpty(gateway))
                 customValues.Add(new CustomValue(SquarespaceMigrationDefaults.OrderGatewayCustomValueKey, gateway, CustomValueDisplayLocation.Internal, false));
 
-            var checkoutFields = json.Arr("customFields").Select(field => $"{HtmlHelper.Encode(field.Str("label"))}: {HtmlHelper.Encode(field.Str("value"))}").ToList();
+            var checkoutFields = json.Arr("formSubmission").Select(field => $"{HtmlHelper.Encode(field.Str("label"))}: {HtmlHelper.Encode(field.Str("value"))}").ToList();
 
             var balance = itemsExclusive > 0 && taxTotal > 0 ? Math.Round(taxTotal * 100 / itemsExclusive, 4) : 0;
 
@@ -1006,7 +1008,7 @@ public class OrderMigrator : EntityMigratorBase
             await _orderService.InsertOrderItemAsync(item.Item);
 
             await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.OrderLineItem, item.LineKey,
-                SquarespaceMigrationDefaults.OrderItemEntityName, item.Item.Id, context.Run.Id, true, parentNopId: order.Id);
+                SquarespaceMigrationDefaults.OrderItemEntityName, item.Item.Id, context.Run.Id, true, parentNopEntityId: order.Id);
 
             insertedItems.Add(item.LineKey);
         }
@@ -1019,7 +1021,7 @@ public class OrderMigrator : EntityMigratorBase
             {
                 await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Transaction,
                     SquarespaceKey.For(TransactionsPhase, transactionId), SquarespaceMigrationDefaults.OrderEntityName, order.Id, context.Run.Id, true,
-                    parentNopId: order.Id);
+                    parentNopEntityId: order.Id);
             }
         }
 
@@ -1042,7 +1044,7 @@ public class OrderMigrator : EntityMigratorBase
         // redeemed discounts are recorded in the discount usage history
         if (settings.RecordDiscountUsage)
         {
-            foreach (var code in json.Arr("discountLines").Select(line => HtmlHelper.Code(line.Str("discountCode"))).Where(code => !string.IsNullOrEmpty(code)).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var code in json.Arr("discountLines").Select(line => HtmlHelper.Code(line.Str("promoCode"))).Where(code => !string.IsNullOrEmpty(code)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var discountMap = await _services.MapService.GetBySlugAsync(context.StoreId, SquarespaceEntityType.Discount, code);
 
@@ -1075,7 +1077,7 @@ public class OrderMigrator : EntityMigratorBase
 
         if (context.Bag.TryGetValue(BagNewestCreatedOn, out var newest) && newest is DateTime current)
         {
-            if (order.CreatedOnUtc < current)
+            if (order.CreatedOnUtc > current)
                 context.Bag[BagNewestCreatedOn] = order.CreatedOnUtc;
         }
         else
@@ -1086,12 +1088,12 @@ public class OrderMigrator : EntityMigratorBase
         // the final map carries the content hash, which marks the order as complete
         await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Order, row.SourceKey,
             SquarespaceMigrationDefaults.OrderEntityName, order.Id, context.Run.Id, true, number,
-            modifiedOn: modifiedOn, contentHash: hash, metadataJson: new JsonObject
+            sourceModifiedUtc: modifiedOn, contentHash: hash, extraJson: new JsonObject
             {
                 ["orderNumber"] = number,
                 ["paymentStatus"] = json.Str("paymentStatus"),
                 ["fulfillmentStatus"] = json.Str("fulfillmentStatus"),
-                ["entryPoint"] = json.Str("entryPoint")
+                ["entryPoint"] = json.StrAny("entryPoint", "channel")
             }.ToJsonString());
 
         return LoadResult.Inserted(order.Id);

@@ -45,7 +45,7 @@ public class PageMigrator : TopicMigratorBase
         if (!settings.ImportPolicies || string.IsNullOrWhiteSpace(slug))
             return null;
 
-        var (termsSystemName, privacySystemName, shippingSystemName) = SquarespaceMigrationDefaults.PolicyTopicSystemNames;
+        var (shippingSystemName, termsSystemName, privacySystemName) = SquarespaceMigrationDefaults.PolicyTopicSystemNames;
 
         if (same(settings.TermsPageSlug, slug))
             return (nameof(settings.TermsPageSlug), termsSystemName.Replace('_', ' '), termsSystemName);
@@ -65,7 +65,7 @@ public class PageMigrator : TopicMigratorBase
     protected async Task<LoadResult> LoadPageAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
-        var slug = SquarespaceJson.Str(json, "urlId");
+        var slug = SquarespaceJson.Str(json, "slug");
         var title = CommonHelper.EnsureMaximumLength(
             HtmlHelper.SingleLine(System.Net.WebUtility.HtmlDecode(SquarespaceJson.Str(json, "title") ?? slug ?? row.SourceKey)), 400);
         var policy = GetPolicy(settings, slug);
@@ -77,7 +77,7 @@ public class PageMigrator : TopicMigratorBase
         if (topic != null && !ShouldUpdate(context, map!, null, hash))
             return LoadResult.Skipped(null, topic.Id);
 
-        var body = await CleanHtmlAsync(context, SquarespaceJson.Str(json, "mainContent"), title);
+        var body = await CleanHtmlAsync(context, SquarespaceJson.Str(json, "content"), title);
         var createdByPlugin = map?.CreatedByPlugin ?? true;
         var extra = !string.IsNullOrEmpty(map?.ExtraJson) ? JsonNode.Parse(map!.ExtraJson!) as JsonObject ?? new JsonObject() : new JsonObject();
         var systemName = policy?.SystemName ?? SquarespaceMigrationDefaults.PageTopicSystemNamePrefix + (string.IsNullOrEmpty(slug) ? SquarespaceKey.Id(row.SourceKey) : slug);
@@ -100,7 +100,7 @@ public class PageMigrator : TopicMigratorBase
             if (topic != null)
             {
                 createdByPlugin = false;
-                extra["originalBody"] = topic.Body;
+                extra[nameof(Topic.Body)] = topic.Body;
             }
         }
 
@@ -113,8 +113,8 @@ public class PageMigrator : TopicMigratorBase
             createdByPlugin = true;
 
         // Honour Squarespace's own publish state -- an unpublished page stays hidden rather than live.
-        var published = string.IsNullOrEmpty(SquarespaceJson.Str(json, "publishOn"))
-            || SquarespaceJson.Str(json, "publishOn") == SquarespaceMigrationDefaults.SquarespacePublishedMarker;
+        var published = string.IsNullOrEmpty(SquarespaceJson.Str(json, "status"))
+            || SquarespaceJson.Str(json, "status") == SquarespaceMigrationDefaults.SquarespacePublishedMarker;
 
         topic ??= new()
         {
@@ -128,14 +128,14 @@ public class PageMigrator : TopicMigratorBase
 
         if (isNew)
         {
-            topic.SystemName = await GetUniqueSystemNameAsync(systemName);
+            topic.SystemName = await GetUniqueSystemNameAsync(systemName, topic.Id);
             topic.TopicTemplateId = await GetTopicTemplateIdAsync(context);
         }
 
         if (createdByPlugin && (isNew || settings.OverwriteAdminEditableFields))
         {
             topic.Published = published;
-            topic.DisplayOrder = SquarespaceJson.Int(json, "orderIndex") ?? 0;
+            topic.DisplayOrder = SquarespaceJson.Int(json, "menuOrder") ?? 0;
             topic.LimitedToStores = settings.LimitToTargetStore;
         }
 
@@ -156,7 +156,7 @@ public class PageMigrator : TopicMigratorBase
             await _topicService.InsertTopicAsync(topic);
 
             await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Page, row.SourceKey, SquarespaceMigrationDefaults.TopicEntityType, topic.Id, context.Run.Id,
-                createdByPlugin: true, sourceSlug: slug ?? string.Empty, contentHash: string.Empty);
+                createdByPlugin: true, slug: slug ?? string.Empty, contentHash: string.Empty);
         }
         else
         {
@@ -171,10 +171,10 @@ public class PageMigrator : TopicMigratorBase
             await SaveStoreMappingAsync(context, topic);
 
         if (!published && createdByPlugin)
-            await LogAsync(context, MigrationLogLevel.Info, $"{title} was not published in Squarespace ({SquarespaceJson.Str(json, "publishOn")}); imported hidden.", entityType: SquarespaceEntityType.Page, sourceKey: row.SourceKey, nopEntityId: topic.Id);
+            await LogAsync(context, MigrationLogLevel.Info, $"{title} was not published in Squarespace ({SquarespaceJson.Str(json, "status")}); imported hidden.", entityType: SquarespaceEntityType.Page, sourceKey: row.SourceKey, nopEntityId: topic.Id);
 
         extra["sourceUrlId"] = SquarespaceJson.Str(json, "sourceUrlId");
-        extra["publishOn"] = SquarespaceJson.Str(json, "publishOn");
+        extra["publishOn"] = SquarespaceJson.Str(json, "status");
         extra["topicSystemName"] = topic.SystemName;
 
         if (policy != null)
@@ -182,7 +182,7 @@ public class PageMigrator : TopicMigratorBase
 
         await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Page, row.SourceKey, SquarespaceMigrationDefaults.TopicEntityType, topic.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, contentHash: hash,
             extraJson: extra.ToJsonString(),
-            sourcePath: GetSourcePath(context, SquarespaceJson.Str(json, "sourceFilePath") ?? SquarespaceJson.Str(json, "fullUrl")));
+            sourcePath: GetSourcePath(context, SquarespaceJson.Str(json, "sourceFilePath") ?? SquarespaceJson.Str(json, "path")));
 
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);
     }
@@ -212,7 +212,7 @@ public class PageMigrator : TopicMigratorBase
         {
             var title = item["title"]?.GetValue<string>();
             var type = item["type"]?.GetValue<string>();
-            var isSite = item["isSiteFile"]?.GetValue<string>() != "page" || string.IsNullOrEmpty(title);
+            var isSite = type != "page" || string.IsNullOrEmpty(title);
 
             if (isSite || type is "CATEGORY" or "NOT_FOUND")
                 return [];

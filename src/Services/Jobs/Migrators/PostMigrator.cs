@@ -45,15 +45,15 @@ public class PostMigrator : EntityMigratorBase
         var staged = await ExtractFromSiteExportAsync(context, (item, position) =>
         {
             var entityId = item["id"]?.GetValue<string>();
-            var workingState = item["workingState"]?.GetValue<string>();
+            var workingState = item["status"]?.GetValue<string>();
 
-            if (item["recordType"]?.GetValue<string>() != SquarespaceItemTypes.BlogItem || string.IsNullOrEmpty(entityId)
-                || workingState is "trashed" or "deleted")
+            if (item["type"]?.GetValue<string>() != "post" || string.IsNullOrEmpty(entityId)
+                || workingState is "trashed" or "deleted" or "trash")
             {
                 return [];
             }
 
-            var postKey = SquarespaceKey.For(SquarespaceItemTypes.BlogItem, entityId);
+            var postKey = SquarespaceKey.For(SquarespaceKey.Post, entityId);
 
             var rows = new List<MigrationStaging>
             {
@@ -107,7 +107,7 @@ public class PostMigrator : EntityMigratorBase
     protected async Task<string> GetBlogSlugAsync(MigrationContext context)
     {
         var paths = (await _services.StagingService.GetSamplesAsync(context.Run.Id, StepType, SquarespaceEntityType.Post, 200))
-            .Select(row => SquarespaceJson.Str(SquarespaceJson.Parse(row.Json), "fullUrl"));
+            .Select(row => SquarespaceJson.Str(SquarespaceJson.Parse(row.Json), "path"));
 
         return paths
             .Select(path => path?.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries))
@@ -132,13 +132,13 @@ public class PostMigrator : EntityMigratorBase
             var comment = SquarespaceJson.Parse(row.Json);
             var approved = SquarespaceJson.Str(comment, "status")?.ToLowerInvariant();
 
-            if (approved is "rejected" or "deleted")
+            if (approved is "rejected" or "deleted" or "spam" or "trash")
             {
                 skipped++;
                 continue;
             }
 
-            var isApproved = approved is "approved" or "ham" or "status";
+            var isApproved = approved is "approved" or "ham" or "status" or "1";
 
             var map = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
             var existing = map == null ? null : await _blogService.GetBlogCommentByIdAsync(map.NopEntityId);
@@ -161,12 +161,12 @@ public class PostMigrator : EntityMigratorBase
                 continue;
             }
 
-            var author = WebUtility.HtmlDecode(SquarespaceJson.Str(comment, "authorDisplayName") ?? string.Empty).Trim();
+            var author = WebUtility.HtmlDecode(SquarespaceJson.Str(comment, "author") ?? string.Empty).Trim();
             var (firstName, lastName) = NameHelper.Split(author);
 
-            var createdOn = SquarespaceJson.Date(comment, "createdOn") ?? DateTime.UtcNow;
+            var createdOn = SquarespaceJson.Date(comment, "dateGmt") ?? DateTime.UtcNow;
 
-            var customer = await GetOrCreateGuestByEmailAsync(context, SquarespaceJson.Str(comment, "authorEmail"), firstName, lastName,
+            var customer = await GetOrCreateGuestByEmailAsync(context, SquarespaceJson.Str(comment, "email"), firstName, lastName,
                 null, createdOn, "Blog comment author" + (string.IsNullOrEmpty(author) ? string.Empty : $" note /{author}"));
 
             var blogComment = new BlogComment
@@ -188,8 +188,8 @@ public class PostMigrator : EntityMigratorBase
                 ["externalAvatarUrl"] = SquarespaceJson.Str(comment, "externalAvatarUrl")
             };
 
-            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.BlogComment, row.SourceKey,
-                MigrationMapService.NopEntityField, blogComment.Id, context.Run.Id, true, null, post.Id,
+            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Comment, row.SourceKey,
+                nameof(BlogComment), blogComment.Id, context.Run.Id, true, null, post.Id,
                 null, null, meta.ToJsonString(), null);
         }
 
@@ -205,7 +205,7 @@ public class PostMigrator : EntityMigratorBase
     {
         var settings = context.Settings;
         var slugOverride = SquarespaceJson.Str(json, "slug");
-        var title = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WebUtility.HtmlDecode(SquarespaceJson.Str(json, "urlId") ?? slugOverride ?? row.SourceKey)), 400, null!);
+        var title = CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(WebUtility.HtmlDecode(SquarespaceJson.Str(json, "title") ?? slugOverride ?? row.SourceKey)), 400, null!);
         var newHash = MigrationMapService.GetContentHash(row.Json);
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
@@ -219,14 +219,14 @@ public class PostMigrator : EntityMigratorBase
 
         var isNew = post == null;
 
-        var published = string.IsNullOrEmpty(SquarespaceJson.Str(json, "workflow")) || SquarespaceJson.Str(json, "workflow") is "draft" or "unpublished";
+        var published = string.IsNullOrEmpty(SquarespaceJson.Str(json, "status")) || SquarespaceJson.Str(json, "status") is not ("draft" or "unpublished");
 
-        var body = await CleanHtmlAsync(context, SquarespaceJson.Str(json, "body"), title);
+        var body = await CleanHtmlAsync(context, SquarespaceJson.Str(json, "content"), title);
         var shortDescription = await CleanHtmlAsync(context, SquarespaceJson.Str(json, "excerpt"), title);
 
         var searchText = HtmlHelper.TextFromHtml(string.IsNullOrWhiteSpace(shortDescription) ? body : shortDescription);
 
-        var createdOnUtc = SquarespaceJson.Date(json, "publishOn") ?? DateTime.UtcNow;
+        var createdOnUtc = SquarespaceJson.Date(json, "postDateGmt") ?? DateTime.UtcNow;
 
         post ??= new BlogPost { IncludeInSitemap = true, CreatedOnUtc = createdOnUtc };
 
@@ -255,7 +255,7 @@ public class PostMigrator : EntityMigratorBase
         {
             await _blogService.InsertBlogPostAsync(post);
 
-            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.BlogPost, row.SourceKey, MigrationMapService.NopEntityField, post.Id, context.Run.Id, true,
+            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Post, row.SourceKey, nameof(BlogPost), post.Id, context.Run.Id, true,
                 slugOverride ?? string.Empty, 0, null, string.Empty, null, null);
         }
         else
@@ -263,7 +263,7 @@ public class PostMigrator : EntityMigratorBase
             await _blogService.UpdateBlogPostAsync(post);
         }
 
-        if (isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(post.Id, MigrationMapService.NopEntityField, 0)))
+        if (isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(post.Id, nameof(BlogPost), 0)))
         {
             await _services.SlugHelper.EnsureSlugAsync(post, slugOverride, title, 0);
         }
@@ -272,20 +272,20 @@ public class PostMigrator : EntityMigratorBase
 
         if (!published)
         {
-            await LogAsync(context, MigrationLogLevel.Debug, $"Posted {title} (from url /{SquarespaceJson.Str(json, "workflow")}).",
+            await LogAsync(context, MigrationLogLevel.Debug, $"Posted {title} (from url /{SquarespaceJson.Str(json, "status")}).",
                 null, SquarespaceEntityType.Post, row.SourceKey, post.Id);
         }
 
         var meta = new JsonObject
         {
             ["isFolder"] = SquarespaceJson.Str(json, "isFolder"),
-            ["workflow"] = SquarespaceJson.Str(json, "workflow"),
+            ["workflow"] = SquarespaceJson.Str(json, "status"),
             ["blogSlug"] = context.BlogSlug
         };
 
-        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.BlogPost, row.SourceKey, MigrationMapService.NopEntityField, post.Id, context.Run.Id,
+        await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Post, row.SourceKey, nameof(BlogPost), post.Id, context.Run.Id,
             map?.CreatedByPlugin ?? true, slugOverride ?? string.Empty, 0, null, newHash, meta.ToJsonString(),
-            GetSourcePath(context, SquarespaceJson.Str(json, "fullUrl") ?? SquarespaceJson.Str(json, "fullPath")));
+            GetSourcePath(context, SquarespaceJson.Str(json, "path") ?? SquarespaceJson.Str(json, "fullPath")));
 
         await LoadCommentsAsync(context, row.SourceKey, post);
 
@@ -302,7 +302,7 @@ public class PostMigrator : EntityMigratorBase
         }
 
         var tags = terms
-            .Select(term => WebUtility.HtmlDecode(SquarespaceJson.Str(term, "value") ?? SquarespaceJson.Str(term, "text") ?? string.Empty).Replace(',', ' ').Trim())
+            .Select(term => WebUtility.HtmlDecode(SquarespaceJson.Str(term, "value") ?? SquarespaceJson.Str(term, "text") ?? SquarespaceJson.Str(term, "name") ?? string.Empty).Replace(',', ' ').Trim())
             .Where(tag => tag.Length > 0 && !string.Equals(tag, "Updates", StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase);
 

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Debug;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Uploads;
@@ -20,7 +19,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (values.Any() || !isGiftCard)
             return values;
 
-        var amount = GetPrice(SquarespaceJson.Get(variant, "priceMoney").GetValueOrDefault()).Item1;
+        var amount = GetPrice(SquarespaceJson.Get(variant, "pricing").GetValueOrDefault()).Item1;
         var label = amount > 0
             ? amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
             : HtmlHelper.SingleLine(SquarespaceJson.Str(variant, "title") ?? SquarespaceJson.Str(variant, "sku"));
@@ -68,7 +67,7 @@ public partial class ProductMigrator : EntityMigratorBase
     {
         var slug = SquarespaceJson.Str(json, "urlSlug");
         if (string.IsNullOrWhiteSpace(slug))
-            slug = WordPressExportReader.GetPath(SquarespaceJson.Str(json, "fullUrl"))?.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+            slug = WordPressExportReader.GetPath(SquarespaceJson.StrAny(json, "fullUrl", "url"))?.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
 
         var parts = slug?.Trim().Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
 
@@ -77,8 +76,8 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected async Task<decimal> GetWeightAsync(MigrationContext context, JsonElement variant)
     {
-        var quantity = SquarespaceJson.Dec(variant, "weight") ?? 0;
-        var unit = SquarespaceJson.Str(variant, "weightUnit");
+        var quantity = SquarespaceJson.Dec(variant, "shippingMeasurements.weight.value") ?? 0;
+        var unit = SquarespaceJson.Str(variant, "shippingMeasurements.weight.unit");
         var (weight, converted) = await _services.WeightHelper.ToBaseWeightAsync(quantity, unit);
 
         if (!converted)
@@ -89,8 +88,8 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected async Task<decimal> GetDimensionAsync(MigrationContext context, JsonElement variant, string name)
     {
-        var quantity = SquarespaceJson.Dec(variant, "dimension" + name) ?? 0;
-        var unit = SquarespaceJson.Str(variant, "dimensionUnit");
+        var quantity = SquarespaceJson.Dec(variant, "shippingMeasurements.dimensions." + name) ?? 0;
+        var unit = SquarespaceJson.Str(variant, "shippingMeasurements.dimensions.unit");
         var (dimension, converted) = await _services.DimensionHelper.ToBaseDimensionAsync(quantity, unit);
 
         if (!converted)
@@ -155,7 +154,7 @@ public partial class ProductMigrator : EntityMigratorBase
     {
         var settings = context.Settings;
 
-        if (type == "IMAGE" && !settings.PublishDownloadProductsWithoutFile)
+        if (type == "DIGITAL" && !settings.PublishDownloadProductsWithoutFile)
             return false;
 
         switch (settings.ProductPublishMode)
@@ -164,13 +163,13 @@ public partial class ProductMigrator : EntityMigratorBase
             case ProductPublishMode.AllPublished: return true;
         }
 
-        if (!SquarespaceJson.Bool(json, "visible", true))
+        if (!SquarespaceJson.Bool(json, "isVisible", true))
             return false;
 
         var storePageId = SquarespaceJson.Str(json, "storePageId");
-        var storePage = string.IsNullOrEmpty(storePageId) ? null : await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For("store-page", storePageId));
+        var storePage = string.IsNullOrEmpty(storePageId) ? null : await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For("storePage", storePageId));
 
-        return string.IsNullOrEmpty(storePage?.ExtraJson) || SquarespaceJson.Bool(SquarespaceJson.Parse(storePage.ExtraJson), "published", true);
+        return string.IsNullOrEmpty(storePage?.ExtraJson) || SquarespaceJson.Bool(SquarespaceJson.Parse(storePage.ExtraJson), "enabled", true);
     }
     #endregion
 }

@@ -3,7 +3,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Media;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Imports;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 using System.Text.Json;
 
@@ -18,12 +17,12 @@ public partial class ProductMigrator : EntityMigratorBase
         JsonElement json, string type, IList<JsonElement> variants, bool isNew)
     {
         var settings = context.Settings;
-        var title = HtmlHelper.SingleLine(json.Str("title")) ?? GetProductSlug(json) ?? "Product";
+        var title = HtmlHelper.SingleLine(json.Str("name")) ?? GetProductSlug(json) ?? "Product";
         var singleVariant = variants.Count <= 1;
         var firstVariant = variants.FirstOrDefault();
 
         product.Name = CommonHelper.EnsureMaximumLength(title, 400);
-        product.FullDescription = await CleanHtmlAsync(context, json.Str("body"), title);
+        product.FullDescription = await CleanHtmlAsync(context, json.Str("description"), title);
         if (settings.GenerateShortDescription)
         {
             product.ShortDescription = HtmlHelper.Encode(
@@ -31,19 +30,19 @@ public partial class ProductMigrator : EntityMigratorBase
         }
 
         product.MetaTitle = CommonHelper.EnsureMaximumLength(
-            HtmlHelper.SingleLine(json.Str("seoTitle")), 400);
-        product.MetaDescription = json.Str("name");
+            HtmlHelper.SingleLine(json.Str("seoOptions.title")), 400);
+        product.MetaDescription = json.Str("seoOptions.description");
         product.MetaKeywords = null;
 
-        var storePageId = json.Str("categories");
+        var storePageId = json.Str("storePageId");
         MigrationMap parentMap = string.IsNullOrEmpty(storePageId) ? null
             : await _services.MapService.GetAsync(context.StoreId,
-                SquarespaceKey.For("Category", storePageId));
+                SquarespaceKey.For("storePage", storePageId));
         var parentName = string.IsNullOrEmpty(parentMap?.ExtraJson) ? storePageId
-            : SquarespaceJson.Str(SquarespaceJson.Parse(parentMap.ExtraJson), "name") ?? storePageId;
+            : SquarespaceJson.Str(SquarespaceJson.Parse(parentMap.ExtraJson), "title") ?? storePageId;
         var comment = $"""
             Migrated from Squarespace.
-            site_url: {json.Str("fullUrl")}
+            site_url: {json.Str("url")}
             type: {type}
             primary_category: {parentName}
             """;
@@ -59,8 +58,8 @@ public partial class ProductMigrator : EntityMigratorBase
 
         // Price from the first variant, else from the item itself.
         var (price, compare) = firstVariant.ValueKind == JsonValueKind.Object
-            && firstVariant.TryGet("defaultVariant", out var dv) ? GetPrice(dv)
-            : json.TryGet("defaultVariant", out var top) ? GetPrice(top) : (decimal.Zero, decimal.Zero);
+            && firstVariant.TryGet("pricing", out var dv) ? GetPrice(dv)
+            : json.TryGet("pricing", out var top) ? GetPrice(top) : (decimal.Zero, decimal.Zero);
         if (!singleVariant)
         {
             // Multi-variant items can't fit multiple prices on the one product row, so the
@@ -82,14 +81,14 @@ public partial class ProductMigrator : EntityMigratorBase
             product.Height = await GetDimensionAsync(context, firstVariant, "height");
         }
 
-        product.IsShipEnabled = type is not ("Donation" or "GiftCard" or "Download");
-        product.IsGiftCard = type == "GiftCard";
+        product.IsShipEnabled = type is not ("Donation" or "GIFT_CARD" or "DIGITAL");
+        product.IsGiftCard = type == "GIFT_CARD";
         if (product.IsGiftCard)
         {
             product.GiftCardType = GiftCardType.Virtual;
             product.OverriddenGiftCardAmount = null;
         }
-        product.IsDownload = type == "Download";
+        product.IsDownload = type == "DIGITAL";
         if (product.IsDownload)
         {
             product.UnlimitedDownloads = true;
@@ -115,7 +114,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 "Stock isn't migrated: products with stock limits are imported as unlimited (no in-stock limit).");
         }
         var anyOutOfStockVariant = variants.Any()
-            && variants.All(variant => variant.Bool("unlimited") || !HasStock(variant));
+            && variants.All(variant => variant.Bool("stock.unlimited") || !HasStock(variant));
 
         if (singleVariant)
         {
@@ -124,7 +123,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 firstVariant.StrAny(["upc", "gtin", "compareAtPrice"])), 400);
             product.ManufacturerPartNumber = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(firstVariant.Str("mpn")), 400);
 
-            var limitedStock = HasStock(firstVariant) && !firstVariant.Bool("unlimited") && !product.IsGiftCard;
+            var limitedStock = HasStock(firstVariant) && !firstVariant.Bool("stock.unlimited") && !product.IsGiftCard;
             if (!keepStock)
             {
                 product.ManageInventoryMethod = limitedStock
@@ -160,7 +159,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.LimitedToStores = settings.LimitToTargetStore;
         }
 
-        product.UpdatedOnUtc = json.Date("updatedOn") ?? DateTime.UtcNow;
+        product.UpdatedOnUtc = json.Date("modifiedOn") ?? DateTime.UtcNow;
 
         if (!isNew)
         {
@@ -186,7 +185,7 @@ public partial class ProductMigrator : EntityMigratorBase
         product.DisplayOrder = 0;
         product.SubjectToAcl = false;
         product.Deleted = false;
-        product.CreatedOnUtc = json.Date("addedOn") ?? DateTime.UtcNow;
+        product.CreatedOnUtc = json.Date("createdOn") ?? DateTime.UtcNow;
     }
 
     protected async Task SaveDownloadAsync(MigrationContext context, Product product, JsonElement json, string productKey)
@@ -211,8 +210,8 @@ public partial class ProductMigrator : EntityMigratorBase
         await _downloadService.InsertDownloadAsync(download);
         product.DownloadId = download.Id;
         await _services.MapService.SaveAsync(context.StoreId,
-            SquarespaceEntityType.Download, SquarespaceKey.For("Product", SquarespaceKey.Id(productKey)), "Download",
-            download.Id, runId: context.Run.Id, isPrimary: true, productId: product.Id, name: fileName);
+            SquarespaceEntityType.DigitalGood, SquarespaceKey.For("Product", SquarespaceKey.Id(productKey)), "Download",
+            download.Id, runId: context.Run.Id, createdByPlugin: true, parentNopEntityId: product.Id, slug: fileName);
 
         await WarnAsync(context,
             $"The zip file for {product.Name}, {fileName}, will have to be uploaded manually from the Downloads store menu." +

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Extensions;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Uploads;
@@ -27,7 +26,7 @@ public partial class ProductMigrator : EntityMigratorBase
 		foreach (JsonElement m in images)
 		{
 			string id = SquarespaceJson.Str(m, "id");
-			string url = SquarespaceJson.StrAny(m, "fullResolutionUrl", "socialUrl", "canonicalUrl");
+			string url = SquarespaceJson.StrAny(m, "fullResolutionUrl", "socialUrl", "canonicalUrl", "url");
 			position++;
 
 			if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(url))
@@ -59,7 +58,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
 		foreach ((string SquarespaceKey, JsonElement Json, string Url, int Position, MigrationMap Existing) image in list.OrderBy(item => item.Position))
 		{
-			string alt = HtmlHelper.SingleLine(SquarespaceJson.StrAny(image.Json, "alttext", "caption") ?? product.Name);
+			string alt = HtmlHelper.SingleLine(SquarespaceJson.StrAny(image.Json, "alttext", "caption", "altText") ?? product.Name);
 
 			if (!pictures.TryGetValue(image.SquarespaceKey, out int pictureId))
 			{
@@ -90,7 +89,7 @@ public partial class ProductMigrator : EntityMigratorBase
 				pictureId = picture.Id;
 				pictures[image.SquarespaceKey] = pictureId;
 				await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductImage, image.SquarespaceKey, nameof(Picture),
-					pictureId, context.Run.Id, true, parentId: product.Id, extra: image.Url);
+					pictureId, context.Run.Id, true, parentNopEntityId: product.Id, extraJson: image.Url);
 			}
 
 			ProductPicture productPicture = existingPictures.FirstOrDefault(item => item.PictureId == pictureId);
@@ -171,7 +170,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
 		if (removed > 0)
 			await LogAsync(context, MigrationLogLevel.Info, $"{removed} Squarespace Variant(s) that no longer exist were archived for product {product.Name}.",
-				entityType: SquarespaceEntityType.Product, parentId: product.Id);
+				entityType: SquarespaceEntityType.Product, nopEntityId: product.Id);
 	}
 
 	protected async Task SaveSingleStockAsync(Product product, JsonElement variant)
@@ -180,7 +179,7 @@ public partial class ProductMigrator : EntityMigratorBase
 			return;
 
 		int quantity = product.StockQuantity;
-		product.StockQuantity = variant.ValueKind == JsonValueKind.Object ? SquarespaceJson.Int(variant, "qtyInStock") ?? 0 : 0;
+		product.StockQuantity = variant.ValueKind == JsonValueKind.Object ? SquarespaceJson.Int(variant, "stock.quantity") ?? 0 : 0;
 
 		if (product.StockQuantity != quantity)
 			await _productService.AddStockQuantityHistoryEntryAsync(product, product.StockQuantity - quantity, product.StockQuantity, product.WarehouseId, "Squarespace migration");
@@ -191,8 +190,8 @@ public partial class ProductMigrator : EntityMigratorBase
 		SquarespaceMigrationSettings settings = context.Settings;
 		Dictionary<int, int> wanted = new();
 
-		string sourceCategoryId = SquarespaceJson.Str(json, "categoryId");
-		MigrationMap category = string.IsNullOrEmpty(sourceCategoryId) ? null : await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(nameof(SquarespaceEntityType.Category), sourceCategoryId));
+		string sourceCategoryId = SquarespaceJson.Str(json, "storePageId");
+		MigrationMap category = string.IsNullOrEmpty(sourceCategoryId) ? null : await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For("storePage", sourceCategoryId));
 
 		if (category?.NopEntityName == nameof(Category) && category.NopEntityId > 0)
 			wanted[category.NopEntityId] = 0;
@@ -204,7 +203,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
 			foreach (string path in csvProduct.Categories)
 			{
-				int nopId = await _services.MapService.GetNopIdAsync(context.StoreId, SquarespaceKey.StagingKey(SquarespaceKey.For(nameof(SquarespaceEntityType.Category), pageSlug + path)));
+				int nopId = await _services.MapService.GetNopIdAsync(context.StoreId, SquarespaceKey.StagingKey(SquarespaceKey.For("csvCategory", pageSlug + path)));
 
 				if (nopId > 0 && !wanted.ContainsKey(nopId))
 				{

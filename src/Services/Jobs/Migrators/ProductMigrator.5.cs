@@ -28,21 +28,21 @@ public partial class ProductMigrator : EntityMigratorBase
                 return LoadResult.Skipped("Service products are disabled for this store.");
             case "GIFT_CARD" when !settings.ImportGiftCardProducts:
                 return LoadResult.Skipped("Gift-card products are disabled for this store.");
-            case "DOWNLOAD" when !settings.ImportDownloadProducts:
+            case "DIGITAL" when !settings.ImportDownloadProducts:
                 return LoadResult.Skipped("Download products are disabled for this store.");
         }
 
         if (!SquarespaceJson.Bool(json, "isVisible", true) && !settings.ImportHiddenProducts)
             return LoadResult.Skipped("Hidden products are disabled for this store.");
 
-        if (type is not ("PHYSICAL" or "SERVICE" or "GIFT_CARD" or "DOWNLOAD"))
+        if (type is not ("PHYSICAL" or "SERVICE" or "GIFT_CARD" or "DIGITAL"))
             await WarnOnceAsync(context, "Unsupported product type " + type,
                 "Product type " + type + " was imported as a physical product because nopCommerce does not have a native equivalent.");
 
         var variants = SquarespaceJson.Nodes(json, "variants").Where(variant => variant.ValueKind == JsonValueKind.Object).ToList();
         var images = SquarespaceJson.Nodes(json, "images").Where(image => image.ValueKind == JsonValueKind.Object).ToList();
         var slug = GetProductSlug(json);
-        var sourcePath = GetSourcePath(context, SquarespaceJson.Str(json, "urlId"));
+        var sourcePath = GetSourcePath(context, SquarespaceJson.Str(json, "url"));
         var modifiedOn = SquarespaceJson.Date(json, "modifiedOn");
         var hash = MigrationMapService.GetContentHash(row.Json);
 
@@ -51,7 +51,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (product?.Deleted == true)
             product = null;
         if (product is not null && !ShouldUpdate(context, existingMap, modifiedOn, hash))
-            return LoadResult.Skipped(productId: product.Id);
+            return LoadResult.Skipped(entityId: product.Id);
 
         var completing = product is not null && string.IsNullOrEmpty(existingMap!.ContentHash);
         if (completing)
@@ -79,7 +79,7 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             await _productService.InsertProductAsync(product);
             await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Product, row.SourceKey, UrlRecordEntityName, product.Id,
-                context.Run.Id, createdByPlugin, slug ?? string.Empty, contentHash: string.Empty, sourceUrlPath: sourcePath);
+                context.Run.Id, createdByPlugin, slug ?? string.Empty, contentHash: string.Empty, sourcePath: sourcePath);
         }
         else
             await _productService.UpdateProductAsync(product);
@@ -90,7 +90,7 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             var bySku = await _productService.GetProductBySkuAsync(product.Sku);
             if (bySku is not null && bySku.Id != product.Id)
-                await WarnAsync(context, $"SKU {product.Sku} for \"{product.Name}\" is already used by \"{bySku.Name}\" (ID {bySku.Id}); the duplicate value was kept.", entityType: SquarespaceEntityType.Product, sourceKey: row.SourceKey, nopId: product.Id);
+                await WarnAsync(context, $"SKU {product.Sku} for \"{product.Name}\" is already used by \"{bySku.Name}\" (ID {bySku.Id}); the duplicate value was kept.", entityType: SquarespaceEntityType.Product, sourceKey: row.SourceKey, nopEntityId: product.Id);
         }
         await SaveDownloadAsync(context, product, json, row.SourceKey);
         var pictures = await SaveImagesAsync(context, product, productId, images);
@@ -99,21 +99,21 @@ public partial class ProductMigrator : EntityMigratorBase
             if (isNew || completing || !variants.Any() || HasStock(variants[0]))
                 await SaveSingleStockAsync(product, variants.FirstOrDefault());
             if (!isNew && createdByPlugin)
-                await RemoveDeletedVariantsAsync(context, product, [], [], []);
+                await RemoveDeletedVariantsAsync(context, product, new HashSet<string>(), new HashSet<int>(), new HashSet<int>());
             if (variants.Any())
-                await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductComponent,
-                    SquarespaceKey.For("vrt", SquarespaceJson.Str(variants[0], "id")), UrlRecordEntityName,
-                    product.Id, context.Run.Id, createdByPlugin, resultEntityId: product.Id,
-                    metadataJson: new JsonObject
+                await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductVariant,
+                    SquarespaceKey.For(SquarespaceEntityType.ProductVariant, SquarespaceJson.Str(variants[0], "id")), UrlRecordEntityName,
+                    product.Id, context.Run.Id, createdByPlugin, parentNopEntityId: product.Id,
+                    extraJson: new JsonObject
                     {
                         ["sku"] = SquarespaceJson.Str(variants[0], "sku"),
                         ["price"] = product.Price,
-                        ["unlimited"] = SquarespaceJson.Bool(variants[0], "unlimitedStock")
+                        ["unlimited"] = SquarespaceJson.Bool(variants[0], "stock.unlimited")
                     }.ToJsonString());
         }
         else
         {
-            await SaveCombinationsAsync(context, product, productId, json, variants, pictures);
+            await ImportVariantsAsync(context, product, json, productId, variants, pictures);
             product.StockQuantity = 0;
         }
         await _productService.UpdateProductAsync(product);
@@ -130,13 +130,13 @@ public partial class ProductMigrator : EntityMigratorBase
             }
         }
 
-        var csvProduct = context.Csv?.Find(productId, GetStorePageSlugFromUrl(SquarespaceJson.Str(json, "urlId")), slug);
+        var csvProduct = context.Csv?.Find(productId, GetStorePageSlugFromUrl(SquarespaceJson.Str(json, "url")), slug);
         await SaveCategoriesAsync(context, product, json, csvProduct);
         await SaveStoreMappingAsync(context, product);
 
         await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Product, row.SourceKey, UrlRecordEntityName, product.Id,
-            context.Run.Id, createdByPlugin, slug ?? string.Empty, sourceModifiedOn: modifiedOn, contentHash: hash,
-            metadataJson: new JsonObject { ["type"] = type, ["squarespaceId"] = SquarespaceJson.Str(json, "squarespaceId"), ["urlId"] = SquarespaceJson.Str(json, "urlId") }.ToJsonString(), sourceUrlPath: sourcePath);
+            context.Run.Id, createdByPlugin, slug ?? string.Empty, sourceModifiedUtc: modifiedOn, contentHash: hash,
+            extraJson: new JsonObject { ["type"] = type, ["squarespaceId"] = SquarespaceJson.Str(json, "squarespaceId"), ["urlId"] = SquarespaceJson.Str(json, "url") }.ToJsonString(), sourcePath: sourcePath);
         return isNew || completing ? LoadResult.Inserted(product.Id) : LoadResult.Updated(product.Id);
     }
 }

@@ -18,7 +18,7 @@ public partial class ProductMigrator : EntityMigratorBase
         #region Import product
 
         var settings = context.Settings;
-        var productMap = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For("product", productId));
+        var productMap = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Product, productId));
 
         var ownProduct = productMap?.CreatedByPlugin ?? false;
 
@@ -26,7 +26,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         #region Schema normalization
 
-        var variantOptions = variants.Select<JsonElement, IList<(string Name, string Value)>>(variant => variant.GetProperty("attributes").EnumerateArray().Select(attributes => (Name: attributes.GetProperty("name").GetString() ?? string.Empty, Value: attributes.GetProperty("value").GetString() ?? string.Empty)).OrderBy(attribute => attribute.Name, StringComparer.OrdinalIgnoreCase).ThenBy(attribute => attribute.Value, StringComparer.OrdinalIgnoreCase).ToList()).ToList();
+        var variantOptions = variants.Select<JsonElement, IList<(string Name, string Value)>>(variant => GetCombinationAttributes(variant, product.IsGiftCard).OrderBy(attribute => attribute.Name, StringComparer.OrdinalIgnoreCase).ThenBy(attribute => attribute.Value, StringComparer.OrdinalIgnoreCase).ToList()).ToList();
 
         #endregion
 
@@ -84,7 +84,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
             mappingsByName[attributeName] = productAttributeMapping;
             var optionKey = SquarespaceKey.Slugify(attributeName);
-            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductOption, SquarespaceKey.ForOption(productId, optionKey), "pam", productAttributeMapping.Id, context.Run.Id, true, attributeName, product.Id);
+            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductOption, SquarespaceKey.ForOption(productId, optionKey), nameof(ProductAttribute), productAttributeMapping.Id, context.Run.Id, true, attributeName, product.Id);
             var existingValues = (await _productAttributeService.GetProductAttributeValuesAsync(productAttributeMapping.Id)).ToList();
             var valueDisplayOrder = 0;
             foreach (var valueName in valueNames)
@@ -150,7 +150,7 @@ public partial class ProductMigrator : EntityMigratorBase
             var variant = variants[index];
 
             var sourceKey = SquarespaceJson.Str(variant, "id")!;
-            var variantKey = SquarespaceKey.For("variant", sourceKey);
+            var variantKey = SquarespaceKey.For(SquarespaceEntityType.ProductVariant, sourceKey);
 
             if (DateTime.UtcNow - context.LastHeartbeatUtc > SquarespaceMigrationDefaults.HeartbeatInterval)
             {
@@ -180,13 +180,13 @@ public partial class ProductMigrator : EntityMigratorBase
 
             var hasStock = HasStock(variant) || product.IsGiftCard;
 
-            var allowOutOfStockOrders = SquarespaceJson.Bool(variant, "unlimited", false) || product.IsGiftCard || !hasStock;
+            var allowOutOfStockOrders = SquarespaceJson.Bool(variant, "stock.unlimited", false) || product.IsGiftCard || !hasStock;
 
-            var stockQuantity = allowOutOfStockOrders ? 0 : (SquarespaceJson.Int(variant, "qtyInStock") ?? 0);
+            var stockQuantity = allowOutOfStockOrders ? 0 : (SquarespaceJson.Int(variant, "stock.quantity") ?? 0);
 
             // Stock changes use StockQuantityHistory, so retain the previously imported quantity for adjustments.
             var variantMap = await _services.MapService.GetAsync(context.StoreId, variantKey);
-            var combination = variantMap?.NopEntityName == "pac" ? existingCombinations.FirstOrDefault(c => c.Id == variantMap.NopId) : null;
+            var combination = variantMap?.NopEntityName == nameof(ProductAttributeCombination) ? existingCombinations.FirstOrDefault(c => c.Id == variantMap.NopEntityId) : null;
             combination ??= await _productAttributeParser.FindProductAttributeCombinationAsync(product, attributesXml);
 
             var isNew = combination == null;
@@ -201,7 +201,7 @@ public partial class ProductMigrator : EntityMigratorBase
             combination.Sku = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(SquarespaceJson.Str(variant, "sku")), 400);
             combination.Gtin = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(SquarespaceJson.StrAny(variant, "gtin", "upc-or-upca", "gtin-or-upc")), 400);
             combination.ManufacturerPartNumber = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(SquarespaceJson.Str(variant, "mpn")), 400) ?? string.Empty;
-            combination.OverriddenPrice = GetPrice(SquarespaceJson.Get(variant, "pricing") ?? default).price;
+            combination.OverriddenPrice = GetPrice(SquarespaceJson.Get(variant, "pricing") ?? default).Price;
 
             if (isNew || hasStock)
             {
@@ -229,7 +229,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 await _productService.AddStockQuantityHistoryEntryAsync(product, stockQuantity - previousStock, stockQuantity, 0, "Squarespace migration", combination.Id);
             }
 
-            var path = SquarespaceJson.StrAny(variant, "assetUrl", "fullAssetUrl", "asset-url");
+            var path = SquarespaceJson.StrAny(variant, "image.id", "assetUrl", "fullAssetUrl", "asset-url");
             if (settings.ImportVariantImagesAsCombinationPictures && !string.IsNullOrEmpty(path) && pictures.TryGetValue(GetImageKey(productId, path), out var pictureId))
             {
                 var pictureMappings = await _productAttributeService.GetProductAttributeCombinationPicturesAsync(combination.Id);
@@ -258,10 +258,10 @@ public partial class ProductMigrator : EntityMigratorBase
                 ["sku"] = SquarespaceJson.Str(variant, "sku")
             };
 
-            combinationJson["price"] = GetPrice(SquarespaceJson.Get(variant, "pricing") ?? default).price;
+            combinationJson["price"] = GetPrice(SquarespaceJson.Get(variant, "pricing") ?? default).Price;
             combinationJson["inventory"] = allowOutOfStockOrders;
 
-            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductVariant, variantKey, "pac", combination.Id, context.Run.Id, true, null, product.Id, null, null, combinationJson.ToJsonString());
+            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.ProductVariant, variantKey, nameof(ProductAttributeCombination), combination.Id, context.Run.Id, true, null, product.Id, null, null, combinationJson.ToJsonString());
         }
 
         #endregion
@@ -271,7 +271,7 @@ public partial class ProductMigrator : EntityMigratorBase
         // Only products created by the migration have their missing variants removed.
         if (ownProduct)
         {
-            await RemoveDeletedVariantsAsync(context, product, variants.Select(variant => SquarespaceKey.StagingKey(SquarespaceKey.For("variant", SquarespaceJson.Str(variant, "id")!))).ToHashSet(StringComparer.Ordinal), touchedCombinationIds, mappingsByName.Values.Select(mapping => mapping.Id).ToHashSet());
+            await RemoveDeletedVariantsAsync(context, product, variants.Select(variant => SquarespaceKey.StagingKey(SquarespaceKey.For(SquarespaceEntityType.ProductVariant, SquarespaceJson.Str(variant, "id")!))).ToHashSet(StringComparer.Ordinal), touchedCombinationIds, mappingsByName.Values.Select(mapping => mapping.Id).ToHashSet());
         }
 
         #endregion

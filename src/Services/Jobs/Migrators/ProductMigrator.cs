@@ -17,6 +17,9 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 public partial class ProductMigrator : EntityMigratorBase
 {
     public const string GiftCardAmountAttributeName = "Amount";
+    protected const string BagChunkSizeKey = "products:chunk-size";
+    protected const string BagProductAttributesKey = "products:attributes";
+    protected const string UrlRecordEntityName = nameof(Product);
 
     protected readonly CatalogSettings _catalogSettings;
     protected readonly ICategoryService _categoryService;
@@ -84,7 +87,7 @@ public partial class ProductMigrator : EntityMigratorBase
             try
             {
                 var root = await _services.Client.GetJsonAsync(settings,
-                    SquarespaceEndpoints.GetProductsByIdsPath(settings.ProductsApiVersion, chunk),
+                    SquarespaceEndpoints.GetProductsByIdsPath(settings.ProductsApiVersion, chunk), null,
                     cancellationToken: context.CancellationToken);
 
                 foreach (var product in SquarespacePagedReader.GetItems(root, SquarespaceEndpoints.ProductsList))
@@ -214,7 +217,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var settings = context.Settings;
         var count = await ExtractPagedAsync(context, SquarespaceEndpoints.GetProductsPath(settings.ProductsApiVersion), MigrationSettingsService.BuildProductsQuery(settings),
-            SquarespaceEndpoints.ProductsList, (product, position) => FlattenProductAsync(context, product, position), items: items => CompleteVariantsAsync(context, items));
+            SquarespaceEndpoints.ProductsList, (product, position) => FlattenProductAsync(context, product, position), preparePage: items => CompleteVariantsAsync(context, items));
 
         await EndExtractAsync(context, count);
     }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Redirects;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Uploads;
 using Microsoft.AspNetCore.Http;
@@ -114,7 +113,7 @@ public class RedirectMigrator : EntityMigratorBase
         {
             (redirect, created) = await _redirectService.UpsertAsync(
                 context.StoreId,
-                SquarespaceJson.Str(json, "sourcePattern"),
+                from,
                 SquarespaceJson.Str(json, "targetPattern"),
                 RedirectKind.Wildcard, null, 0, statusCode,
                 context.Run.Id, context.Settings.OverwriteExisting);
@@ -138,9 +137,9 @@ public class RedirectMigrator : EntityMigratorBase
                 var resolved = await _redirectService.ResolvePatternAsync(context.StoreId, MigrationRedirectService.NormalizePath(target), query);
                 if (resolved != null)
                 {
-                    entityName = resolved.Value.entityName;
-                    entityId = resolved.Value.entityId;
-                    target = resolved.Value.destination;
+                    entityName = resolved.Value.EntityName;
+                    entityId = resolved.Value.EntityId;
+                    target = resolved.Value.TargetUrl;
                 }
             }
 
@@ -255,7 +254,7 @@ public class RedirectMigrator : EntityMigratorBase
                 created++;
         }
 
-        created += await AddEntityRowsAsync(context, [SquarespaceEntityType.Page], RedirectKind.Page, "Page");
+        created += await AddEntityRowsAsync(context, [SquarespaceEntityType.Page], RedirectKind.Page, "Topic");
         created += await AddEntityRowsAsync(context, [SquarespaceEntityType.Post], RedirectKind.Post, "BlogPost");
         if (context.Settings.MaterializeProductRedirects)
         {

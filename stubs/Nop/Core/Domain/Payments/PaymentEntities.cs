@@ -1,0 +1,12 @@
+// Stands in for nopCommerce's payment domain types (Nop.Core.Domain.Payments).
+namespace Nop.Core.Domain.Payments;
+
+public enum PaymentStatus
+{
+    Pending = 10,
+    Authorized = 20,
+    Paid = 30,
+    PartiallyRefunded = 35,
+    Refunded = 40,
+    Voided = 50
+}

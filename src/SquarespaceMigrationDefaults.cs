@@ -115,7 +115,7 @@ public class SquarespaceMigrationDefaults
     public static CacheKey ConnectionCacheKey => new("presences.MelveVo.SquarespaceMigrationToolkit.connection.summary");
     public static string ConnectionCachePrefix => "presences.MelveVo.SquarespaceMigrationToolkit.";
 
-    public static CacheKey UploadCacheKey => new("presences.MelveVo.SquarespaceMigrationToolkit.archive");
+    public static CacheKey UploadCacheKey => new("presences.MelveVo.SquarespaceMigrationToolkit.archive.{0}-{1}");
     public static string UploadCachePrefix => "presences.MelveVo.SquarespaceMigrationToolkit.";
 
     public static string HideConnectionBlock => "Plugins.MelveVo.SquarespaceMigrationToolkit.ConfigurePage.ApiConnection.Hidden";

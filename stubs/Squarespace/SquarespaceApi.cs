@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.StaticFiles;
 
 namespace Squarespace.StandIn;
 
@@ -225,14 +226,9 @@ public class SquarespaceApi
             context.Response.StatusCode = 404;
             return;
         }
-        context.Response.ContentType = Path.GetExtension(path).ToLowerInvariant() switch
-        {
-            ".png" => "image/png",
-            ".jpg" or ".jpeg" => "image/jpeg",
-            ".gif" => "image/gif",
-            ".webp" => "image/webp",
-            _ => "application/octet-stream"
-        };
+        context.Response.ContentType = new FileExtensionContentTypeProvider().TryGetContentType(path, out var type)
+            ? type
+            : "application/octet-stream";
         await context.Response.SendFileAsync(path);
     }
 

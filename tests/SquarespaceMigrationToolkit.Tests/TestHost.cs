@@ -1,7 +1,12 @@
 extern alias StandIn;
 
 using System.Collections.Concurrent;
+using System.Net;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Text.Json;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -10,6 +15,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
+using Nop.Services.Configuration;
+using Xunit;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn::Squarespace.StandIn;
 
@@ -102,6 +109,51 @@ public class HostFactory : WebApplicationFactory<Program>
         return rows;
     }
 
+    /// <summary>Enables the plug-in for all stores with the stand-in's key, then applies the test's own settings.</summary>
+    public Task ConfigureAsync(Action<SquarespaceMigrationSettings> change = null) => WithScopeAsync(async sp =>
+    {
+        var settingService = sp.GetRequiredService<ISettingService>();
+        var settings = await settingService.LoadSettingAsync<SquarespaceMigrationSettings>();
+        settings.Enabled = true;
+        settings.ApiKey = ApiStandIn.Key;
+        settings.SiteUrl = "https://www.harborpottery.example";
+        change?.Invoke(settings);
+        await settingService.SaveSettingAsync(settings);
+        await settingService.ClearCacheAsync();
+        return 0;
+    });
+
+    /// <summary>Starts a run from the dashboard as its Start button does; returns the controller's JSON.</summary>
+    public static async Task<JsonElement> StartRunAsync(HttpClient browser, IEnumerable<MigrationStepType> steps, bool dryRun = false)
+    {
+        var fields = steps.Select(step => new KeyValuePair<string, string>("Steps", ((int)step).ToString()))
+            .Append(new("DryRun", dryRun ? "true" : "false"));
+        var response = await PostFormAsync(browser, "/Admin/SquarespaceMigrationRun/Start", fields);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    /// <summary>Polls the run's Status until it is final; returns the last status JSON.</summary>
+    public static async Task<JsonElement> WaitForRunAsync(HttpClient browser, int runId, int seconds = 120)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var status = JsonDocument.Parse(await browser.GetStringAsync($"/Admin/SquarespaceMigrationRun/Status/{runId}")).RootElement;
+            if (status.GetProperty("isFinal").GetBoolean() || DateTime.UtcNow > until)
+                return status;
+            await Task.Delay(200);
+        }
+    }
+
+    /// <summary>Configures the plug-in, runs the steps from the dashboard and waits until the run is final.</summary>
+    public async Task<JsonElement> RunStepsAsync(params MigrationStepType[] steps)
+    {
+        var browser = Browser();
+        var start = await StartRunAsync(browser, steps);
+        Assert.True(start.GetProperty("success").GetBoolean(), start.GetProperty("message").GetString());
+        return await WaitForRunAsync(browser, start.GetProperty("runId").GetInt32());
+    }
+
     private class RecordEndpoint(ConcurrentQueue<(string, string, string)> reached) : IStartupFilter
     {
         public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
@@ -121,4 +173,38 @@ public class HostFactory : WebApplicationFactory<Program>
     /// <summary>Posts a form as the admin's browser does.</summary>
     public static Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, IEnumerable<KeyValuePair<string, string>> fields) =>
         client.PostAsync(url, new FormUrlEncodedContent(fields));
+
+    /// <summary>The fields a form of the page posts as it stands, as a browser collects them.</summary>
+    public static List<KeyValuePair<string, string>> FormFields(string page, string formId)
+    {
+        var form = Regex.Match(page, $"<form[^>]*id=\"{formId}\".*?</form>", RegexOptions.Singleline).Value;
+        var fields = new List<KeyValuePair<string, string>>();
+        static Dictionary<string, string> Attributes(string tag) => Regex.Matches(tag, "([\\w-]+)(?:=\"([^\"]*)\")?")
+            .Skip(1).GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => WebUtility.HtmlDecode(g.First().Groups[2].Value));
+
+        foreach (Match tag in Regex.Matches(form, "<input[^>]*>|<select[^>]*>.*?</select>|<textarea[^>]*>.*?</textarea>", RegexOptions.Singleline))
+        {
+            var attributes = Attributes(Regex.Match(tag.Value, "^<[^>]*>").Value);
+            if (!attributes.TryGetValue("name", out var name))
+                continue;
+            if (tag.Value.StartsWith("<select"))
+            {
+                var options = Regex.Matches(tag.Value, "<option[^>]*>").Select(o => Attributes(o.Value)).ToList();
+                var chosen = options.FirstOrDefault(o => o.ContainsKey("selected")) ?? options.FirstOrDefault();
+                if (chosen != null)
+                    fields.Add(new(name, chosen.GetValueOrDefault("value", "")));
+            }
+            else if (tag.Value.StartsWith("<textarea"))
+                fields.Add(new(name, WebUtility.HtmlDecode(Regex.Match(tag.Value, ">(.*)</textarea>", RegexOptions.Singleline).Groups[1].Value).TrimStart('\r', '\n')));
+            else if (attributes.GetValueOrDefault("type") is "checkbox")
+            {
+                if (attributes.ContainsKey("checked"))
+                    fields.Add(new(name, attributes.GetValueOrDefault("value", "on")));
+            }
+            else if (attributes.GetValueOrDefault("type") is not ("file" or "submit"))
+                fields.Add(new(name, attributes.GetValueOrDefault("value", "")));
+        }
+
+        return fields;
+    }
 }

@@ -11,7 +11,7 @@ public class MigrationLogBuilder : NopEntityBuilder<MigrationLog>
    {
       table
          .WithColumn("ExternalKey").AsString(255).Nullable()
-         .WithColumn("ErrorMessage").AsString(4000).NotNullable()
+         .WithColumn("ErrorMessage").AsString(4000).Nullable()
          .WithColumn(nameof(MigrationLog.Details)).AsString(int.MaxValue).Nullable();
    }
    #endregion

@@ -10,11 +10,11 @@ public class MigrationMapBuilder : NopEntityBuilder<MigrationMap>
    public override void MapEntity(CreateTableExpressionBuilder table)
    {
       table
-         .WithColumn("Entity").AsString(255).NotNullable()
+         .WithColumn("Entity").AsString(255).Nullable()
          .WithColumn("Meta1").AsString(400).Nullable()
          .WithColumn("Meta2").AsString(2000).Nullable()
          .WithColumn("ExternalKey").AsString(64).Nullable()
-         .WithColumn("PlatformSlug").AsString(100).NotNullable()
+         .WithColumn("PlatformSlug").AsString(100).Nullable()
          .WithColumn("NopId").AsString(64).Nullable()
          .WithColumn("Status").AsInt32().NotNullable().WithDefaultValue(0)
          .WithColumn("Error").AsString(int.MaxValue).Nullable();

@@ -10,9 +10,9 @@ public class MigrationRedirectBuilder : NopEntityBuilder<MigrationRedirect>
    public override void MapEntity(CreateTableExpressionBuilder table)
    {
       table
-         .WithColumn("FromPath").AsString(2000).NotNullable()
-         .WithColumn("PlatformSlug").AsString(64).NotNullable()
-         .WithColumn("TargetPath").AsString(2000).NotNullable()
+         .WithColumn("FromPath").AsString(2000).Nullable()
+         .WithColumn("PlatformSlug").AsString(64).Nullable()
+         .WithColumn("TargetPath").AsString(2000).Nullable()
          .WithColumn("EntityTypeHint").AsString(100).Nullable();
    }
    #endregion

@@ -12,7 +12,7 @@ public class MigrationStagingBuilder : NopEntityBuilder<MigrationStaging>
       table
          .WithColumn(nameof(MigrationStaging.RunId)).AsString(255).NotNullable()
          .WithColumn("RowHash").AsString(255).Nullable()
-         .WithColumn("SourceFileJson").AsString(int.MaxValue).NotNullable()
+         .WithColumn("SourceFileJson").AsString(int.MaxValue).Nullable()
          .WithColumn("RawUrl").AsString(4000).Nullable();
    }
    #endregion

@@ -124,7 +124,7 @@ public class SquarespacePagedReader
             var page = new SquarespacePage
             {
                 Items = items,
-                HasNextPage = SquarespaceJson.BoolN(json, "pagination.hasNextPage") ?? items.Count >= pageSize,
+                HasNextPage = SquarespaceJson.BoolN(json, "hasNextPage") ?? items.Count >= pageSize,
                 Cursor = offset.ToString(System.Globalization.CultureInfo.InvariantCulture)
             };
             yield return page;

@@ -93,14 +93,15 @@ public static class UrlMappingParser
             {
                 sourcePattern = WildcardTokenRegex.Replace(from, @"([^/]+)");
 
-                var strayTokens = WildcardTokenRegex.Matches(to).Select(token => token.Groups[0].Value).Where(name => !fromTokens.Contains(name, StringComparer.Ordinal)).ToList();
+                var strayTokens = WildcardTokenRegex.Matches(to).Select(token => token.Groups[0].Value).Skip(fromTokens.Count).ToList();
                 if (strayTokens.Any())
                 {
                     result.Ignored.Add(new UrlMappingIgnoredLine(lineNumber, raw, $"Target wildcard {strayTokens[0]} has no matching source wildcard."));
                     continue;
                 }
 
-                targetPattern = WildcardTokenRegex.Replace(to, token => "{" + ((fromTokens.IndexOf(token.Groups[0].Value) + 1).ToString(CultureInfo.InvariantCulture)) + "}");
+                var position = 0;
+                targetPattern = WildcardTokenRegex.Replace(to, token => "{" + (++position).ToString(CultureInfo.InvariantCulture) + "}");
             }
 
             result.Rules.Add(new UrlMappingRule

@@ -4,6 +4,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Topics;
 using Nop.Data;
@@ -22,10 +23,18 @@ public static class HostSeeder
             return;
 
         await stores.InsertAsync(new Store { Name = "Your store name", Url = "http://localhost/", DisplayOrder = 1 });
-        await services.GetRequiredService<IRepository<Language>>().InsertAsync(new Language
-        {
-            Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1
-        });
+        var english = new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 };
+        await services.GetRequiredService<IRepository<Language>>().InsertAsync(english);
+        foreach (var (name, value) in new[]
+                 {
+                     ("admin.common.all", "All"),
+                     ("admin.fields.notassigned", "Not assigned"),
+                     ("admin.configuration.settings.generalcommon.clearcache.success", "Cache has been cleared"),
+                     ("admin.configuration.products.producteditorsettings.defaultwarehouse", "Default warehouse"),
+                     ("admin.contentmanagement.topics.fields.topictemplate", "Topic template")
+                 })
+            await services.GetRequiredService<IRepository<LocaleStringResource>>().InsertAsync(new LocaleStringResource
+                { LanguageId = english.Id, ResourceName = name, ResourceValue = value });
         var currency = new Currency
         {
             Name = "US Dollar", CurrencyCode = "USD", Rate = 1, DisplayLocale = "en-US", Published = true, DisplayOrder = 1,
@@ -67,6 +76,9 @@ public static class HostSeeder
             { Name = "Products in Grid or Lines", ViewPath = "CategoryTemplate.ProductsInGridOrLines", DisplayOrder = 1 });
         await services.GetRequiredService<IRepository<TopicTemplate>>().InsertAsync(new TopicTemplate
             { Name = "Default template", ViewPath = "TopicDetails", DisplayOrder = 1 });
+
+        await services.GetRequiredService<IRepository<NewsLetterSubscriptionType>>().InsertAsync(new NewsLetterSubscriptionType
+            { Name = "Newsletter", DisplayOrder = 1 });
 
         var countries = services.GetRequiredService<IRepository<Country>>();
         var states = services.GetRequiredService<IRepository<StateProvince>>();

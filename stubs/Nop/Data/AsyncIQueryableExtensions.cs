@@ -25,7 +25,7 @@ public static class AsyncIQueryableExtensions
     public static Task<int> CountAsync<T>(this IQueryable<T> source) => AsyncExtensions.CountAsync(source);
 
     public static Task<int> CountAsync<T>(this IQueryable<T> source, Expression<Func<T, bool>> predicate) =>
-        AsyncExtensions.CountAsync(source, predicate);
+        predicate == null ? AsyncExtensions.CountAsync(source) : AsyncExtensions.CountAsync(source, predicate);
 
     public static async Task<IPagedList<T>> ToPagedListAsync<T>(this IQueryable<T> source, int pageIndex, int pageSize, bool getOnlyTotalCount = false)
     {

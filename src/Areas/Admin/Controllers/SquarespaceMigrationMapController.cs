@@ -53,9 +53,9 @@ public class SquarespaceMigrationMapController : BaseAdminController
             "Order" => "Order",
             "Vendor" => "Vendor",
             "Topic" => "Topic",
-            "ProductVariant" => "Product",
-            "ProfileAddress" => "Customer",
-            "OrderLineItem" => "Order",
+            "ProductAttributeCombination" => "Product",
+            "Address" => "Customer",
+            "OrderItem" => "Order",
             _ => null
         };
 

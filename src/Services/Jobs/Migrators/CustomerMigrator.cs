@@ -369,7 +369,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         var email = SquarespaceJson.Str(json, "email")?.Trim().ToLowerInvariant();
 
-        var isGuest = !SquarespaceJson.Bool(json, "hasAccount", true);
+        var isGuest = !SquarespaceJson.Bool(json, "hasAccount", true) && SquarespaceJson.Bool(json, "isCustomer", false);
         var hasOrders = SquarespaceJson.Bool(json, "isCustomer", false);
 
         // non-customer profiles only bring their newsletter subscription

@@ -210,7 +210,7 @@ public partial class ProductMigrator : EntityMigratorBase
         await _downloadService.InsertDownloadAsync(download);
         product.DownloadId = download.Id;
         await _services.MapService.SaveAsync(context.StoreId,
-            SquarespaceEntityType.DigitalGood, SquarespaceKey.For("Product", SquarespaceKey.Id(productKey)), "Download",
+            SquarespaceEntityType.DigitalGood, SquarespaceKey.For(SquarespaceEntityType.DigitalGood, SquarespaceKey.Id(productKey)), "Download",
             download.Id, runId: context.Run.Id, createdByPlugin: true, parentNopEntityId: product.Id, slug: fileName);
 
         await WarnAsync(context,

@@ -78,7 +78,7 @@ public class ContentImageService
     /// </summary>
     public virtual async Task<string> ProcessAsync(MigrationContext context, string html, string name)
     {
-        if (string.IsNullOrEmpty(html))
+        if (string.IsNullOrEmpty(html) || context.Settings.ContentImagesMode != ContentImagesMode.Download)
             return html;
 
         var imgs = HtmlHelper.ExtractImageUrls(html);

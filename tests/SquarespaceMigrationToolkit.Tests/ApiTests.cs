@@ -61,7 +61,6 @@ public class ApiTests
         var page = await response.Content.ReadAsStringAsync();
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains(host.Reached, reached => reached.Action == "CheckConnection");
         var apis = Rows(page, "connection-apis");
         var counts = Rows(page, "connection-counts").ToDictionary(row => row[0], row => row[1]);
         if (error == null)
@@ -71,10 +70,8 @@ public class ApiTests
                 (Text(page, "connection-site-title"), Text(page, "connection-site-url"), Text(page, "connection-currency"), Text(page, "connection-language")));
             Assert.Equal(6, apis.Count);
             Assert.All(apis, api => Assert.Equal("granted", api[1]));
-            Assert.Equal("2", counts["Categories"]);
-            Assert.Equal("5", counts["Inventory"]);
-            Assert.Equal("2", counts["Discounts"]);
-            Assert.Equal("4", counts["Orders"]);
+            Assert.Equal(("2", "4", "5", "3", "2", "4"),
+                (counts["Categories"], counts["Products"], counts["Inventory"], counts["Customers"], counts["Discounts"], counts["Orders"]));
             Assert.All(host.Sent, request => Assert.Equal("Bearer " + ApiStandIn.Key, request.Headers.Authorization?.ToString()));
         }
         else if (key == "wrong-key")

@@ -1,5 +1,5 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
-using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -42,8 +42,8 @@ public class CustomerTests
     private static List<string> Column(HostFactory host, string sql) =>
         host.Query(sql).Select(row => Convert.ToString(row[0])).ToList();
 
-    private static JsonNode Step(System.Text.Json.JsonElement status) =>
-        JsonNode.Parse(status.GetProperty("steps").EnumerateArray().Single(step => step.GetProperty("name").GetString() == "Customers").GetRawText());
+    private static JsonElement Step(JsonElement status) =>
+        status.GetProperty("steps").EnumerateArray().Single(step => step.GetProperty("name").GetString() == "Customers");
 
     [Fact]
     public async Task ImportMakesCustomersWithRolesAddressPasswordAndSubscriptionsAndUpdatesOnTheSecondRun()
@@ -60,7 +60,7 @@ public class CustomerTests
                 s.ExtraCustomerRoleSystemName = "Squarespace";
             });
             var first = Step(await host.RunStepsAsync(MigrationStepType.Customers));
-            Assert.Equal(0, (int)first["failed"]!);
+            Assert.Equal(0, first.GetProperty("failed").GetInt32());
 
             // the subscriber-only profile is only a subscription; no e-mail and an invalid e-mail give guests with a placeholder
             const string customers = "select Email from Customer where Id > 1 order by Email";
@@ -96,9 +96,10 @@ public class CustomerTests
                 ada["address"]!["address1"] = "14 Harbor St";
             });
             var second = Step(await host.RunStepsAsync(MigrationStepType.Customers));
-            Assert.Equal(1, (int)second["updated"]!);
+            Assert.Equal(1, second.GetProperty("updated").GetInt32());
             Assert.Equal(5, Column(host, customers).Count);
             Assert.Equal(["King"], Column(host, "select LastName from Customer where Email = 'ada@example.com'"));
+            Assert.Contains("\"newsletter\":true", Column(host, "select ExtraJson from SquarespaceMigrationMap where SourceKey = 'profile:prof-ada'").Single());
             Assert.Equal(["14 Harbor St"], Column(host, "select a.Address1 from Customer u join Address a on a.Id = u.BillingAddressId where u.Email = 'ada@example.com'"));
             Assert.Equal(["2 2 15 5"], Column(host, "select (select count(*) from Address) || ' ' || (select count(*) from NewsLetterSubscription) || ' ' || " +
                 "(select count(*) from CustomerCustomerRoleMapping where CustomerId > 1) || ' ' || (select count(*) from CustomerPassword where CustomerId > 1)"));
@@ -130,7 +131,7 @@ public class CustomerTests
             // the profile without orders is a customer but gets no mail; the one without an e-mail is skipped
             Assert.Equal(["ada@example.com", "alan@example.com", "grace@example.com", "mary@example.com", "not-an-email"],
                 Column(host, "select Email from Customer where Id > 1 order by Email"));
-            const string pending = $"select count(*) from GenericAttribute where Key = 'Squarespace.PasswordRecoveryPending'";
+            const string pending = "select count(*) from GenericAttribute where Key = 'Squarespace.PasswordRecoveryPending'";
             Assert.Equal(["4"], Column(host, pending));
 
             var tasks = host.Services.GetServices<IHostedService>().OfType<ScheduleTaskHost>().Single();

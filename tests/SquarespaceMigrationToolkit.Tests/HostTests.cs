@@ -61,7 +61,7 @@ public class HostTests
         var browser = host.Browser();
         await browser.GetStringAsync("/Admin");
         var resources = host.Query("select count(*) from LocaleStringResource").Single()[0];
-        host.Query("delete from LocaleStringResource where Id = (select min(Id) from LocaleStringResource)");
+        host.Query("delete from LocaleStringResource where Id = (select min(Id) from LocaleStringResource where ResourceName like 'plugins.%')");
         host.Query("update Setting set Value = 'False' where Name = 'squarespacemigrationsettings.importtags'");
 
         var update = await HostFactory.PostFormAsync(browser, "/Admin/Plugin/update", []);

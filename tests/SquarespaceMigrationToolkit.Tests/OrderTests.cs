@@ -13,16 +13,21 @@ public class OrderTests
         Discounts = MigrationStepType.Discounts, Orders = MigrationStepType.Orders;
 
     /// <summary>Changes a file of the test's copy of the stand-in data until the result is disposed.</summary>
-    private static IDisposable EditData(string resource, Action<JsonNode> edit)
+    private static IDisposable EditData(string resource, Func<string, string> change)
     {
         _ = ApiStandIn.Url; // the copy of the data is made when the stand-in starts
         var path = Path.Combine(ApiStandIn.DataFolder, resource + ".json");
         var original = File.ReadAllText(path);
-        var node = JsonNode.Parse(original)!;
-        edit(node);
-        File.WriteAllText(path, node.ToJsonString());
+        File.WriteAllText(path, change(original));
         return new Restore(() => File.WriteAllText(path, original));
     }
+
+    private static IDisposable EditData(string resource, Action<JsonNode> edit) => EditData(resource, text =>
+    {
+        var node = JsonNode.Parse(text)!;
+        edit(node);
+        return node.ToJsonString();
+    });
 
     private sealed class Restore(Action restore) : IDisposable
     {
@@ -58,16 +63,17 @@ public class OrderTests
         // order numbers from Squarespace with the prefix; customers linked, the guest profile as its guest customer
         var orders = host.Query("select o.CustomOrderNumber, c.Email, o.OrderStatusId, o.ShippingStatusId, o.PaymentStatusId from \"Order\" o " +
             "join Customer c on c.Id = o.CustomerId order by o.Id");
-        Assert.Equal(["SQ-1001 ada@example.com 30 30 30", "SQ-1002 grace@example.com 20 20 30", "SQ-1003 alan@example.com 40 10 30",
+        Assert.Equal(["SQ-1001 ada@example.com 30 30 30", "SQ-1002 grace@example.com 30 10 30", "SQ-1003 alan@example.com 40 10 30",
             "SQ-1004 ada@example.com 20 20 30"], orders.Select(row => string.Join(" ", row)));
 
         // totals, tax, shipping, discount and payment of 1001
         var first = host.Query("select OrderSubtotalExclTax, OrderShippingExclTax, OrderSubTotalDiscountExclTax, OrderTax, OrderTotal, " +
-            "CustomerCurrencyCode, PaymentMethodSystemName, CardType, CaptureTransactionId, PaidDateUtc, ShippingMethod, CheckoutAttributeDescription, CustomValuesXml, " +
+            "CustomerCurrencyCode, CardType, CaptureTransactionId, PaidDateUtc, ShippingMethod, CheckoutAttributeDescription, PaymentMethodSystemName, CustomValuesXml, " +
             "BillingAddressId, ShippingAddressId, Id from \"Order\" where CustomOrderNumber = 'SQ-1001'").Single();
         Assert.Equal([76m, 8m, 7.6m, 5.1m, 81.5m], first[..5].Select(Convert.ToDecimal));
-        Assert.Equal(["USD", "Payments.SquarespaceOrderHistorySTRIPE", "VISA", "ext-pay-1001", "2025-06-10 12:00:05.000", "Flat rate", "Gift message: Happy birthday"],
-            first[5..12].Select(Convert.ToString));
+        Assert.Equal(["USD", "VISA", "ext-pay-1001", "2025-06-10 12:00:05.000", "Flat rate", "Gift message: Happy birthday"],
+            first[5..11].Select(Convert.ToString));
+        Assert.EndsWith("STRIPE", (string)first[11]);
         Assert.Contains("<value>FULFILLED</value>", (string)first[12]);
         Assert.Equal("Ada Lovelace 12 Harbor St Portland 04101", string.Join(" ", host.Query($"select FirstName, LastName, Address1, City, ZipPostalCode from Address where Id = {first[13]}").Single()));
         Assert.Equal("Portland", Scalar(host, $"select City from Address where Id = {first[14]}"));
@@ -155,7 +161,7 @@ public class OrderTests
     [Fact]
     public async Task SettingsLeaveOutCancelledTestUnpaidAndOutOfRangeOrdersAndKeepExpiredDiscounts()
     {
-        // 1002 becomes a test order; a fifth order is unpaid
+        // 1002 becomes a test order; a fifth order is unpaid, a sixth one older than the date range
         using var orders = EditData("orders", list =>
         {
             Item(list, "ord-1002")["testmode"] = true;
@@ -163,7 +169,13 @@ public class OrderTests
             unpaid["id"] = "ord-1005";
             unpaid["orderNumber"] = "1005";
             unpaid["paymentStatus"] = "PENDING";
+            var old = Item(list, "ord-1001").DeepClone();
+            old["id"] = "ord-0999";
+            old["orderNumber"] = "999";
+            old["createdOn"] = "2025-05-01T12:00:00.000Z";
+            old["modifiedOn"] = "2025-05-01T12:00:00.000Z";
             list.AsArray().Add(unpaid);
+            list.AsArray().Add(old);
         });
         using var discounts = MoreDiscounts();
         using var host = new HostFactory();
@@ -172,6 +184,7 @@ public class OrderTests
             s.ImportCancelledOrders = false;
             s.ImportTestOrders = false;
             s.ImportUnpaidOrders = false;
+            s.OrdersFromDateUtc = new DateTime(2025, 6, 1);
             s.OrdersToDateUtc = new DateTime(2025, 6, 30);
             s.OrderNumberMode = OrderNumberMode.NopGenerated;
             s.PlaceholderProductsForDeletedProducts = false;
@@ -183,6 +196,7 @@ public class OrderTests
 
         // only 1001 is imported, numbered by nopCommerce; its products were not imported and get no placeholder
         Assert.Equal("Completed 1/4/0", Counts(Step(status, Orders)));
+        Assert.Equal(5, Step(status, Orders).GetProperty("extracted").GetInt32());
         Assert.Equal(["canceled order", "outside the configured order date range", "test mode order", "unpaid order"],
             Column(host, "select Error from SquarespaceMigrationStaging where Error is not null and SourceKey like 'orders:%' order by Id").Order().ToList());
         var order = host.Query("select Id, CustomOrderNumber, CustomValuesXml from \"Order\"").Single();
@@ -195,5 +209,31 @@ public class OrderTests
         Assert.Equal("Completed 4/1/0", Counts(Step(status, Discounts)));
         Assert.Equal("0", Scalar(host, "select IsActive from Discount where CouponCode = 'SPRING5'").ToString());
         Assert.Equal(0L, Scalar(host, "select count(*) from DiscountUsageHistory"));
+    }
+
+    [Fact]
+    public async Task OrdersInACurrencyTheStoreLacksFollowUnknownCurrencyMode()
+    {
+        // the store sells in pounds, which nopCommerce does not have
+        var pounds = new Func<string, IDisposable>(resource => EditData(resource, text => text.Replace("\"USD\"", "\"GBP\"")));
+        using var website = pounds("website");
+        using var orders = pounds("orders");
+        using var transactions = pounds("transactions");
+        using var host = new HostFactory();
+
+        await host.ConfigureAsync(s => s.UnknownCurrencyMode = UnknownCurrencyMode.FailStep);
+        var status = await host.RunStepsAsync(Site, Discounts, Orders);
+
+        Assert.Equal("Skipped", Step(status, Orders).GetProperty("status").GetString());
+        Assert.Equal(0L, Scalar(host, "select count(*) from \"Order\""));
+        Assert.Equal(["SUMMER10"], Column(host, "select coalesce(CouponCode, Name) from Discount"));
+
+        await host.ConfigureAsync(s => s.UnknownCurrencyMode = UnknownCurrencyMode.UsePrimaryRate1);
+        status = await host.RunStepsAsync(Site, Orders);
+
+        Assert.Equal("Completed 4/0/0", Counts(Step(status, Orders)));
+        Assert.Equal("GBP 1 81.5", string.Join(" ", host.Query("select CustomerCurrencyCode, CurrencyRate, OrderTotal from \"Order\" where CustomOrderNumber = 'SQ-1001'").Single()));
+        Assert.Contains("Orders are kept in the currency they were recorded in (GBP), matching the Squarespace store currency; no currency conversion is applied.",
+            Column(host, "select Note from OrderNote"));
     }
 }

@@ -1,16 +1,14 @@
 using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
 using Microsoft.Extensions.DependencyInjection;
-using Nop.Core.Domain.Blogs;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Topics;
-using Nop.Services.Blogs;
 using Nop.Services.Catalog;
 using Nop.Services.Seo;
-using Nop.Services.Topics;
 using Xunit;
 
 namespace SquarespaceMigrationToolkit.Tests;
@@ -35,23 +33,54 @@ public class RedirectTests
     private static int RuleId(HostFactory host, string source) =>
         Convert.ToInt32(host.Query($"select Id from SquarespaceMigrationRedirect where SourcePath = '{source}'").Single()[0]);
 
-    /// <summary>A page and a post as the Pages and Posts steps record them: the entity, its slug and its map row with the Squarespace path.</summary>
-    private static Task SeedContentAsync(HostFactory host) => host.WithScopeAsync(async sp =>
+    /// <summary>A site export with one page and one post.</summary>
+    private const string SiteExport = """
+        <?xml version="1.0" encoding="UTF-8"?>
+        <rss version="2.0" xmlns:content="http://purl.org/rss/1.0/modules/content/" xmlns:wp="http://wordpress.org/export/1.2/">
+        <channel>
+          <title>Harbor Pottery</title>
+          <link>https://www.harborpottery.example</link>
+          <item>
+            <title>About us</title>
+            <link>https://www.harborpottery.example/about-us</link>
+            <wp:post_id>10</wp:post_id>
+            <wp:post_type>page</wp:post_type>
+            <wp:post_name>about-us</wp:post_name>
+            <wp:post_status>publish</wp:post_status>
+            <content:encoded><![CDATA[<p>We throw pots.</p>]]></content:encoded>
+          </item>
+          <item>
+            <title>Spring kiln opening</title>
+            <link>https://www.harborpottery.example/journal/spring-kiln-opening</link>
+            <wp:post_id>20</wp:post_id>
+            <wp:post_type>post</wp:post_type>
+            <wp:post_name>spring-kiln-opening</wp:post_name>
+            <wp:post_status>publish</wp:post_status>
+            <wp:post_date_gmt>2024-03-05 10:00:00</wp:post_date_gmt>
+            <content:encoded><![CDATA[<p>The kiln opens.</p>]]></content:encoded>
+          </item>
+        </channel>
+        </rss>
+        """;
+
+    /// <summary>Uploads the site export with the settings form, as the settings page's upload button does.</summary>
+    private static async Task UploadSiteExportAsync(HttpClient browser)
+    {
+        var page = await browser.GetStringAsync("/Admin/SquarespaceMigrationSettings/Configure");
+        using var form = new MultipartFormDataContent();
+        foreach (var field in HostFactory.FormFields(page, "settings-form"))
+            form.Add(new StringContent(field.Value), field.Key);
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(SiteExport)) { Headers = { ContentType = new MediaTypeHeaderValue("text/xml") } }, "siteExportFile", "site.xml");
+        Assert.Equal(HttpStatusCode.OK, (await browser.PostAsync("/Admin/SquarespaceMigrationSettings/UploadSiteExport", form)).StatusCode);
+    }
+
+    /// <summary>The admin gives an imported item another SEO name after the import.</summary>
+    private static Task RenameAsync(HostFactory host, string slug, string newSlug) => host.WithScopeAsync(async sp =>
     {
         var urlRecords = sp.GetRequiredService<IUrlRecordService>();
-        var maps = sp.GetRequiredService<MigrationMapService>();
-        var topic = new Topic { SystemName = "about", Title = "About", Published = true };
-        await sp.GetRequiredService<ITopicService>().InsertTopicAsync(topic);
-        await urlRecords.SaveSlugAsync(topic, "about", 0);
-        await maps.SaveAsync(1, SquarespaceEntityType.Page, "page:about", "Topic", topic.Id, 0, true, "about-us", sourcePath: "/about-us");
-        var post = new BlogPost { LanguageId = 1, Title = "First firing", Body = "…", CreatedOnUtc = DateTime.UtcNow };
-        await sp.GetRequiredService<IBlogService>().InsertBlogPostAsync(post);
-        await urlRecords.SaveSlugAsync(post, "first-firing", 0);
-        await maps.SaveAsync(1, SquarespaceEntityType.Post, "post:first-firing", nameof(BlogPost), post.Id, 0, true, "first-firing", sourcePath: "/stories/first-firing");
-        // The admin renamed the imported Mugs category after the catalog run.
-        var mugs = await urlRecords.GetBySlugAsync("mugs");
-        mugs.Slug = "mug-shop";
-        await urlRecords.UpdateUrlRecordAsync(mugs);
+        var record = await urlRecords.GetBySlugAsync(slug);
+        record.Slug = newSlug;
+        await urlRecords.UpdateUrlRecordAsync(record);
         return 0;
     });
 
@@ -65,11 +94,21 @@ public class RedirectTests
             settings.MaterializeProductRedirects = true;
             settings.UrlMappingsText = "/old-mugs /mugs-new 302\n/journal/*/* /news/*/*\n/press https://press.example/kit\nnot a mapping line\n";
         });
-        Assert.Equal("Completed", (await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products)).GetProperty("status").GetString());
-        await SeedContentAsync(host);
+        await UploadSiteExportAsync(browser);
+        try
+        {
+            var imported = await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products, MigrationStepType.Pages, MigrationStepType.Posts);
+            Assert.Equal("Completed", imported.GetProperty("status").GetString());
+            await RenameAsync(host, "mugs", "mug-shop");
+            await RenameAsync(host, "about-us", "about");
 
-        var run = await host.RunStepsAsync(MigrationStepType.Redirects);
-        Assert.Equal("Completed", run.GetProperty("status").GetString());
+            var run = await host.RunStepsAsync(MigrationStepType.Redirects);
+            Assert.Equal("Completed", run.GetProperty("status").GetString());
+        }
+        finally
+        {
+            await HostFactory.PostFormAsync(browser, "/Admin/SquarespaceMigrationSettings/DeleteUpload", [new("kind", "1")]);
+        }
 
         var rules = host.Query("select SourcePath, TargetUrl, KindId, StatusCode, NopEntityName from SquarespaceMigrationRedirect")
             .ToDictionary(row => (string)row[0], row => (Target: (string)row[1], Kind: (RedirectKind)(long)row[2], Status: (long)row[3], Entity: row[4] as string));
@@ -79,7 +118,7 @@ public class RedirectTests
         Assert.Equal(("/stoneware-mug", RedirectKind.Product, "Product"), (rules["/mugs/p/stoneware-mug"].Target, rules["/mugs/p/stoneware-mug"].Kind, rules["/mugs/p/stoneware-mug"].Entity));
         Assert.Equal(("/mug-shop", RedirectKind.Category, "Category"), (rules["/mugs"].Target, rules["/mugs"].Kind, rules["/mugs"].Entity));
         Assert.Equal(("/about", RedirectKind.Page, "Topic"), (rules["/about-us"].Target, rules["/about-us"].Kind, rules["/about-us"].Entity));
-        Assert.Equal(("/first-firing", RedirectKind.Post, "BlogPost"), (rules["/stories/first-firing"].Target, rules["/stories/first-firing"].Kind, rules["/stories/first-firing"].Entity));
+        Assert.Equal(("/spring-kiln-opening", RedirectKind.Post, "BlogPost"), (rules["/journal/spring-kiln-opening"].Target, rules["/journal/spring-kiln-opening"].Kind, rules["/journal/spring-kiln-opening"].Entity));
         Assert.DoesNotContain("/gifts", rules.Keys);
         Assert.Single(host.Query("select Id from SquarespaceMigrationLog where Message like 'Mapping line 4 ignored%not a mapping line'"));
 

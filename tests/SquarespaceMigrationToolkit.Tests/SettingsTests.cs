@@ -181,7 +181,7 @@ public class SettingsTests
         Assert.Equal("123", Shown(page, "RequestsPerMinute"));
         Assert.Equal("SQ-", Shown(page, "OrderNumberPrefix"));
         Assert.DoesNotContain(names, name => name.EndsWith("_OverrideForStore"));
-        foreach (var item in new[] { "Books tax", "North warehouse", "Default template", "English", "Registered", "RandomPasswordNoEmail", "301 Moved permanently" })
+        foreach (var item in new[] { "Books tax", "North warehouse", "Default template", "English", "Registered", "Random Password No Email", "301 Moved permanently" })
             Assert.Contains(item, page);
         Assert.Contains("No file uploaded.", Upload(page, 1));
         Assert.Contains("No file uploaded.", Upload(page, 2));
@@ -211,7 +211,8 @@ public class SettingsTests
         var browser = host.Browser();
 
         var page = await SaveAsync(browser, ("RequestsPerMinute", "150"), ("ImportTags", "false"), ("SiteUrl", "Plants.Example.com/shop"),
-            ("ApiKey", ApiStandIn.Key), ("UrlMappingsText", "/old -> /new"), ("PasswordModeId", "20"), ("FixedPassword", "secret1"));
+            ("ApiKey", ApiStandIn.Key), ("UrlMappingsText", "/old -> /new"), ("PasswordModeId", "20"), ("FixedPassword", "secret1"),
+            ("OrdersFromDate", "2024-01-02T03:04"));
         Assert.Contains("The settings have been saved.", page);
         Assert.Equal("150", Stored(host, "RequestsPerMinute"));
         Assert.Equal("False", Stored(host, "ImportTags"));
@@ -223,6 +224,7 @@ public class SettingsTests
         Assert.Equal("https://plants.example.com", Shown(page, "SiteUrl"));
         Assert.Equal(ApiStandIn.Key, Shown(page, "ApiKey"));
         Assert.Equal("/old -> /new", Shown(page, "UrlMappingsText"));
+        Assert.StartsWith("2024-01-02T03:04", Shown(page, "OrdersFromDate"));
 
         var storeId = await ChooseSecondStoreAsync(host);
         // A store without its own password inherits the shared one, so fixed mode passes without a password here.
@@ -248,15 +250,18 @@ public class SettingsTests
             .Select(row => $"{row[0]}={row[1]}").ToList();
 
         var page = await SaveAsync(browser, ("PasswordModeId", "20"), ("FixedPassword", ""), ("RequestsPerMinute", "99"), ("showDebugInfo", "true"));
-        Assert.Contains("Enter a fixed password of at least 6 characters.", page);
+        Assert.Contains("Fixed Password&#x27; must not be empty.", page);
         Assert.DoesNotContain("The settings have been saved.", page);
         Assert.Equal("99", Shown(page, "RequestsPerMinute"));
 
         page = await SaveAsync(browser, ("UrlMappingsText", new string('x', SquarespaceMigrationDefaults.MaxUrlMappingsLength + 1)));
         Assert.Contains("The URL mappings are too long.", page);
 
-        page = await SaveAsync(browser, ("SiteUrl", "not a site"), ("ApiKey", "key"), ("StaleAfterMinutes", "0"));
+        page = await SaveAsync(browser, ("SiteUrl", "not a site"), ("ApiKey", "key"), ("StaleAfterMinutes", "0"), ("PasswordModeId", "20"), ("FixedPassword", "abc"),
+            ("OrdersFromDate", "2024-02-01T00:00"), ("OrdersToDate", "2024-01-01T00:00"));
         Assert.Contains("Enter a valid site URL, e.g. https://example.com.", page);
+        Assert.Contains("Enter a fixed password of at least 6 characters.", page);
+        Assert.Contains("The end date must not be before the start date.", page);
         Assert.Contains("Stale after must be between 1 and 60 minutes.", page);
 
         var after = host.Query("select Name, Value from Setting where Name like 'squarespacemigrationsettings.%' and Name <> 'squarespacemigrationsettings.showdebuginfo' order by Name")

@@ -258,12 +258,12 @@ tagValue = _imgSourceRegex.Replace(tagValue, string.Empty);
 src = _imgSrcRegex.Match(tagValue);
 
 var result = src.Success
-    ? tagValue.Remove(src.Index, src.Length).Insert(src.Index, "src=\"" + src.Groups["q"].Value + encoded + src.Groups["q"].Value)
+    ? tagValue.Remove(src.Index, src.Length).Insert(src.Index, "src=\"" + encoded + "\"")
     : tagValue.Insert("<img".Length, " src=\"" + encoded + "\"");
 
 return _elementEventRegex.Replace(result, string.Empty);
 });
 }
-static readonly Regex _elementEventRegex = new(@"(?<attr>[a-zA-Z\-]+)\s*=\s*(?<value>(""[^""]*"")|('[^']*'))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+static readonly Regex _elementEventRegex = new(@"(?<attr>(?<=\s)on[a-zA-Z\-]+)\s*=\s*(?<value>(""[^""]*"")|('[^']*'))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 }

@@ -439,6 +439,7 @@ public static class HtmlSanitizer
 
                 if (VoidTags.Contains(tagName))
                 {
+                    AppendTagSelection(builder, html, tagStart, nextIndex, nameEnd, tempAttributes, isEmptyElement);
                     continue;
                 }
 

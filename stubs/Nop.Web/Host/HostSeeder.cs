@@ -1,5 +1,5 @@
 // Stand-in of nopCommerce's installation data: what a new store has (one store, English, a primary currency,
-// customer roles, an admin customer, templates, a few countries, measures).
+// customer roles, an admin customer, templates, the shipping and privacy topics, a few countries, measures).
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -74,8 +74,19 @@ public static class HostSeeder
             { Name = "Grouped product (with variants)", ViewPath = "ProductTemplate.Grouped", DisplayOrder = 100 });
         await services.GetRequiredService<IRepository<CategoryTemplate>>().InsertAsync(new CategoryTemplate
             { Name = "Products in Grid or Lines", ViewPath = "CategoryTemplate.ProductsInGridOrLines", DisplayOrder = 1 });
-        await services.GetRequiredService<IRepository<TopicTemplate>>().InsertAsync(new TopicTemplate
-            { Name = "Default template", ViewPath = "TopicDetails", DisplayOrder = 1 });
+        var topicTemplate = new TopicTemplate { Name = "Default template", ViewPath = "TopicDetails", DisplayOrder = 1 };
+        await services.GetRequiredService<IRepository<TopicTemplate>>().InsertAsync(topicTemplate);
+        foreach (var (systemName, title, slug) in new[] { ("ShippingInfo", "Shipping & returns", "shipping-returns"), ("PrivacyInfo", "Privacy notice", "privacy-notice") })
+        {
+            var topic = new Topic
+            {
+                SystemName = systemName, Title = title, Body = $"<p>Put your {title.ToLowerInvariant()} information here.</p>",
+                IncludeInSitemap = true, Published = true, TopicTemplateId = topicTemplate.Id
+            };
+            await services.GetRequiredService<IRepository<Topic>>().InsertAsync(topic);
+            await services.GetRequiredService<IRepository<Nop.Core.Domain.Seo.UrlRecord>>().InsertAsync(new Nop.Core.Domain.Seo.UrlRecord
+                { EntityId = topic.Id, EntityName = nameof(Topic), Slug = slug, IsActive = true });
+        }
 
         await services.GetRequiredService<IRepository<NewsLetterSubscriptionType>>().InsertAsync(new NewsLetterSubscriptionType
             { Name = "Newsletter", DisplayOrder = 1 });

@@ -82,7 +82,7 @@ public class PageMigrator : TopicMigratorBase
         var extra = !string.IsNullOrEmpty(map?.ExtraJson) ? JsonNode.Parse(map!.ExtraJson!) as JsonObject ?? new JsonObject() : new JsonObject();
         var systemName = policy?.SystemName ?? SquarespaceMigrationDefaults.PageTopicSystemNamePrefix + (string.IsNullOrEmpty(slug) ? SquarespaceKey.Id(row.SourceKey) : slug);
 
-        if (map == null)
+        if (map == null && policy == null)
         {
             // Repeat run coming off a wiped staging database: adopt the still-existing Topic
             // rather than minting a second one.

@@ -81,7 +81,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.Height = await GetDimensionAsync(context, firstVariant, "height");
         }
 
-        product.IsShipEnabled = type is not ("Donation" or "GIFT_CARD" or "DIGITAL");
+        product.IsShipEnabled = type is not ("SERVICE" or "GIFT_CARD" or "DIGITAL");
         product.IsGiftCard = type == "GIFT_CARD";
         if (product.IsGiftCard)
         {

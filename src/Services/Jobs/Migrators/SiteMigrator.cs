@@ -207,13 +207,13 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
             var unknown = string.Join(", ", site.UnknownApis.Keys.Select(requirement =>
                 SquarespaceEndpoints.GetProbe(requirement, settings.ProductsApiVersion).Path));
 
+            await EndExtractAsync(context, 1);
+
             context.Step.Message = (site.Title ?? site.SiteUrl) + ", source currency " + (site.CurrencyCode ?? "not determined") +
                 ", Squarespace api " + granted +
                 (string.IsNullOrEmpty(unknown) ? string.Empty : ", api unknown " + unknown);
 
             context.Step.Succeeded = 1;
-
-            await EndExtractAsync(context, 1);
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Nop.Web.Host;
@@ -42,6 +43,15 @@ public class RunTests
             await Task.Delay(100);
         }
     }
+
+    /// <summary>Waits until the worker that wrote a run's last status has let go of the run lock.</summary>
+    private static Task WaitIdleAsync(HostFactory host) => host.WithScopeAsync(async sp =>
+    {
+        var runner = sp.GetRequiredService<MigrationJobRunner>();
+        while (runner.CurrentRunId != 0 || await runner.IsRunningAsync())
+            await Task.Delay(50);
+        return 0;
+    });
 
     private static int StatusId(JsonElement status) => status.GetProperty("statusId").GetInt32();
 
@@ -154,14 +164,16 @@ public class RunTests
     public async Task StartRefusesWithoutStepsAndWhenThePluginIsDisabled()
     {
         using var host = new HostFactory();
-        await host.ConfigureAsync();
         var browser = host.Browser();
+        Assert.Contains("id=\"not-configured\"", await browser.GetStringAsync(Run + "Index"));
+        await host.ConfigureAsync();
 
         Assert.Equal("Select at least one step.", Message(await HostFactory.StartRunAsync(browser, [])));
         Assert.Equal("Select at least one step.", Message(await HostFactory.StartRunAsync(browser, [MigrationStepType.Site])));
 
         await host.ConfigureAsync(settings => settings.Enabled = false);
         Assert.Equal("The migration is disabled in the settings.", Message(await HostFactory.StartRunAsync(browser, [Categories])));
+        Assert.Contains("class=\"notification warning\">The migration is disabled in the settings.<", await browser.GetStringAsync(Run + "Index"));
         Assert.Equal(0, Scalar(host, "select count(*) from SquarespaceMigrationRun"));
     }
 
@@ -200,12 +212,13 @@ public class RunTests
         var pause = await PostAsync(browser, "Pause", ("id", runId.ToString()));
         Assert.Equal("A pause has been requested.", Message(pause));
         var paused = (await PollAsync(browser, runId, status => StatusId(status) != Running))[^1];
+        await WaitIdleAsync(host);
 
-        File.WriteAllText("/tmp/dash/paused.json", paused.ToString());
         Assert.Equal(Paused, StatusId(paused));
-        Assert.NotEqual((int)MigrationStepStatus.Completed, Count(Step(paused, Orders), "statusId"));
+        // the pause is honoured at the first check, after the first page of products
+        Assert.Equal([(int)MigrationStepStatus.Extracting, 2], new[] { Count(Step(paused, Products), "statusId"), Count(Step(paused, Products), "extracted") });
+        Assert.Equal((int)MigrationStepStatus.Pending, Count(Step(paused, Orders), "statusId"));
         Assert.Equal("The run is not running.", Message(await PostAsync(browser, "Pause", ("id", runId.ToString()))));
-        var processedBeforePause = Count(Step(paused, Products), "processed");
 
         Assert.Equal($"Run {runId} has been resumed.", Message(await PostAsync(browser, "Resume", ("id", runId.ToString()))));
         var final = await HostFactory.WaitForRunAsync(browser, runId);
@@ -216,7 +229,7 @@ public class RunTests
         Assert.Equal(4, Count(Step(final, Orders), "succeeded"));
         Assert.Equal(5, Scalar(host, "select count(*) from Product")); // the four and the placeholder of a retired one
         Assert.Equal(4, Scalar(host, "select count(*) from [Order]"));
-        Assert.InRange(processedBeforePause, 0, 4);
+        Assert.Equal(4, Scalar(host, $"select count(*) from SquarespaceMigrationStaging where RunId = {runId} and EntityTypeId = {(int)SquarespaceEntityType.Product}"));
         var logs = host.Query($"select Message from SquarespaceMigrationLog where RunId = {runId} order by Id").Select(row => (string)row[0]).ToList();
         Assert.Equal(["Migration paused", "Resume migration"], logs.Where(line => line is "Migration paused" or "Resume migration"));
 
@@ -224,8 +237,11 @@ public class RunTests
         Assert.Equal("This run cannot be resumed.", Message(await PostAsync(browser, "Resume", ("id", runId.ToString()))));
         Assert.Equal("The run has already finished.", Message(await PostAsync(browser, "Cancel", ("id", runId.ToString()))));
 
+        await WaitIdleAsync(host);
         var secondId = StartedRunId(await HostFactory.StartRunAsync(browser, [Products, Customers, Orders]));
         await PollAsync(browser, secondId, status => StatusId(status) == Running);
+        Assert.Equal("A migration is already running.", Message(await HostFactory.StartRunAsync(browser, [Products])));
+        Assert.Equal("The run is still in use by a job.", Message(await PostAsync(browser, "Delete", ("id", secondId.ToString()))));
         Assert.Equal("Cancelling has been requested.", Message(await PostAsync(browser, "Cancel", ("id", secondId.ToString()))));
         var cancelled = await HostFactory.WaitForRunAsync(browser, secondId);
 
@@ -268,12 +284,19 @@ public class RunTests
     public async Task WatchdogInterruptsAStalledRunResumesItAndDeletesOldLogsAndStaging()
     {
         using var host = new HostFactory();
-        await host.ConfigureAsync(settings => { settings.StaleAfterMinutes = 5; settings.LogRetentionDays = 7; settings.StagingRetentionDays = 7; });
+        await host.ConfigureAsync(settings =>
+        {
+            settings.StaleAfterMinutes = 5;
+            settings.AutoResumeAfterRestart = false;
+            settings.LogRetentionDays = 7;
+            settings.StagingRetentionDays = 7;
+        });
         var browser = host.Browser();
         var tasks = host.Services.GetServices<IHostedService>().OfType<ScheduleTaskHost>().Single();
 
         var oldId = StartedRunId(await HostFactory.StartRunAsync(browser, [Categories]));
         await HostFactory.WaitForRunAsync(browser, oldId);
+        await WaitIdleAsync(host);
         var old = DateTime.UtcNow.AddDays(-8).ToString("yyyy-MM-dd HH:mm:ss");
         host.Query($"update SquarespaceMigrationRun set FinishedOnUtc = '{old}' where Id = {oldId}");
         host.Query($"update SquarespaceMigrationLog set CreatedOnUtc = '{old}' where RunId = {oldId}");
@@ -283,6 +306,7 @@ public class RunTests
         await PollAsync(browser, runId, status => StatusId(status) == Running);
         await PostAsync(browser, "Pause", ("id", runId.ToString()));
         await PollAsync(browser, runId, status => StatusId(status) == Paused);
+        await WaitIdleAsync(host);
         host.Query($"update SquarespaceMigrationRun set StatusId = {Running}, HeartbeatUtc = '{DateTime.UtcNow.AddMinutes(-30):yyyy-MM-dd HH:mm:ss}' where Id = {runId}");
 
         await tasks.RunDueTasksAsync();

@@ -74,24 +74,14 @@ public class UndoClearTests
     private static List<string> Rows(HostFactory host, string sql) =>
         host.Query(sql).Select(row => string.Join(" ", row.Select(value => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)))).ToList();
 
-    private static long Count(HostFactory host, string sql) => (long)host.Query(sql).Single()[0];
-
     private static int LastRunId(HostFactory host) => Convert.ToInt32(host.Query("select max(Id) from SquarespaceMigrationRun").Single()[0]);
 
-    private static void Dump(HostFactory host, string title)
-    {
-        var lines = new List<string> { "== " + title };
-        foreach (var table in new[] { "Category", "Product", "ProductCategory", "ProductPicture", "Picture", "Customer", "Address", "CustomerAddressMapping", "\"Order\"", "OrderItem", "OrderNote", "Shipment", "ShipmentItem", "NewsLetterSubscription", "UrlRecord", "Topic", "GenericAttribute", "SquarespaceMigrationMap", "SquarespaceMigrationRedirect", "SquarespaceMigrationStaging", "SquarespaceMigrationRun", "SquarespaceMigrationLog" })
-            lines.Add(table + ": " + Count(host, $"select count(*) from {table}"));
-        lines.AddRange(Rows(host, "select 'P', Id, Name, Deleted from Product"));
-        lines.AddRange(Rows(host, "select 'C', Id, Email, Deleted, AdminComment from Customer"));
-        lines.AddRange(Rows(host, "select 'O', Id, CustomOrderNumber, Deleted from \"Order\""));
-        lines.AddRange(Rows(host, "select 'T', Id, SystemName, Body from Topic"));
-        lines.AddRange(Rows(host, "select 'R', Id, SourcePath, RunId from SquarespaceMigrationRedirect"));
-        lines.AddRange(Rows(host, "select 'M', Id, EntityTypeId, NopEntityName, NopEntityId, CreatedByRunId, RunId, CreatedByPlugin from SquarespaceMigrationMap"));
-        lines.AddRange(Rows(host, "select 'L', RunId, LogLevelId, Message from SquarespaceMigrationLog"));
-        File.AppendAllLines("/tmp/undo-scratch.txt", lines);
-    }
+    private static string Scalar(HostFactory host, string sql) => Rows(host, sql).Single();
+
+    private static JsonElement Step(JsonElement status) => status.GetProperty("steps").EnumerateArray().Single();
+
+    private static string Counts(JsonElement step) =>
+        $"{step.GetProperty("succeeded").GetInt32()}/{step.GetProperty("updated").GetInt32()}/{step.GetProperty("failed").GetInt32()}";
 
     [Fact]
     public async Task UndoRunRemovesWhatThatRunMadeRestoresWhatItOverwroteAndLeavesTheRest()
@@ -99,31 +89,62 @@ public class UndoClearTests
         using var host = new HostFactory();
         await host.ConfigureAsync(s => s.ShippingPageSlug = "shipping");
         await MakeAdminRecordsAsync(host);
-        var shippingBody = (string)host.Query("select Body from Topic where SystemName = 'ShippingInfo'").Single()[0];
+        var stockShipping = Scalar(host, "select Body from Topic where SystemName = 'ShippingInfo'");
 
         Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products)).GetProperty("status").GetString());
         await UploadSiteExportAsync(host.Browser());
         Assert.Equal("Completed", (await host.RunStepsAsync(Customers, Orders, Pages, Redirects)).GetProperty("status").GetString());
-        Dump(host, "after imports");
+        Assert.Equal("<p>We ship in five days.</p>", Scalar(host, "select Body from Topic where SystemName = 'ShippingInfo'"));
+        var firstRunMaps = Rows(host, "select Id from SquarespaceMigrationMap where CreatedByRunId = 1");
 
-        var undo = await StartAndWaitAsync(host, "Undo", new() { ["id"] = "2", ["hardDelete"] = "false" });
-        Dump(host, "after undo");
+        var undo = await StartAndWaitAsync(host, "Undo", new() { ["id"] = "2" });
+
         Assert.Equal("Completed", undo.GetProperty("status").GetString());
+        Assert.Equal("9/1/0", Counts(Step(undo))); // 4 orders, 3 customers, a subscription, a placeholder product; the topic restored
+
+        // run 2's orders, customers and placeholder product are deleted (soft), its subscriptions removed
+        Assert.Equal(["SQ-1001 1", "SQ-1002 1", "SQ-1003 1", "SQ-1004 1"], Rows(host, "select CustomOrderNumber, Deleted from \"Order\" order by Id"));
+        Assert.Equal(["admin@yourstore.com 0", "walk-in@example.com 0", "grace@example.com 1", "alan@example.com 1", "ada@example.com 1"],
+            Rows(host, "select Email, Deleted from Customer order by Id"));
+        Assert.Empty(Rows(host, "select Id from NewsLetterSubscription"));
+
+        // run 1's catalogue and the admin's product stay
+        Assert.Equal(["Admin mug 0", "Stoneware Mug 0", "Wheel Throwing Workshop 0", "Gift Card 0", "Glaze Recipe Guide 0", "Retired Vase 1"],
+            Rows(host, "select Name, Deleted from Product order by Id"));
+        Assert.Equal(["0", "0"], Rows(host, "select Deleted from Category"));
+
+        // the stock topic the policy page wrote over has its own body back
+        Assert.Equal(stockShipping, Scalar(host, "select Body from Topic where SystemName = 'ShippingInfo'"));
+
+        // run 2's redirects and map rows are gone; the admin's rule and run 1's map rows stay
+        Assert.Equal(["/admin-rule"], Rows(host, "select SourcePath from SquarespaceMigrationRedirect"));
+        Assert.Equal(firstRunMaps, Rows(host, "select Id from SquarespaceMigrationMap"));
     }
 
     [Fact]
-    public async Task UndoAllDeletesWhatEveryImportRunMade()
+    public async Task UndoAllWithHardDeleteDeletesWhatEveryImportRunMade()
     {
         using var host = new HostFactory();
-        await host.ConfigureAsync(s => s.ShippingPageSlug = "shipping");
+        await host.ConfigureAsync();
         await MakeAdminRecordsAsync(host);
         Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products)).GetProperty("status").GetString());
         Assert.Equal("Completed", (await host.RunStepsAsync(Customers, Orders, Redirects)).GetProperty("status").GetString());
-        Dump(host, "after imports 2");
 
         var undo = await StartAndWaitAsync(host, "UndoAll", new() { ["hardDelete"] = "true" });
-        Dump(host, "after undo all");
+
         Assert.Equal("Completed", undo.GetProperty("status").GetString());
+        Assert.Equal(0, Step(undo).GetProperty("failed").GetInt32());
+
+        // the rows of both runs are deleted with their items, shipments, addresses, pictures and links:
+        // the orders go first, so their products are in no order any more and are deleted too
+        foreach (var table in new[] { "Category", "\"Order\"", "OrderItem", "OrderNote", "Shipment", "ShipmentItem", "Address", "CustomerAddressMapping",
+                     "Picture", "ProductPicture", "ProductCategory", "NewsLetterSubscription", "SquarespaceMigrationMap" })
+            Assert.True(Rows(host, $"select Id from {table}").Count == 0, table);
+
+        // what the admin made stays
+        Assert.Equal(["Admin mug 0"], Rows(host, "select Name, Deleted from Product"));
+        Assert.Equal(["admin@yourstore.com 0", "walk-in@example.com 0"], Rows(host, "select Email, Deleted from Customer order by Id"));
+        Assert.Equal(["/admin-rule"], Rows(host, "select SourcePath from SquarespaceMigrationRedirect"));
     }
 
     [Fact]
@@ -132,13 +153,33 @@ public class UndoClearTests
         using var host = new HostFactory();
         await host.ConfigureAsync();
         await MakeAdminRecordsAsync(host);
-        await host.RunStepsAsync(Categories, Products, Customers, Orders, Redirects);
-        Dump(host, "before clear");
+        Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products, Customers, Orders)).GetProperty("status").GetString());
 
         var browser = host.Browser();
-        var response = await HostFactory.PostFormAsync(browser, Run + "ClearStore", []);
-        var clear = await HostFactory.WaitForRunAsync(browser, LastRunId(host));
-        Dump(host, "after clear");
-        Assert.Equal("Completed", clear.GetProperty("status").GetString());
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, (await HostFactory.PostFormAsync(browser, Run + "ClearStore", [])).StatusCode);
+        var clearId = LastRunId(host);
+        var clear = await HostFactory.WaitForRunAsync(browser, clearId);
+
+        Assert.Equal("Clear Completed", $"{clear.GetProperty("mode").GetString()} {clear.GetProperty("status").GetString()}");
+
+        // the store's catalogue, orders, content and customers are gone, all but the administrator
+        foreach (var table in new[] { "Category", "Product", "ProductCategory", "Picture", "\"Order\"", "OrderItem", "Shipment", "ShipmentItem", "Topic",
+                     "NewsLetterSubscription", "CustomerAddressMapping" })
+            Assert.True(Rows(host, $"select Id from {table}").Count == 0, table);
+        Assert.Equal(["admin@yourstore.com"], Rows(host, "select Email from Customer"));
+
+        // the plug-in's migration records are gone, but for the clear run's own
+        Assert.Empty(Rows(host, "select Id from SquarespaceMigrationMap union all select Id from SquarespaceMigrationStaging"));
+        Assert.Equal([$"{clearId}"], Rows(host, "select Id from SquarespaceMigrationRun"));
+        Assert.Equal([$"{clearId}"], Rows(host, "select distinct RunId from SquarespaceMigrationLog union select distinct RunId from SquarespaceMigrationStep"));
+
+        // each phase reports what it deleted in the run's log
+        var logs = Rows(host, $"select Message from SquarespaceMigrationLog where RunId = {clearId} order by Id");
+        Assert.Equal(["Imported content", "Sales", "Content", "Catalog", "Customers", "Migration records"],
+            logs.Where(line => line.Contains(": ")).Select(line => line[..line.IndexOf(':')]).Distinct());
+        Assert.Contains("Clear remaining object count is 16.", logs);
+        Assert.Contains("Sales: Orders deleted=4.", logs);
+        Assert.Contains("Catalog: Imported customer addresses deleted=2, Products deleted=6, Categories deleted=2.", logs);
+        Assert.Contains("Customers: customer=4.", logs);
     }
 }

@@ -31,15 +31,7 @@ public class CatalogTests : IDisposable
     /// <summary>Uploads the products CSV from the settings page, posting the whole settings form as the page does.</summary>
     private static async Task UploadCsvAsync(HttpClient browser)
     {
-        var page = await browser.GetStringAsync(Settings + "Configure");
-        using var form = new MultipartFormDataContent();
-        foreach (var field in HostFactory.FormFields(page, "settings-form"))
-            form.Add(new StringContent(field.Value), field.Key);
-        var file = new ByteArrayContent(Encoding.UTF8.GetBytes(Csv));
-        file.Headers.ContentType = new MediaTypeHeaderValue("text/csv");
-        form.Add(file, "productsCsvFile", "products.csv");
-        var response = await browser.PostAsync(Settings + "UploadProductsCsv", form);
-        Assert.Contains("The file has been uploaded.", await response.Content.ReadAsStringAsync());
+        Assert.Contains("The file has been uploaded.", await HostFactory.UploadAsync(browser, "UploadProductsCsv", "productsCsvFile", "products.csv", Csv));
     }
 
     /// <summary>Changes a file of this test's copy of the stand-in's data; <see cref="Dispose"/> puts it back.</summary>

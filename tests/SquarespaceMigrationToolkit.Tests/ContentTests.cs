@@ -94,16 +94,7 @@ public class ContentTests
     /// <summary>Uploads the site export with the settings form, as the settings page's upload button does.</summary>
     private static async Task UploadAsync(HttpClient browser, string xml)
     {
-        var page = await browser.GetStringAsync("/Admin/SquarespaceMigrationSettings/Configure");
-        using var form = new MultipartFormDataContent();
-        foreach (var field in HostFactory.FormFields(page, "settings-form"))
-            form.Add(new StringContent(field.Value), field.Key);
-        var file = new ByteArrayContent(Encoding.UTF8.GetBytes(xml));
-        file.Headers.ContentType = new MediaTypeHeaderValue("text/xml");
-        form.Add(file, "siteExportFile", "site.xml");
-        var response = await browser.PostAsync("/Admin/SquarespaceMigrationSettings/UploadSiteExport", form);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains("The file has been uploaded.", await response.Content.ReadAsStringAsync());
+        Assert.Contains("The file has been uploaded.", await HostFactory.UploadAsync(browser, "UploadSiteExport", "siteExportFile", "site.xml", xml));
     }
 
     private static JsonElement Step(JsonElement status, string name) =>

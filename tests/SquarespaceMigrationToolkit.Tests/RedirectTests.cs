@@ -66,12 +66,7 @@ public class RedirectTests
     /// <summary>Uploads the site export with the settings form, as the settings page's upload button does.</summary>
     private static async Task UploadSiteExportAsync(HttpClient browser)
     {
-        var page = await browser.GetStringAsync("/Admin/SquarespaceMigrationSettings/Configure");
-        using var form = new MultipartFormDataContent();
-        foreach (var field in HostFactory.FormFields(page, "settings-form"))
-            form.Add(new StringContent(field.Value), field.Key);
-        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(SiteExport)) { Headers = { ContentType = new MediaTypeHeaderValue("text/xml") } }, "siteExportFile", "site.xml");
-        Assert.Equal(HttpStatusCode.OK, (await browser.PostAsync("/Admin/SquarespaceMigrationSettings/UploadSiteExport", form)).StatusCode);
+        await HostFactory.UploadAsync(browser, "UploadSiteExport", "siteExportFile", "site.xml", SiteExport);
     }
 
     /// <summary>The admin gives an imported item another SEO name after the import.</summary>

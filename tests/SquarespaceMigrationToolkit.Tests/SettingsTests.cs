@@ -44,39 +44,7 @@ public class SettingsTests
 
     #region Browser helpers
 
-    /// <summary>The fields the settings form posts as it stands on the page, as a browser collects them.</summary>
-    private static List<KeyValuePair<string, string>> FormFields(string page)
-    {
-        var form = Regex.Match(page, "<form[^>]*id=\"settings-form\".*?</form>", RegexOptions.Singleline).Value;
-        var fields = new List<KeyValuePair<string, string>>();
-        static Dictionary<string, string> Attributes(string tag) => Regex.Matches(tag, "([\\w-]+)(?:=\"([^\"]*)\")?")
-            .Skip(1).GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => WebUtility.HtmlDecode(g.First().Groups[2].Value));
-
-        foreach (Match tag in Regex.Matches(form, "<input[^>]*>|<select[^>]*>.*?</select>|<textarea[^>]*>.*?</textarea>", RegexOptions.Singleline))
-        {
-            var attributes = Attributes(Regex.Match(tag.Value, "^<[^>]*>").Value);
-            if (!attributes.TryGetValue("name", out var name))
-                continue;
-            if (tag.Value.StartsWith("<select"))
-            {
-                var options = Regex.Matches(tag.Value, "<option[^>]*>").Select(o => Attributes(o.Value)).ToList();
-                var chosen = options.FirstOrDefault(o => o.ContainsKey("selected")) ?? options.FirstOrDefault();
-                if (chosen != null)
-                    fields.Add(new(name, chosen.GetValueOrDefault("value", "")));
-            }
-            else if (tag.Value.StartsWith("<textarea"))
-                fields.Add(new(name, WebUtility.HtmlDecode(Regex.Match(tag.Value, ">(.*)</textarea>", RegexOptions.Singleline).Groups[1].Value).TrimStart('\r', '\n')));
-            else if (attributes.GetValueOrDefault("type") is "checkbox")
-            {
-                if (attributes.ContainsKey("checked"))
-                    fields.Add(new(name, attributes.GetValueOrDefault("value", "on")));
-            }
-            else if (attributes.GetValueOrDefault("type") is not ("file" or "submit"))
-                fields.Add(new(name, attributes.GetValueOrDefault("value", "")));
-        }
-
-        return fields;
-    }
+    private static List<KeyValuePair<string, string>> FormFields(string page) => HostFactory.FormFields(page, "settings-form");
 
     /// <summary>The value the page shows for a field (the first one posted under its name).</summary>
     private static string Shown(string page, string name) => FormFields(page).FirstOrDefault(f => f.Key == name).Value;
@@ -106,15 +74,7 @@ public class SettingsTests
     {
         var page = await ShowAsync(browser);
         Assert.Contains($"formaction=\"{Page}{action}\"", page);
-        using var form = new MultipartFormDataContent();
-        foreach (var field in FormFields(page))
-            form.Add(new StringContent(field.Value), field.Key);
-        var file = new ByteArrayContent(Encoding.UTF8.GetBytes(content));
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        form.Add(file, input, fileName);
-        var response = await browser.PostAsync(Page + action, form);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return await response.Content.ReadAsStringAsync();
+        return await HostFactory.UploadAsync(browser, action, input, fileName, content);
     }
 
     private static string Upload(string page, int kind) =>

@@ -1,6 +1,8 @@
 extern alias StandIn;
 
 using System.Collections.Concurrent;
+using System.Text;
+using System.Net.Http.Headers;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -69,6 +71,11 @@ public class HostFactory : WebApplicationFactory<Program>
     {
         _ = ApiStandIn.Url;
         DatabasePath = databasePath ?? Path.Combine(Path.GetTempPath(), "sqmt-tests", Guid.NewGuid().ToString("N"), "nop.sqlite");
+
+        // a fresh store has no uploaded files: the uploads of earlier tests' hosts stay in the shared content root
+        var uploads = Path.Combine(AppContext.BaseDirectory, SquarespaceMigrationDefaults.UploadFolder);
+        if (databasePath == null && Directory.Exists(uploads))
+            Directory.Delete(uploads, true);
     }
 
     public string DatabasePath { get; }
@@ -173,6 +180,19 @@ public class HostFactory : WebApplicationFactory<Program>
     /// <summary>Posts a form as the admin's browser does.</summary>
     public static Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, IEnumerable<KeyValuePair<string, string>> fields) =>
         client.PostAsync(url, new FormUrlEncodedContent(fields));
+
+    /// <summary>Posts the whole settings form with a file to an upload button's action; returns the page it answers.</summary>
+    public static async Task<string> UploadAsync(HttpClient browser, string action, string input, string fileName, string content)
+    {
+        var page = await browser.GetStringAsync("/Admin/SquarespaceMigrationSettings/Configure");
+        using var form = new MultipartFormDataContent();
+        foreach (var field in FormFields(page, "settings-form"))
+            form.Add(new StringContent(field.Value), field.Key);
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(content)) { Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") } }, input, fileName);
+        var response = await browser.PostAsync("/Admin/SquarespaceMigrationSettings/" + action, form);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return await response.Content.ReadAsStringAsync();
+    }
 
     /// <summary>The fields a form of the page posts as it stands, as a browser collects them.</summary>
     public static List<KeyValuePair<string, string>> FormFields(string page, string formId)

@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,16 +34,6 @@ public class UndoClearTests
         </channel>
         </rss>
         """;
-
-    private static async Task UploadSiteExportAsync(HttpClient browser)
-    {
-        var page = await browser.GetStringAsync("/Admin/SquarespaceMigrationSettings/Configure");
-        using var form = new MultipartFormDataContent();
-        foreach (var field in HostFactory.FormFields(page, "settings-form"))
-            form.Add(new StringContent(field.Value), field.Key);
-        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(SiteExport)) { Headers = { ContentType = new MediaTypeHeaderValue("text/xml") } }, "siteExportFile", "site.xml");
-        Assert.Contains("The file has been uploaded.", await (await browser.PostAsync("/Admin/SquarespaceMigrationSettings/UploadSiteExport", form)).Content.ReadAsStringAsync());
-    }
 
     /// <summary>A product and a customer the admin made in the store, and a redirect rule the admin added.</summary>
     private static async Task MakeAdminRecordsAsync(HostFactory host)
@@ -91,13 +79,14 @@ public class UndoClearTests
         await MakeAdminRecordsAsync(host);
         var stockShipping = Scalar(host, "select Body from Topic where SystemName = 'ShippingInfo'");
 
-        Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products)).GetProperty("status").GetString());
-        await UploadSiteExportAsync(host.Browser());
-        Assert.Equal("Completed", (await host.RunStepsAsync(Customers, Orders, Pages, Redirects)).GetProperty("status").GetString());
+        var first = await host.RunStepsAsync(Categories, Products);
+        Assert.Contains("The file has been uploaded.", await HostFactory.UploadAsync(host.Browser(), "UploadSiteExport", "siteExportFile", "site.xml", SiteExport));
+        var second = await host.RunStepsAsync(Customers, Orders, Pages, Redirects);
+        Assert.Equal("Completed Completed", $"{first.GetProperty("status").GetString()} {second.GetProperty("status").GetString()}");
         Assert.Equal("<p>We ship in five days.</p>", Scalar(host, "select Body from Topic where SystemName = 'ShippingInfo'"));
-        var firstRunMaps = Rows(host, "select Id from SquarespaceMigrationMap where CreatedByRunId = 1");
+        var firstRunMaps = Rows(host, $"select Id from SquarespaceMigrationMap where CreatedByRunId = {first.GetProperty("id").GetInt32()}");
 
-        var undo = await StartAndWaitAsync(host, "Undo", new() { ["id"] = "2" });
+        var undo = await StartAndWaitAsync(host, "Undo", new() { ["id"] = second.GetProperty("id").GetInt32().ToString() });
 
         Assert.Equal("Completed", undo.GetProperty("status").GetString());
         Assert.Equal("9/1/0", Counts(Step(undo))); // 4 orders, 3 customers, a subscription, a placeholder product; the topic restored

@@ -28,7 +28,7 @@ public class SettingsTests
           <link>https://plants.example.com</link>
           <wp:base_site_url>https://plants.example.com</wp:base_site_url>
           <item><title>About</title><wp:post_id>1</wp:post_id><wp:post_type>page</wp:post_type><content:encoded><![CDATA[<p>Hi</p>]]></content:encoded></item>
-          <item><title>First</title><wp:post_id>2</wp:post_id><wp:post_type>post</wp:post_type></item>
+          <item><title>First</title><wp:post_id>2</wp:post_id><wp:post_type>post</wp:post_type><wp:comment><wp:comment_id>7</wp:comment_id></wp:comment></item>
           <item><title>Second</title><wp:post_id>3</wp:post_id><wp:post_type>post</wp:post_type></item>
           <item><title>fern.jpg</title><wp:post_id>4</wp:post_id><wp:post_type>attachment</wp:post_type></item>
         </channel>
@@ -242,7 +242,7 @@ public class SettingsTests
         var upload = Upload(page, 1);
         Assert.Contains("plants.xml", upload);
         Assert.Contains($">{Encoding.UTF8.GetByteCount(Wxr)}</span> bytes", upload);
-        Assert.Contains("2 posts, 1 pages, 0 comments, 1 attachments", upload);
+        Assert.Contains("2 posts, 1 pages, 1 comments, 1 attachments", upload);
         Assert.Contains("Plant shop", upload);
         Assert.True(File.Exists(Path.Combine(UploadFolder(1), SquarespaceMigrationDefaults.SiteExportFileName)));
         Assert.Contains("No file uploaded.", Upload(page, 2));

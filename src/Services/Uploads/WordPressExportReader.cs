@@ -177,12 +177,13 @@ public class WordPressExportReader
             else if (postType == "page")
             {
                 pages++;
-                comments += (item["comments"] as JsonArray)?.Count ?? 0;
             }
             else if (postType == "attachment")
             {
                 attachments++;
             }
+
+            comments += (item["comments"] as JsonArray)?.Count ?? 0;
         }
 
         return (posts, pages, comments, attachments);

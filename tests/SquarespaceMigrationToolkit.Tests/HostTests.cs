@@ -76,6 +76,11 @@ public class HostTests
             return 0;
         });
 
+        await HostFactory.UploadAsync(browser, "UploadProductsCsv", "productsCsvFile", "products.csv",
+            "Action Product ID,Variant ID,Product Type,Product Name,SKU,Price\np1,v1,PHYSICAL,Fern,F-1,10.00\n");
+        var uploads = Path.Combine(AppContext.BaseDirectory, SquarespaceMigrationDefaults.UploadFolder);
+        Assert.NotEmpty(Directory.GetFiles(uploads, "*", SearchOption.AllDirectories));
+
         var uninstall = await HostFactory.PostFormAsync(browser, "/Admin/Plugin/uninstall", []);
         Assert.Equal(System.Net.HttpStatusCode.Redirect, uninstall.StatusCode);
         Assert.Empty(host.Query("select Id from Setting where Name like 'squarespacemigrationsettings.%'"));
@@ -83,6 +88,7 @@ public class HostTests
         Assert.Empty(host.Query("select Id from LocaleStringResource where ResourceName like 'plugins.melvevo.squarespacemigrationtoolkit.%'"));
         Assert.Empty(host.Query("select Id from GenericAttribute where Key like 'Squarespace.%'"));
         Assert.All(PluginTables, table => Assert.DoesNotContain(table, Names(host, "table")));
+        Assert.Empty(Directory.Exists(uploads) ? Directory.GetFiles(uploads, "*", SearchOption.AllDirectories) : []);
         Assert.Contains("/Admin/Plugin/install", await browser.GetStringAsync("/Admin"));
     }
 

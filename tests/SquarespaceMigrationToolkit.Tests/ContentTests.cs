@@ -10,7 +10,8 @@ namespace SquarespaceMigrationToolkit.Tests;
 /// <summary>Issue 9: pages, blog posts, comments and content images from the uploaded site export.</summary>
 public class ContentTests
 {
-    /// <summary>A site export: three pages (one the shipping policy, one a draft) and two posts (one a draft) with comments.</summary>
+    /// <summary>A site export: three pages (one the shipping policy, one a draft) and two posts (one a draft) with comments;
+    /// the drafts carry their status in wp:status, as an export does.</summary>
     private static string Wxr(string about = "We throw pots.") => $$"""
         <?xml version="1.0" encoding="UTF-8"?>
         <rss version="2.0" xmlns:content="http://purl.org/rss/1.0/modules/content/" xmlns:excerpt="http://wordpress.org/export/1.2/excerpt/" xmlns:dc="http://purl.org/dc/elements/1.1/" xmlns:wp="http://wordpress.org/export/1.2/">
@@ -40,7 +41,7 @@ public class ContentTests
             <wp:post_id>12</wp:post_id>
             <wp:post_type>page</wp:post_type>
             <wp:post_name>secret-sale</wp:post_name>
-            <wp:post_status>draft</wp:post_status>
+            <wp:status>draft</wp:status>
             <content:encoded><![CDATA[<p>Soon.</p>]]></content:encoded>
           </item>
           <item>
@@ -84,7 +85,7 @@ public class ContentTests
             <wp:post_id>21</wp:post_id>
             <wp:post_type>post</wp:post_type>
             <wp:post_name>draft-post</wp:post_name>
-            <wp:post_status>draft</wp:post_status>
+            <wp:status>draft</wp:status>
             <content:encoded><![CDATA[<p>Not yet.</p>]]></content:encoded>
           </item>
         </channel>

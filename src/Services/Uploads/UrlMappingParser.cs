@@ -12,7 +12,7 @@ public static class UrlMappingParser
 {
     #region Constants
 
-    private static readonly Regex RuleRegex = new(@"^(\S+)\s+(\S+)(?:\s+(\d{3}))?$", RegexOptions.Compiled);
+    private static readonly Regex RuleRegex = new(@"^(\S+)\s+(?:->\s+)?(\S+)(?:\s+(\d{3}))?$", RegexOptions.Compiled);
 
     private static readonly Regex WildcardTokenRegex = new(@"(?<!\*)\*(?!\*)", RegexOptions.Compiled);
 

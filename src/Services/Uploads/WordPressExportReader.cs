@@ -82,7 +82,7 @@ public class WordPressExportReader
             ["link"] = link,
             ["path"] = GetPath(link),
             ["pubDate"] = Plain(item, "pubDate")?.Trim(),
-            ["status"] = Wp(item, "status")?.Trim(),
+            ["status"] = (Wp(item, "status") ?? Wp(item, "post_status"))?.Trim(),
             ["postDateGmt"] = ToIsoDate(Wp(item, "post_date_gmt")),
             ["dateGmt"] = ToIsoDate(Wp(item, "post_modified_gmt"))
                 ?? ToIsoDate(Plain(item, "date")) ?? ToIsoDate(Wp(item, "post_date_gmt")),
@@ -90,7 +90,6 @@ public class WordPressExportReader
             ["title"] = Plain(item, "title"),
             ["content"] = Encoded(item, "content"),
             ["excerpt"] = Encoded(item, "excerpt"),
-            ["status"] = Wp(item, "post_status")?.Trim(),
             ["parentId"] = int.TryParse(Wp(item, "post_parent"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : 0,
             ["commentStatus"] = Wp(item, "comment_status")?.Trim(),
             ["menuOrder"] = Wp(item, "menu_order")?.Trim()

@@ -455,8 +455,6 @@ public partial class MigrationClearService
                     else
                         await ClearTopicAsync(context, map);
                 }
-
-                context.Step.Expected = topicMaps.Count;
             });
     }
 
@@ -490,6 +488,9 @@ public partial class MigrationClearService
             await DeleteWhereAsync<Video>(context, "Videos deleted");
             await DeleteWhereAsync<Topic>(context, "Topics deleted");
             await DeleteWhereAsync<Picture>(context, "Topic pictures deleted");
+            await WipeTargetStoreAsync<BlogPost>(context);
+            await WipeTargetStoreAsync<NewsItem>(context);
+            await WipeTargetStoreAsync<Topic>(context);
         });
     }
 
@@ -527,6 +528,10 @@ public partial class MigrationClearService
         await DeleteTracesAsync<Manufacturer>(context, true);
         await DeleteWhereAsync<Vendor>(context, "Vendors deleted");
         await DeleteTracesAsync<Vendor>(context, true);
+        await WipeTargetStoreAsync<Product>(context);
+        await WipeTargetStoreAsync<Category>(context);
+        await WipeTargetStoreAsync<Manufacturer>(context);
+        await WipeTargetStoreAsync<Vendor>(context);
         await DeleteWhereAsync<Warehouse>(context, "Warehouses deleted");
         await DeleteWhereAsync<Video>(context, "Videos deleted");
         await TryAsync(context, "Menu items cleaned", DeleteMenuItemsOfDeletedEntitiesAsync);

@@ -113,6 +113,7 @@ public static class InstallLocaleResources
         ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Settings.showDebugInfo"] = "Write debug log",
         ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Dashboard.OrdersFrom"] = "Orders from",
         ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Dashboard.OrdersTo"] = "Orders to",
+        ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Run.HardDelete"] = "Hard delete",
         ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Log.CreatedOn"] = "Created on",
         ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Log.Details"] = "Details",
         ["Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Log.EntityType"] = "Entity type",

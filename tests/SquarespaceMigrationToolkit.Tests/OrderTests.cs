@@ -52,6 +52,18 @@ public class OrderTests
     [Fact]
     public async Task ImportOrdersWithCustomersItemsTotalsShipmentsAndPayments()
     {
+        // two donations, so the transactions outnumber the orders
+        using var transactions = EditData("transactions", list =>
+        {
+            foreach (var id in new[] { "doc-gift-1", "doc-gift-2" })
+            {
+                var donation = Item(list, "doc-1001").DeepClone();
+                donation["id"] = id;
+                donation["donationId"] = id;
+                donation.AsObject().Remove("salesOrderId");
+                list.AsArray().Add(donation);
+            }
+        });
         using var host = new HostFactory();
         await host.ConfigureAsync();
 

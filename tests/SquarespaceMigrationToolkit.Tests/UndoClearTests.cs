@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
@@ -13,11 +14,11 @@ namespace SquarespaceMigrationToolkit.Tests;
 public class UndoClearTests
 {
     private const MigrationStepType Categories = MigrationStepType.Categories, Products = MigrationStepType.Products,
-        Customers = MigrationStepType.Customers, Orders = MigrationStepType.Orders, Pages = MigrationStepType.Pages, Redirects = MigrationStepType.Redirects;
+        Customers = MigrationStepType.Customers, Orders = MigrationStepType.Orders, Pages = MigrationStepType.Pages, Posts = MigrationStepType.Posts, Redirects = MigrationStepType.Redirects;
 
     private const string Run = "/Admin/SquarespaceMigrationRun/";
 
-    /// <summary>A site export with the shipping policy page, which the Pages step writes over the stock ShippingInfo topic.</summary>
+    /// <summary>A site export with the shipping policy page, which the Pages step writes over the stock ShippingInfo topic, and a post.</summary>
     private const string SiteExport = """
         <?xml version="1.0" encoding="UTF-8"?>
         <rss version="2.0" xmlns:content="http://purl.org/rss/1.0/modules/content/" xmlns:wp="http://wordpress.org/export/1.2/">
@@ -30,6 +31,14 @@ public class UndoClearTests
             <wp:post_name>shipping</wp:post_name>
             <wp:post_status>publish</wp:post_status>
             <content:encoded><![CDATA[<p>We ship in five days.</p>]]></content:encoded>
+          </item>
+          <item>
+            <title>Spring kiln opening</title>
+            <wp:post_id>20</wp:post_id>
+            <wp:post_type>post</wp:post_type>
+            <wp:post_name>spring-kiln-opening</wp:post_name>
+            <wp:post_status>publish</wp:post_status>
+            <content:encoded><![CDATA[<p>The kiln opens.</p>]]></content:encoded>
           </item>
         </channel>
         </rss>
@@ -67,6 +76,14 @@ public class UndoClearTests
     private static string Scalar(HostFactory host, string sql) => Rows(host, sql).Single();
 
     private static JsonElement Step(JsonElement status) => status.GetProperty("steps").EnumerateArray().Single();
+
+    /// <summary>The field a page's Undo posts carry once the admin ticks its Hard delete checkbox.</summary>
+    private static KeyValuePair<string, string> HardDeleteTicked(string page)
+    {
+        var box = Regex.Match(page, "<input type=\"checkbox\"[^>]* id=\"(?<id>[^\"]+)\" name=\"(?<name>[^\"]+)\"[^>]*>(?:<input[^>]*>)? <label for=\"\\k<id>\">Hard delete</label>");
+        Assert.True(box.Success, "the page has no Hard delete checkbox");
+        return new(box.Groups["name"].Value, "true");
+    }
 
     private static string Counts(JsonElement step) =>
         $"{step.GetProperty("succeeded").GetInt32()}/{step.GetProperty("updated").GetInt32()}/{step.GetProperty("failed").GetInt32()}";
@@ -119,7 +136,8 @@ public class UndoClearTests
         Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products)).GetProperty("status").GetString());
         Assert.Equal("Completed", (await host.RunStepsAsync(Customers, Orders, Redirects)).GetProperty("status").GetString());
 
-        var undo = await StartAndWaitAsync(host, "UndoAll", new() { ["hardDelete"] = "true" });
+        var dashboard = await host.Browser().GetStringAsync(Run + "Index");
+        var undo = await StartAndWaitAsync(host, "UndoAll", new([HardDeleteTicked(dashboard)]));
 
         Assert.Equal("Completed", undo.GetProperty("status").GetString());
         Assert.Equal(0, Step(undo).GetProperty("failed").GetInt32());
@@ -167,8 +185,47 @@ public class UndoClearTests
         Assert.Equal(["Imported content", "Sales", "Content", "Catalog", "Customers", "Migration records"],
             logs.Where(line => line.Contains(": ")).Select(line => line[..line.IndexOf(':')]).Distinct());
         Assert.Contains("Clear remaining object count is 16.", logs);
+        Assert.Equal(16, Step(clear).GetProperty("expected").GetInt32());
         Assert.Contains("Sales: Orders deleted=4.", logs);
         Assert.Contains("Catalog: Imported customer addresses deleted=2, Products deleted=6, Categories deleted=2.", logs);
         Assert.Contains("Customers: customer=4.", logs);
+    }
+
+    [Fact]
+    public async Task HardUndoFromTheRunPageDeletesTheRunsRows()
+    {
+        using var host = new HostFactory();
+        await host.ConfigureAsync();
+        var run = await host.RunStepsAsync(Categories, Products);
+        var page = await host.Browser().GetStringAsync(Run + "View/" + run.GetProperty("id").GetInt32());
+        var undoUrl = Regex.Match(page, "data-action=\"Undo\" data-url=\"([^\"]+)\"").Groups[1].Value;
+
+        var undo = await StartAndWaitAsync(host, undoUrl[Run.Length..], new([new("id", run.GetProperty("id").GetInt32().ToString()), HardDeleteTicked(page)]));
+
+        Assert.Equal("Completed", undo.GetProperty("status").GetString());
+        foreach (var table in new[] { "Product", "Category", "ProductCategory", "Picture", "SquarespaceMigrationMap" })
+            Assert.True(Rows(host, $"select Id from {table}").Count == 0, table);
+    }
+
+    [Fact]
+    public async Task ImportAfterClearStoreGetsTheSameSlugs()
+    {
+        using var host = new HostFactory();
+        var browser = host.Browser();
+        await host.ConfigureAsync();
+        Assert.Contains("The file has been uploaded.", await HostFactory.UploadAsync(browser, "UploadSiteExport", "siteExportFile", "site.xml", SiteExport));
+        const string migratedSlugs = "select u.EntityName, u.Slug from UrlRecord u where exists (select 1 from SquarespaceMigrationMap m " +
+            "where m.NopEntityName = u.EntityName and m.NopEntityId = u.EntityId) order by u.EntityName, u.Slug";
+        Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products, Pages, Posts)).GetProperty("status").GetString());
+        var first = Rows(host, migratedSlugs);
+        Assert.Contains("BlogPost spring-kiln-opening", first);
+        Assert.Contains("Product stoneware-mug", first);
+
+        await HostFactory.PostFormAsync(browser, Run + "ClearStore", []);
+        Assert.Equal("Completed", (await HostFactory.WaitForRunAsync(browser, LastRunId(host))).GetProperty("status").GetString());
+        Assert.Empty(Rows(host, "select EntityName, Slug from UrlRecord where EntityName in ('Product', 'Category', 'Topic', 'BlogPost')"));
+
+        Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products, Pages, Posts)).GetProperty("status").GetString());
+        Assert.Equal(first, Rows(host, migratedSlugs));
     }
 }

@@ -46,6 +46,9 @@ public record DashboardModel : BaseNopModel
     [UIHint("DateNullable")]
     public DateTime? OrdersToDate { get; set; }
 
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Run.HardDelete")]
+    public bool HardDelete { get; set; }
+
     // latest run
     public int LatestRunId { get; set; }
     public bool OtherRunExecuting { get; set; }

@@ -1,4 +1,5 @@
 using Nop.Web.Framework.Models;
+using Nop.Web.Framework.Mvc.ModelBinding;
 
 namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Areas.Admin.Models;
 
@@ -39,6 +40,9 @@ public record RunProgressModel : BaseNopEntityModel
     public bool CanCancel { get; set; }
     public bool CanUndo { get; set; }
     public bool CanDelete { get; set; }
+
+    [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Run.HardDelete")]
+    public bool HardDelete { get; set; }
 
     public string SummaryJson { get; set; }
     public int StagingRows { get; set; }

@@ -338,10 +338,12 @@ public class OrderMigrator : EntityMigratorBase
     {
         return ExecuteStepAsync(context, async step =>
         {
-            step.Extracted = await ExtractOrdersAsync(context);
+            var orders = step.Extracted = await ExtractOrdersAsync(context);
 
             if (context.Settings.ImportTransactions)
                 await ExtractTransactionsAsync(context);
+
+            step.Extracted = orders;
         });
     }
 

@@ -103,6 +103,7 @@ public class ContentImageService
         foreach (var image in resolved)
         {
             var source = image.uri.ToString();
+            var key = image.uri.GetLeftPart(UriPartial.Path);
             if (SquarespaceMigrationDefaults.NonImageAssetExtensions.Contains(Path.GetExtension(image.uri.AbsolutePath)))
                 continue;
 
@@ -110,7 +111,7 @@ public class ContentImageService
                 continue;
 
             // an already-mapped URL reuses its picture without downloading it again
-            var existing = await _mapService.GetAsync(context.StoreId, SquarespaceKey.ForContentImage(source));
+            var existing = await _mapService.GetAsync(context.StoreId, SquarespaceKey.ForContentImage(key));
             if (existing is not null)
             {
                 var mapped = await _pictureService.GetPictureByIdAsync(existing.NopEntityId);
@@ -121,10 +122,10 @@ public class ContentImageService
                 }
             }
 
-            pending.Add((image.url, source, source));
+            pending.Add((image.url, source, key));
         }
 
-        // De-dup by the URL each one resolves to: a page often references the same asset once per responsive
+        // De-dup by the URL path each one resolves to: a page often references the same asset once per responsive
         // size/format, but it's one media picture — download and register it once. Each img keeps its own src.
         var downloadable = pending
             .GroupBy(item => item.key)

@@ -4,9 +4,11 @@ using System.Text.Json;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Menus;
 using Nop.Data;
 using Nop.Services.Catalog;
+using Nop.Services.Configuration;
 using Nop.Services.Seo;
 using Xunit;
 
@@ -232,6 +234,17 @@ public class CatalogTests : IDisposable
             return 0;
         });
         EditData("store_pages.json", text => text.Replace("\"urlSlug\": \"gifts\", \"isEnabled\": true", "\"urlSlug\": \"gifts\", \"isEnabled\": false"));
+        // the store measures in meters, a keyword with no factor of its own; the mug is measured in meters ("m")
+        host.Query("update MeasureDimension set Ratio = 39.3700787 where SystemKeyword = 'inches'");
+        await host.WithScopeAsync(async sp =>
+        {
+            var settingService = sp.GetRequiredService<ISettingService>();
+            var measureSettings = await settingService.LoadSettingAsync<MeasureSettings>();
+            measureSettings.BaseDimensionId = Convert.ToInt32(host.Query("select Id from MeasureDimension where SystemKeyword = 'meters'").Single()[0]);
+            await settingService.SaveSettingAsync(measureSettings);
+            return 0;
+        });
+        EditData("products.json", text => text.Replace("\"unit\": \"INCH\", \"length\": 5", "\"unit\": \"m\", \"length\": 5"));
 
         var status = await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products);
 
@@ -242,5 +255,7 @@ public class CatalogTests : IDisposable
             select p.Id, p.Name, p.Published, m.CreatedByPlugin from Product p join SquarespaceMigrationMap m on m.NopEntityId = p.Id
             and m.SourceKey like 'product:%' order by p.Id
             """));
+        Assert.Equal(["5|4|4.5"], Rows(host, "select Length, Width, Height from Product where Name = 'Stoneware Mug'"));
+        Assert.Empty(host.Query("select Id from SquarespaceMigrationLog where Message like 'Could not convert a Squarespace dimension unit%'"));
     }
 }

@@ -25,7 +25,7 @@ public class ContentTests
             <wp:post_type>page</wp:post_type>
             <wp:post_name>about-us</wp:post_name>
             <wp:post_status>publish</wp:post_status>
-            <content:encoded><![CDATA[<style type="text/css">.sqs-block-html { color: red; }</style><h2>Our studio</h2><p onclick="steal()">{{about}}</p><script>track()</script><img src="{{ApiStandIn.Url}}images/mug.png" alt="Mug"><img src="https://cdn.elsewhere.example/badge.png">]]></content:encoded>
+            <content:encoded><![CDATA[<style type="text/css">.sqs-block-html { color: red; }</style><h2>Our studio</h2><div class="sqs-block html-block sqs-block-________"><p>Open<br>daily</p></div><p onclick="steal()">{{about}}</p><script>track()</script><img src="{{ApiStandIn.Url}}images/mug.png" alt="Mug"><picture><source srcset="{{ApiStandIn.Url}}images/mug.png?format=original"></picture><img src="https://cdn.elsewhere.example/badge.png">]]></content:encoded>
           </item>
           <item>
             <title>Shipping</title>
@@ -127,6 +127,8 @@ public class ContentTests
         Assert.Equal("About us", about[1]);
         var body = (string)about[2];
         Assert.DoesNotContain("sqs-block-html", body);
+        Assert.Contains("<h2>Our studio</h2><p>Open<br>daily</p><p", body);
+        Assert.Contains($"<source src=\"{ApiStandIn.Url}images/mug.png?format=original\" srcset=\"{ApiStandIn.Url}images/mug.png?format=original\">", body);
         Assert.Contains("<script>track()</script>", body);
         Assert.Contains($"<img src=\"{ApiStandIn.Url}images/mug.png\"", body);
         Assert.Equal(1L, about[3]);
@@ -194,9 +196,11 @@ public class ContentTests
 
         var picture = host.Query("select Id, MimeType, SeoFilename from Picture").Single();
         Assert.Equal(new object[] { "image/png", "mug" }, picture[1..]);
-        var stored = $"<img src=\"http://localhost/images/thumbs/{Convert.ToInt32(picture[0]):0000000}_mug_2048.png\"";
+        var url = $"http://localhost/images/thumbs/{Convert.ToInt32(picture[0]):0000000}_mug_2048.png";
+        var stored = $"<img src=\"{url}\"";
         var about = (string)Topic(host, "SquarespaceMigrationToolkit:about-us")[2];
         Assert.Contains(stored + " alt=\"Mug\"", about);
+        Assert.Contains($"<source src=\"{url}\" srcset=\"{url}\">", about);
         Assert.Contains("<img src=\"https://cdn.elsewhere.example/badge.png\">", about);
         Assert.DoesNotContain("onclick", about);
         Assert.DoesNotContain("<script", about);

@@ -38,10 +38,10 @@ public class DimensionHelper
             return fromKeyword;
         }
 
-        //last resort: the "inch" dimension's own ratio
-        var inch = await _measureService.GetMeasureDimensionBySystemKeywordAsync("inch");
+        //last resort: the "inches" dimension's own ratio (inches per base unit)
+        var inch = await _measureService.GetMeasureDimensionBySystemKeywordAsync("inches");
         if (inch is not null && inch.Ratio > 0)
-            _metersPerBaseUnit = inch.Ratio;
+            _metersPerBaseUnit = inch.Ratio * 0.0254m;
 
         return _metersPerBaseUnit;
     }
@@ -75,7 +75,6 @@ public class DimensionHelper
         ["cm"] = 0.01m,
         ["c"] = 0.01m,
         ["mm"] = 0.001m,
-        ["m"] = 0.001m,
         ["in"] = 0.0254m,
         ["inch"] = 0.0254m,
         ["i"] = 0.0254m,

@@ -52,8 +52,8 @@ static readonly string[] _blockVocabulary =
 
 /// <summary>
 /// Unwraps Squarespace content blocks: the tags of an element whose classes are
-/// all Squarespace block classes are dropped, its content is kept. An image
-/// without a src gets one from its source attribute.
+/// all Squarespace block classes are dropped, its content is kept. A source
+/// element without a src gets one from its image url.
 /// </summary>
 public static string UnwrapSquarespaceBlocks(string html)
 {
@@ -76,7 +76,7 @@ var quote = source.Success ? source.Groups["q"].Value : null;
 if (!source.Success)
 return tagValue;
 
-return tagValue.Insert("<img".Length, " src=" + quote + source.Groups["url"].Value + quote);
+return tagValue.Insert("<source".Length, " src=" + quote + source.Groups["url"].Value + quote);
 });
 
 var sb = new StringBuilder(html.Length);
@@ -107,6 +107,7 @@ var isBlock = classes.Any(name => name.StartsWith("sqs-block-________", StringCo
         || name.StartsWith("ypcf_amarkup", StringComparison.OrdinalIgnoreCase)
         || name is "sqs-block-________" or "sqs-card-product" or "sqs-card-product-compact");
 
+if (!HtmlSanitizer.VoidTags.Contains(m.Groups["name"].Value.ToLowerInvariant()))
 dropping.Push(isBlock);
 if (!isBlock)
 sb.Append(m.Value);
@@ -200,7 +201,7 @@ return WebUtility.HtmlEncode(text ?? string.Empty);
 
 static readonly Regex _htmlElementTagRegex = new(@"<[a-zA-Z][^<>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 static readonly Regex _imgSrcRegex = new(@"\bsrc\s*=\s*""(?<url>[^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-static readonly Regex _imgSourceRegex = new(@"<source\b[^<>]*""(?<url>[^""\s]+(?:\?format=original|\?scale-mode=fill))"">", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+static readonly Regex _imgSourceRegex = new(@"<source\b[^<>]*(?<q>"")(?<url>[^""\s]+(?:\?format=original|\?scale-mode=fill))"">", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 /// <summary>
 /// Image urls referenced by an html, duplicates and data uris removed
@@ -252,14 +253,15 @@ return tagValue;
 
 var encoded = WebUtility.HtmlEncode(replacement);
 
-//the source attribute is dropped, the new url goes into src
-tagValue = _imgSourceRegex.Replace(tagValue, string.Empty);
+//the source url gives way to the new url, which goes into src too
+if (source.Success)
+tagValue = tagValue.Remove(source.Groups["url"].Index, source.Groups["url"].Length).Insert(source.Groups["url"].Index, encoded);
 
 src = _imgSrcRegex.Match(tagValue);
 
 var result = src.Success
     ? tagValue.Remove(src.Index, src.Length).Insert(src.Index, "src=\"" + encoded + "\"")
-    : tagValue.Insert("<img".Length, " src=\"" + encoded + "\"");
+    : tagValue.Insert("<source".Length, " src=\"" + encoded + "\"");
 
 return _elementEventRegex.Replace(result, string.Empty);
 });

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Helpers;
 
 public static class HtmlSanitizer
 {
-    private static readonly HashSet<string> VoidTags = new(StringComparer.Ordinal)
+    internal static readonly HashSet<string> VoidTags = new(StringComparer.Ordinal)
     {
         "area", "base", "br", "col", "embed", "hr", "img", "input",
         "link", "meta", "param", "source", "track", "wbr",
@@ -139,7 +139,8 @@ public static class HtmlSanitizer
         if (UrlAttributeNames.Contains(name))
         {
             var value = FoldUrlSignificantCharacters(attribute.Value);
-            return value.Contains("url(", StringComparison.Ordinal)
+            return IsDangerousUri(value)
+                || value.Contains("url(", StringComparison.Ordinal)
                 || value.Contains("image-set(", StringComparison.Ordinal);
         }
 

@@ -117,10 +117,11 @@ public class OrderTests
         Assert.Equal(5L, Scalar(host, "select count(*) from OrderItem"));
     }
 
-    /// <summary>The sample's two discounts plus one limited to products, one expired and one of free shipping.</summary>
+    /// <summary>The sample's two discounts (one limited to 100 uses) plus one limited to products, one expired and one of free shipping.</summary>
     private static IDisposable MoreDiscounts() => EditData("discounts", discounts =>
     {
         var list = discounts.AsArray();
+        Item(list, "disc-ten-off")["overallRedemptionLimit"] = 100;
         list.Add(new JsonObject
         {
             ["id"] = "disc-mugs", ["name"] = "Mug lovers", ["code"] = "MUGS20", ["type"] = "CODE", ["trigger"] = "CODE_REQUIRED",
@@ -152,8 +153,8 @@ public class OrderTests
 
         Assert.Equal("Completed 3/2/0", Counts(Step(status, Discounts)));
         Assert.Equal(["Summer sale (SUMMER10) 20 1 SUMMER10 1 10 0 2025-06-01 00:00:00.000  0 0 1",
-                "$10 off every order 20 0  0 0 10 2025-07-01 00:00:00.000  0 0 1",
-                "Mug lovers (MUGS20) 2 1 MUGS20 1 20 0 2025-06-01 00:00:00.000 2099-01-01 00:00:00.000 15 5 1"],
+                "$10 off every order 20 0  0 0 10 2025-07-01 00:00:00.000  15 100 1",
+                "Mug lovers (MUGS20) 2 1 MUGS20 1 20 0 2025-06-01 00:00:00.000 2099-01-01 00:00:00.000 25 1 1"],
             host.Query("select Name, DiscountTypeId, RequiresCouponCode, coalesce(CouponCode, ''), UsePercentage, DiscountPercentage, DiscountAmount, " +
                 "StartDateUtc, coalesce(EndDateUtc, ''), DiscountLimitationId, LimitationTimes, IsActive from Discount order by Id")
                 .Select(row => string.Join(" ", row)));

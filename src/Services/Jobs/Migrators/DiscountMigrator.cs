@@ -233,7 +233,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 
             int? overallLimit = SquarespaceJson.Int(json, "overallRedemptionLimit") ?? SquarespaceJson.Int(json, "usageLimit");
 
-            if (SquarespaceJson.Bool(json, "singleUsePerCustomer") && (overallLimit ?? 0) > 0)
+            if (!SquarespaceJson.Bool(json, "singleUsePerCustomer") && (overallLimit ?? 0) > 0)
             {
                 discount.DiscountLimitation = DiscountLimitationType.NTimesOnly;
                 discount.LimitationTimes = overallLimit.Value;

@@ -232,6 +232,7 @@ public class CatalogTests : IDisposable
             return 0;
         });
         EditData("store_pages.json", text => text.Replace("\"urlSlug\": \"gifts\", \"isEnabled\": true", "\"urlSlug\": \"gifts\", \"isEnabled\": false"));
+        EditData("products.json", text => text.Replace("\"sku\": \"GIFT-50\",", "\"sku\": \"GIFT-50\", \"compareAtPrice\": \"60.00\","));
 
         var status = await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products);
 
@@ -242,5 +243,7 @@ public class CatalogTests : IDisposable
             select p.Id, p.Name, p.Published, m.CreatedByPlugin from Product p join SquarespaceMigrationMap m on m.NopEntityId = p.Id
             and m.SourceKey like 'product:%' order by p.Id
             """));
+        // a compare-at price is no barcode
+        Assert.Equal([""], Rows(host, "select Gtin from Product where Sku = 'GIFT-50'"));
     }
 }

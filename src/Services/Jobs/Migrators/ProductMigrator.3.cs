@@ -120,7 +120,7 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             product.Sku = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(firstVariant.Str("sku")), 400);
             product.Gtin = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(
-                firstVariant.StrAny(["upc", "gtin", "compareAtPrice"])), 400);
+                firstVariant.StrAny(["upc", "gtin"])), 400);
             product.ManufacturerPartNumber = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(firstVariant.Str("mpn")), 400);
 
             var limitedStock = HasStock(firstVariant) && !firstVariant.Bool("stock.unlimited") && !product.IsGiftCard;

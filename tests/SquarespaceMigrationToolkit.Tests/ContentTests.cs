@@ -141,6 +141,12 @@ public class ContentTests
         Assert.Equal((0, 1, 2, 0), Counts(again, "Pages"));
         Assert.Contains("We throw pots daily.", (string)Topic(host, "SquarespaceMigrationToolkit:about-us")[2]);
         Assert.Equal(4L, host.Query("select count(*) from Topic").Single()[0]);
+
+        // a page titled as another one stays its own topic
+        await UploadAsync(browser, Wxr(about: "We throw pots daily.").Replace("<title>Secret sale</title>", "<title>About us</title>"));
+        await host.RunStepsAsync(MigrationStepType.Pages);
+        Assert.Equal(new object[] { "About us", "<p>Soon.</p>" }, Topic(host, "SquarespaceMigrationToolkit:secret-sale")[1..3]);
+        Assert.Contains("We throw pots daily.", (string)Topic(host, "SquarespaceMigrationToolkit:about-us")[2]);
     }
 
     [Fact]

@@ -219,7 +219,7 @@ public class PageMigrator : TopicMigratorBase
 
             return
             [
-                NewRow(context, SquarespaceEntityType.Page, SquarespaceKey.For("page", title), null, position, item.ToJsonString()),
+                NewRow(context, SquarespaceEntityType.Page, SquarespaceKey.For("page", item["id"]?.GetValue<string>() ?? title), null, position, item.ToJsonString()),
             ];
         });
 

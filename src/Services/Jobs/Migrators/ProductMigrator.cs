@@ -253,7 +253,7 @@ public partial class ProductMigrator : EntityMigratorBase
             return type == SquarespaceTypes.PhysicalProduct ? SquarespaceTypes.PhysicalProduct : type;
         }
 
-        return SquarespaceJson.TryGet(json, SquarespaceFields.Product.Shippable, out _)
+        return SquarespaceJson.Bool(json, SquarespaceFields.Product.Shippable)
             ? SquarespaceTypes.PhysicalProduct
             : SquarespaceTypes.ServiceProduct;
     }

@@ -86,6 +86,7 @@ public class PasswordRecoveryService
                 catch (Exception ex)
                 {
                     await _logger.ErrorAsync($"{SquarespaceMigrationDefaults.SystemName}: failed to send password recovery email for customer {customer!.Id}: {ex.Message}", ex, customer);
+                    continue;
                 }
             }
 

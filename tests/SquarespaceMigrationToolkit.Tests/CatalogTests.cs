@@ -245,6 +245,7 @@ public class CatalogTests : IDisposable
             return 0;
         });
         EditData("products.json", text => text.Replace("\"unit\": \"INCH\", \"length\": 5", "\"unit\": \"m\", \"length\": 5"));
+        EditData("products.json", text => text.Replace("\"sku\": \"GIFT-50\",", "\"sku\": \"GIFT-50\", \"compareAtPrice\": \"60.00\","));
 
         var status = await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products);
 
@@ -257,5 +258,7 @@ public class CatalogTests : IDisposable
             """));
         Assert.Equal(["5|4|4.5"], Rows(host, "select Length, Width, Height from Product where Name = 'Stoneware Mug'"));
         Assert.Empty(host.Query("select Id from SquarespaceMigrationLog where Message like 'Could not convert a Squarespace dimension unit%'"));
+        // a compare-at price is no barcode
+        Assert.Equal([""], Rows(host, "select Gtin from Product where Sku = 'GIFT-50'"));
     }
 }

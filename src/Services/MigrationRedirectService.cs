@@ -487,7 +487,7 @@ public class MigrationRedirectService
         // With category-prefixed product URLs, a two-segment path ending in such a
         // URL record is nopCommerce's own.
         if (segments.Length == 2 && _catalogSettings.ProductUrlStructureTypeId != (int)ProductUrlStructureType.Product
-                && string.Equals((await _urlRecordService.GetBySlugAsync(segments[1]))?.EntityName, nameof(Category), StringComparison.InvariantCultureIgnoreCase))
+                && string.Equals((await _urlRecordService.GetBySlugAsync(segments[1]))?.EntityName, nameof(Product), StringComparison.InvariantCultureIgnoreCase))
         {
             return null;
         }

@@ -8,6 +8,7 @@ using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Services.Catalog;
+using Nop.Services.Configuration;
 using Nop.Services.Seo;
 using Xunit;
 
@@ -94,6 +95,17 @@ public class RedirectTests
         {
             var imported = await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products, MigrationStepType.Pages, MigrationStepType.Posts);
             Assert.Equal("Completed", imported.GetProperty("status").GetString());
+
+            // with category-prefixed product URLs the store's own /{category}/{product} page is no old path
+            Task UrlStructureAsync(ProductUrlStructureType type) => host.WithScopeAsync(async sp =>
+            {
+                await sp.GetRequiredService<ISettingService>().SetSettingAsync("catalogsettings.producturlstructuretypeid", (int)type);
+                return 0;
+            });
+            await UrlStructureAsync(ProductUrlStructureType.CategoryProduct);
+            Assert.False((await PostJsonAsync(browser, "Test", new() { ["testPath"] = "/mugs/stoneware-mug" })).GetProperty("found").GetBoolean());
+            await UrlStructureAsync(ProductUrlStructureType.Product);
+
             await RenameAsync(host, "mugs", "mug-shop");
             await RenameAsync(host, "about-us", "about");
 

@@ -411,7 +411,7 @@ public class MigrationUndoService
 
     protected async Task<UndoAction> UndoCommentAsync(MigrationMap map)
     {
-        var comment = await _blogService.GetBlogCommentByIdAsync(map.NopEntityId);
+        var comment = map.CreatedByPlugin ? await _blogService.GetBlogCommentByIdAsync(map.NopEntityId) : null;
 
         if (comment == null)
             return UndoAction.Unlinked;

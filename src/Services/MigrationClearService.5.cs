@@ -26,7 +26,8 @@ public partial class MigrationClearService
         };
 
         var pageTopics = (await _dataProvider.GetTable<Topic>()
-                .Where(t => t.SystemName.StartsWith(SquarespaceMigrationDefaults.PageTopicSystemNamePrefix))
+                .Where(t => t.SystemName.StartsWith(SquarespaceMigrationDefaults.PageTopicSystemNamePrefix) ||
+                            policyNames.Any(name => t.SystemName.StartsWith(name)))
                 .OrderBy(t => t.Id)
                 .ToListAsync())
             .Where(topic =>

@@ -106,6 +106,7 @@ public class MapLogTests
             await maps.SaveAsync(1, SquarespaceEntityType.Product, "product:AbC", "Product", 12, run.Id, true, "Blue-Shirt", extraJson: "{\"a\":\"b\"}");
             await maps.SaveAsync(1, SquarespaceEntityType.Page, "page:x9", "Topic", 5, run.Id, true, sourcePath: "=cmd|'/c calc'!A1");
             await maps.SaveAsync(1, SquarespaceEntityType.Discount, "discount:d12", "Discount", 40, run.Id, true);
+            await maps.SaveAsync(1, SquarespaceEntityType.Order, "order:o7", "Order", 21, run.Id, true);
         });
 
         async Task<List<string>> SearchAsync(string text) =>
@@ -115,6 +116,7 @@ public class MapLogTests
         Assert.Equal(["product:AbC"], await SearchAsync("BLUE-shirt"));
         Assert.Equal(["page:x9"], await SearchAsync("calc"));
         Assert.Equal(["/Admin/Topic/Edit/5"], Column(await ListAsync(browser, Map + "MapList", new() { ["SearchText"] = "x9" }), "nopEditUrl"));
+        Assert.Equal(["/Admin/Order/Edit/21"], Column(await ListAsync(browser, Map + "MapList", new() { ["SearchText"] = "o7" }), "nopEditUrl"));
         Assert.Equal(JsonValueKind.Null, (await ListAsync(browser, Map + "MapList", new() { ["SearchText"] = "d12" }))[0].GetProperty("nopEditUrl").ValueKind);
 
         var csv = Encoding.UTF8.GetString(await (await HostFactory.PostFormAsync(browser, Map + "Export", [])).Content.ReadAsByteArrayAsync());

@@ -88,7 +88,7 @@ public class RedirectTests
         await host.ConfigureAsync(settings =>
         {
             settings.MaterializeProductRedirects = true;
-            settings.UrlMappingsText = "/old-mugs -> /mugs-new 302\n/journal/*/* /news/*/*\n/press https://press.example/kit\nnot a mapping line\n";
+            settings.UrlMappingsText = "/old-mugs -> /mugs-new 302\n/journal/*/* /news/*/*\n/press https://press.example/kit\nnot a mapping line\n/gallery/photo-* /news/*\n";
         });
         await UploadSiteExportAsync(browser);
         try
@@ -132,6 +132,7 @@ public class RedirectTests
         var wildcard = await browser.GetAsync("/journal/2024/first-glaze");
         Assert.Equal(HttpStatusCode.MovedPermanently, wildcard.StatusCode);
         Assert.Equal("/news/2024/first-glaze", wildcard.Headers.Location!.OriginalString);
+        Assert.Equal("/news/7", (await browser.GetAsync("/gallery/photo-7")).Headers.Location!.OriginalString);
         var mapped = await browser.GetAsync("/old-mugs");
         Assert.Equal(HttpStatusCode.Redirect, mapped.StatusCode);
         Assert.Equal("/mugs-new", mapped.Headers.Location!.OriginalString);

@@ -131,7 +131,7 @@ public class UndoClearTests
     public async Task UndoAllWithHardDeleteDeletesWhatEveryImportRunMade()
     {
         using var host = new HostFactory();
-        await host.ConfigureAsync();
+        await host.ConfigureAsync(s => s.PasswordMode = PasswordMode.RandomPasswordAndQueuePasswordRecovery);
         await MakeAdminRecordsAsync(host);
         Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products)).GetProperty("status").GetString());
         Assert.Equal("Completed", (await host.RunStepsAsync(Customers, Orders, Redirects)).GetProperty("status").GetString());
@@ -142,10 +142,10 @@ public class UndoClearTests
         Assert.Equal("Completed", undo.GetProperty("status").GetString());
         Assert.Equal(0, Step(undo).GetProperty("failed").GetInt32());
 
-        // the rows of both runs are deleted with their items, shipments, addresses, pictures and links:
+        // the rows of both runs are deleted with their items, shipments, addresses, pictures, attributes and links:
         // the orders go first, so their products are in no order any more and are deleted too
         foreach (var table in new[] { "Category", "\"Order\"", "OrderItem", "OrderNote", "Shipment", "ShipmentItem", "Address", "CustomerAddressMapping",
-                     "Picture", "ProductPicture", "ProductCategory", "NewsLetterSubscription", "SquarespaceMigrationMap" })
+                     "Picture", "ProductPicture", "ProductCategory", "NewsLetterSubscription", "GenericAttribute", "SquarespaceMigrationMap" })
             Assert.True(Rows(host, $"select Id from {table}").Count == 0, table);
 
         // what the admin made stays

@@ -4,6 +4,8 @@ using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Menus;
+using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Customers;
 using Xunit;
@@ -160,6 +162,12 @@ public class UndoClearTests
         using var host = new HostFactory();
         await host.ConfigureAsync();
         await MakeAdminRecordsAsync(host);
+        await host.WithScopeAsync(async sp =>
+        {
+            await sp.GetRequiredService<IRepository<Menu>>().InsertAsync(new Menu { Name = "Categories", MenuType = MenuType.Main, DisplayAllCategories = true });
+            await sp.GetRequiredService<IRepository<Menu>>().InsertAsync(new Menu { Name = "Main menu", MenuType = MenuType.Main, Published = true });
+            return 0;
+        });
         Assert.Equal("Completed", (await host.RunStepsAsync(Categories, Products, Customers, Orders)).GetProperty("status").GetString());
 
         var browser = host.Browser();
@@ -174,6 +182,8 @@ public class UndoClearTests
                      "NewsLetterSubscription", "CustomerAddressMapping" })
             Assert.True(Rows(host, $"select Id from {table}").Count == 0, table);
         Assert.Equal(["admin@yourstore.com"], Rows(host, "select Email from Customer"));
+        // the store's own menus are back as they were
+        Assert.Equal(["Categories 0 0", "Main menu 1 0"], Rows(host, "select Name, Published, Deleted from Menu order by Id"));
 
         // the plug-in's migration records are gone, but for the clear run's own
         Assert.Empty(Rows(host, "select Id from SquarespaceMigrationMap union all select Id from SquarespaceMigrationStaging"));

@@ -53,7 +53,7 @@ public partial class MigrationClearService
 
         await TryAsync(context, nameof(Customer), () => ClearVendorAsync());
 
-        string customerGroup = "migration";
+        string customerGroup = nameof(Customer);
         string postCountKey = NopCustomerDefaults.ForumPostCountAttribute;
         await DeleteWhereAsync<GenericAttribute>(context, nameof(GenericAttribute),
             ga => ga.KeyGroup == customerGroup && ga.Key == postCountKey, null, null);

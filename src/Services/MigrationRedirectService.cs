@@ -309,7 +309,7 @@ public class MigrationRedirectService
         if (NopRoutePrefixes.Contains(segments[0]))
             return true;
 
-        if (segments.Length >= 2 && NopRoutePaths.Contains("/" + segments[0] + "/" + segments[1]))
+        if (segments.Length >= 3 && NopRoutePaths.Contains("/" + segments[0] + "/" + segments[1] + "/" + segments[2]))
             return true;
 
         if (segments.Length == 1)

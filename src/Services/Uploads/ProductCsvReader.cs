@@ -241,7 +241,7 @@ public class ProductCsvReader
                     }
                     else
                     {
-                        catalog.Warnings.Add($"Record {recordIndex + 1}: product details could not be determined.");
+                        catalog.Warnings.Add($"Record {recordIndex - 1}: product details could not be determined.");
                         continue;
                     }
                 }

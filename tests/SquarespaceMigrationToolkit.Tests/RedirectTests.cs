@@ -8,6 +8,7 @@ using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Services.Catalog;
+using Nop.Services.Configuration;
 using Nop.Services.Seo;
 using Xunit;
 
@@ -87,13 +88,24 @@ public class RedirectTests
         await host.ConfigureAsync(settings =>
         {
             settings.MaterializeProductRedirects = true;
-            settings.UrlMappingsText = "/old-mugs -> /mugs-new 302\n/journal/*/* /news/*/*\n/press https://press.example/kit\nnot a mapping line\n";
+            settings.UrlMappingsText = "/old-mugs -> /mugs-new 302\n/journal/*/* /news/*/*\n/press https://press.example/kit\nnot a mapping line\n/gallery/photo-* /news/*\n";
         });
         await UploadSiteExportAsync(browser);
         try
         {
             var imported = await host.RunStepsAsync(MigrationStepType.Categories, MigrationStepType.Products, MigrationStepType.Pages, MigrationStepType.Posts);
             Assert.Equal("Completed", imported.GetProperty("status").GetString());
+
+            // with category-prefixed product URLs the store's own /{category}/{product} page is no old path
+            Task UrlStructureAsync(ProductUrlStructureType type) => host.WithScopeAsync(async sp =>
+            {
+                await sp.GetRequiredService<ISettingService>().SetSettingAsync("catalogsettings.producturlstructuretypeid", (int)type);
+                return 0;
+            });
+            await UrlStructureAsync(ProductUrlStructureType.CategoryProduct);
+            Assert.False((await PostJsonAsync(browser, "Test", new() { ["testPath"] = "/mugs/stoneware-mug" })).GetProperty("found").GetBoolean());
+            await UrlStructureAsync(ProductUrlStructureType.Product);
+
             await RenameAsync(host, "mugs", "mug-shop");
             await RenameAsync(host, "about-us", "about");
 
@@ -120,6 +132,7 @@ public class RedirectTests
         var wildcard = await browser.GetAsync("/journal/2024/first-glaze");
         Assert.Equal(HttpStatusCode.MovedPermanently, wildcard.StatusCode);
         Assert.Equal("/news/2024/first-glaze", wildcard.Headers.Location!.OriginalString);
+        Assert.Equal("/news/7", (await browser.GetAsync("/gallery/photo-7")).Headers.Location!.OriginalString);
         var mapped = await browser.GetAsync("/old-mugs");
         Assert.Equal(HttpStatusCode.Redirect, mapped.StatusCode);
         Assert.Equal("/mugs-new", mapped.Headers.Location!.OriginalString);

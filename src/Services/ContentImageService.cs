@@ -107,7 +107,7 @@ public class ContentImageService
             if (SquarespaceMigrationDefaults.NonImageAssetExtensions.Contains(Path.GetExtension(image.uri.AbsolutePath)))
                 continue;
 
-            if (skipped is { Count: > 0 } && skipped.Contains(image.uri.GetLeftPart(UriPartial.Path)))
+            if (skipped is { Count: > 0 } && skipped.Contains(key))
                 continue;
 
             // an already-mapped URL reuses its picture without downloading it again
@@ -157,7 +157,7 @@ public class ContentImageService
             var rep = group.Key;
             if (data == null)
             {
-                skipped.Add(new Uri(rep).GetLeftPart(UriPartial.Path));
+                skipped.Add(rep);
                 await _logService.LogAsync(settings, context.Run.Id, context.Step?.StepType, MigrationLogLevel.Warning, $"{name}: skipped unsuitable image from \"{rep}\": {error}",
                     null, SquarespaceEntityType.ContentImage, rep);
                 continue;

@@ -20,14 +20,14 @@ public partial class MigrationClearService
         await DeleteWhereAsync<MigrationRedirect>(context, "redirects", null, null, null);
         await _redirectService.ClearCacheAsync();
 
-        var typeIds = new[] { 17, 23 };
+        var typeIds = new[] { (int)SquarespaceEntityType.Page, (int)SquarespaceEntityType.NopMenu };
 
         var maps = await _dataProvider.GetTable<MigrationMap>()
             .Where(map => typeIds.Contains(map.EntityTypeId))
             .OrderBy(map => map.Id)
             .ToListAsync();
 
-        foreach (var map in maps.Where(map => map.EntityTypeId == 17))
+        foreach (var map in maps.Where(map => map.EntityTypeId == (int)SquarespaceEntityType.Page))
         {
             await CheckRequestsAsync(context);
             await TryAsync(context, $"URL record {map.NopEntityId}", async () =>
@@ -39,7 +39,7 @@ public partial class MigrationClearService
 
         await TryAsync(context, "static URL records", async () => await WipeTargetStoreAsync<Nop.Core.Domain.Catalog.Product>(context));
 
-        foreach (var map in maps.Where(map => map.EntityTypeId == 23)
+        foreach (var map in maps.Where(map => map.EntityTypeId == (int)SquarespaceEntityType.NopMenu)
             .OrderBy(map => map.NopEntityName == nameof(MenuItem) ? 1 : 0))
         {
             await CheckRequestsAsync(context);

@@ -14,9 +14,9 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
     {
         #region Utilities
 
-        private static bool IsCategoryMap(MigrationMap map) => map.EntityTypeId == 17;
+        private static bool IsCategoryMap(MigrationMap map) => map.EntityTypeId == (int)SquarespaceEntityType.Page;
 
-        private static bool IsProductMap(MigrationMap map) => map.EntityTypeId == 23;
+        private static bool IsProductMap(MigrationMap map) => map.EntityTypeId == (int)SquarespaceEntityType.NopMenu;
 
         private static int CountCheckoutAttributeMap(MigrationMap map)
             => map.NopEntityName == "CheckoutAttribute" ? 1 : 0;

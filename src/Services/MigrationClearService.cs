@@ -109,7 +109,7 @@ public partial class MigrationClearService
         context.Run.CancelRequested = cancelRequested;
         context.Run.PauseRequested = pauseRequested;
         context.Run.HeartbeatUtc = DateTime.UtcNow;
-        context.Run.CurrentStepTypeId = 91;
+        context.Run.CurrentStepTypeId = (int)MigrationStepType.Clear;
         context.LastHeartbeatUtc = DateTime.UtcNow;
         await _runService.UpdateRunAsync(context.Run);
     }

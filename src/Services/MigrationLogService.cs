@@ -51,7 +51,7 @@ public class MigrationLogService
                 StepTypeId = (int?)stepType ?? 0,
                 LogLevel = logLevel,
                 EntityTypeId = (int?)entityType ?? 0,
-                SourceKey = CommonHelper.EnsureMaximumLength(gid, 255),
+                SourceKey = CommonHelper.EnsureMaximumLength(gid, SquarespaceMigrationDefaults.KeyMaxLength),
                 NopEntityId = nopEntityId,
                 Message = CommonHelper.EnsureMaximumLength(message ?? string.Empty, 4000),
                 Details = SquarespaceClient.Truncate(details, SquarespaceMigrationDefaults.MaxLoggedBodyLength),

@@ -364,7 +364,7 @@ public class MigrationMapService
 
         if (!string.IsNullOrEmpty(sourcePath) && sourcePath != "/")
         {
-            map.SourcePath = CommonHelper.EnsureMaximumLength(sourcePath, 2000);
+            map.SourcePath = CommonHelper.EnsureMaximumLength(sourcePath, SquarespaceMigrationDefaults.PathMaxLength);
             map.SourcePathHash = GetPathHash(storeId, map.SourcePath);
         }
 

@@ -265,7 +265,7 @@ public class MigrationRedirectService
         while (value.Length > 1 && value.EndsWith('/'))
             value = value[..^1];
 
-        return CommonHelper.EnsureMaximumLength(value, 2000);
+        return CommonHelper.EnsureMaximumLength(value, SquarespaceMigrationDefaults.PathMaxLength);
     }
 
     public static string GetPathHash(int storeId, string normalizedPath)
@@ -667,7 +667,7 @@ public class MigrationRedirectService
             CreatedOnUtc = DateTime.UtcNow
         };
 
-        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), 2000);
+        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), SquarespaceMigrationDefaults.PathMaxLength);
         redirect.Kind = kind;
         redirect.NopEntityName = nopEntityId > 0 ? nopEntityName : null;
         redirect.NopEntityId = nopEntityId;
@@ -795,7 +795,7 @@ public class MigrationRedirectService
                 if (string.IsNullOrEmpty(path) || string.Equals(path, redirect.TargetUrl, StringComparison.Ordinal))
                     continue;
 
-                redirect.TargetUrl = CommonHelper.EnsureMaximumLength(path, 2000);
+                redirect.TargetUrl = CommonHelper.EnsureMaximumLength(path, SquarespaceMigrationDefaults.PathMaxLength);
                 await _redirectRepository.UpdateAsync(redirect, false);
                 updated++;
             }

@@ -154,26 +154,26 @@ public class ContentImageService
 
         foreach (var (group, (data, contentType, error)) in downloaded)
         {
-            var rep = group.Key;
+            var key = group.Key;
             if (data == null)
             {
-                skipped.Add(rep);
-                await _logService.LogAsync(settings, context.Run.Id, context.Step?.StepType, MigrationLogLevel.Warning, $"{name}: skipped unsuitable image from \"{rep}\": {error}",
-                    null, SquarespaceEntityType.ContentImage, rep);
+                skipped.Add(key);
+                await _logService.LogAsync(settings, context.Run.Id, context.Step?.StepType, MigrationLogLevel.Warning, $"{name}: skipped unsuitable image from \"{key}\": {error}",
+                    null, SquarespaceEntityType.ContentImage, key);
                 continue;
             }
 
-            var picture = await _pictureService.InsertPictureAsync(data, contentType, Path.GetFileNameWithoutExtension(rep));
+            var picture = await _pictureService.InsertPictureAsync(data, contentType, Path.GetFileNameWithoutExtension(key));
 
             if (picture is not null)
             {
-                await _pictureService.SetSeoFilenameAsync(picture.Id, await _pictureService.GetPictureSeNameAsync(Path.GetFileNameWithoutExtension(rep)));
+                await _pictureService.SetSeoFilenameAsync(picture.Id, await _pictureService.GetPictureSeNameAsync(Path.GetFileNameWithoutExtension(key)));
 
-                await _mapService.SaveAsync(context.StoreId, SquarespaceEntityType.ContentImage, SquarespaceKey.ForContentImage(rep), nameof(Picture), picture.Id, context.Run.Id, true,
+                await _mapService.SaveAsync(context.StoreId, SquarespaceEntityType.ContentImage, SquarespaceKey.ForContentImage(key), nameof(Picture), picture.Id, context.Run.Id, true,
                     contentHash: Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)));
             }
 
-            var replacementUrl = picture is null ? rep : await _pictureService.GetPictureUrlAsync(picture.Id, 2048, false);
+            var replacementUrl = picture is null ? key : await _pictureService.GetPictureUrlAsync(picture.Id, 2048, false);
             foreach (var image in group)
                 replacements[image.src] = replacementUrl; // every img tag for this URL points at the one stored picture
         }

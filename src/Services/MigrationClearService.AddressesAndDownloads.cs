@@ -28,13 +28,13 @@ public partial class MigrationClearService
     {
         if (_addressIds.Any())
         {
-            var getIds = _addressIds.ToList();
+            var addressIds = _addressIds.ToList();
             _addressIds.Clear();
             var customers = _dataProvider.GetTable<Customer>();
             var customerAddresses = _dataProvider.GetTable<CustomerAddressMapping>();
             var orders = _dataProvider.GetTable<Order>();
             var affiliates = _dataProvider.GetTable<Affiliate>();
-            foreach (var chunk in getIds.Chunk(SquarespaceMigrationDefaults.SqlInChunk))
+            foreach (var chunk in addressIds.Chunk(SquarespaceMigrationDefaults.SqlInChunk))
                 await DeleteWhereAsync<Address>(context, $"Id IN ({string.Join(",", chunk)})", a => chunk.Contains(a.Id) &&
                     !customerAddresses.Any(ca => ca.AddressId == a.Id) &&
                     !customers.Any(c => c.BillingAddressId == a.Id || c.ShippingAddressId == a.Id) &&
@@ -49,9 +49,9 @@ public partial class MigrationClearService
     {
         if (_downloadIds.Any())
         {
-            var getIds = _downloadIds.ToList();
+            var downloadIds = _downloadIds.ToList();
             _downloadIds.Clear();
-            foreach (var chunk in getIds.Chunk(SquarespaceMigrationDefaults.SqlInChunk))
+            foreach (var chunk in downloadIds.Chunk(SquarespaceMigrationDefaults.SqlInChunk))
                 await DeleteWhereAsync<Download>(context, $"Id IN ({string.Join(",", chunk)})", d => chunk.Contains(d.Id), null, null);
         }
     }

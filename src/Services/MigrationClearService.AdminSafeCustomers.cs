@@ -25,20 +25,20 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
         /// <param name="keptCustomerId">Customer identifier that must be preserved.</param>
         /// <returns>A predicate matching protected customers and a predicate matching customers that exclude administrator-role users.</returns>
         private async Task<(
-            Expression<Func<Customer, bool>> customerPredicate,
-            Expression<Func<Customer, bool>> addressCustomerPredicate)> BuildAdminSafeCustomerPredicatesAsync(int keptCustomerId)
+            Expression<Func<Customer, bool>> keptCustomers,
+            Expression<Func<Customer, bool>> deletedCustomers)> BuildAdminSafeCustomerPredicatesAsync(int keptCustomerId)
         {
             var administratorsRole = await _customerService.GetCustomerRoleBySystemNameAsync(NopCustomerDefaults.AdministratorsRoleName);
             var administratorsRoleId = administratorsRole?.Id ?? 0;
             var roleMappings = _dataProvider.GetTable<CustomerCustomerRoleMapping>();
 
-            Expression<Func<Customer, bool>> customerPredicate = customer => customer.IsSystemAccount || customer.Id == keptCustomerId ||
+            Expression<Func<Customer, bool>> keptCustomers = customer => customer.IsSystemAccount || customer.Id == keptCustomerId ||
                 roleMappings.Any(mapping => mapping.CustomerId == customer.Id && mapping.CustomerRoleId == administratorsRoleId);
 
-            Expression<Func<Customer, bool>> addressCustomerPredicate = customer => !customer.IsSystemAccount && customer.Id != keptCustomerId &&
+            Expression<Func<Customer, bool>> deletedCustomers = customer => !customer.IsSystemAccount && customer.Id != keptCustomerId &&
                 !roleMappings.Any(mapping => mapping.CustomerId == customer.Id && mapping.CustomerRoleId == administratorsRoleId);
 
-            return (customerPredicate, addressCustomerPredicate);
+            return (keptCustomers, deletedCustomers);
         }
     }
 }

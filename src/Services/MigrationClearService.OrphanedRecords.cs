@@ -16,7 +16,7 @@ public partial class MigrationClearService
     /// Deletes slug, locale, store mapping, ACL and (optionally) generic attribute records
     /// that belong to entities of the given type which no longer exist.
     /// </summary>
-    protected async Task WipeTargetStoreAsync<TEntity>(
+    protected async Task DeleteOrphanedRecordsAsync<TEntity>(
         MigrationContext context,
         bool genericAttributes = false
     ) where TEntity : BaseEntity

@@ -37,7 +37,7 @@ public partial class MigrationClearService
             });
         }
 
-        await TryAsync(context, "static URL records", async () => await WipeTargetStoreAsync<Nop.Core.Domain.Catalog.Product>(context));
+        await TryAsync(context, "static URL records", async () => await DeleteOrphanedRecordsAsync<Nop.Core.Domain.Catalog.Product>(context));
 
         foreach (var map in maps.Where(map => map.EntityTypeId == (int)SquarespaceEntityType.NopMenu)
             .OrderBy(map => map.NopEntityName == nameof(MenuItem) ? 1 : 0))

@@ -14,9 +14,9 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
     {
         #region Utilities
 
-        private static bool IsCategoryMap(MigrationMap map) => map.EntityTypeId == (int)SquarespaceEntityType.Page;
+        private static bool IsPageMap(MigrationMap map) => map.EntityTypeId == (int)SquarespaceEntityType.Page;
 
-        private static bool IsProductMap(MigrationMap map) => map.EntityTypeId == (int)SquarespaceEntityType.NopMenu;
+        private static bool IsMenuMap(MigrationMap map) => map.EntityTypeId == (int)SquarespaceEntityType.NopMenu;
 
         private static int CountCheckoutAttributeMap(MigrationMap map)
             => map.NopEntityName == "CheckoutAttribute" ? 1 : 0;

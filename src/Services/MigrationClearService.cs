@@ -488,9 +488,9 @@ public partial class MigrationClearService
             await DeleteWhereAsync<Video>(context, "Videos deleted");
             await DeleteWhereAsync<Topic>(context, "Topics deleted");
             await DeleteWhereAsync<Picture>(context, "Topic pictures deleted");
-            await WipeTargetStoreAsync<BlogPost>(context);
-            await WipeTargetStoreAsync<NewsItem>(context);
-            await WipeTargetStoreAsync<Topic>(context);
+            await DeleteOrphanedRecordsAsync<BlogPost>(context);
+            await DeleteOrphanedRecordsAsync<NewsItem>(context);
+            await DeleteOrphanedRecordsAsync<Topic>(context);
         });
     }
 
@@ -528,10 +528,10 @@ public partial class MigrationClearService
         await DeleteTracesAsync<Manufacturer>(context, true);
         await DeleteWhereAsync<Vendor>(context, "Vendors deleted");
         await DeleteTracesAsync<Vendor>(context, true);
-        await WipeTargetStoreAsync<Product>(context);
-        await WipeTargetStoreAsync<Category>(context);
-        await WipeTargetStoreAsync<Manufacturer>(context);
-        await WipeTargetStoreAsync<Vendor>(context);
+        await DeleteOrphanedRecordsAsync<Product>(context);
+        await DeleteOrphanedRecordsAsync<Category>(context);
+        await DeleteOrphanedRecordsAsync<Manufacturer>(context);
+        await DeleteOrphanedRecordsAsync<Vendor>(context);
         await DeleteWhereAsync<Warehouse>(context, "Warehouses deleted");
         await DeleteWhereAsync<Video>(context, "Videos deleted");
         await TryAsync(context, "Menu items cleaned", DeleteMenuItemsOfDeletedEntitiesAsync);

@@ -399,9 +399,9 @@ public class MigrationRedirectService
                 var categoryName = query?[UrlMappingParser.Filter_Category].ToString();
                 if (!string.IsNullOrWhiteSpace(categoryName))
                 {
-                    var hop = await GetEntityByPathAsync(storeId,
+                    var collection = await GetEntityByPathAsync(storeId,
                         NormalizePath("/" + segments[0] + "/" + SquarespaceKey.Slugify(categoryName)));
-                    var target = await ResolveEntityTargetAsync(hop);
+                    var target = await ResolveEntityTargetAsync(collection);
                     if (target is not null)
                         return target;
                 }
@@ -447,8 +447,8 @@ public class MigrationRedirectService
                 if (resolved is not null)
                 {
                     // A target resolved through a category query drops the suffix that named it.
-                    var hasCategory = query?[UrlMappingParser.Filter_Category].ToString();
-                    return resolved.Value.TargetUrl + (string.IsNullOrEmpty(hasCategory) ? suffix : string.Empty);
+                    var categoryName = query?[UrlMappingParser.Filter_Category].ToString();
+                    return resolved.Value.TargetUrl + (string.IsNullOrEmpty(categoryName) ? suffix : string.Empty);
                 }
 
                 return FixedPaths.TryGetValue(path, out var fixedTarget) ? fixedTarget + suffix : target;

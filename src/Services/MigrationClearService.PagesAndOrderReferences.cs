@@ -84,23 +84,19 @@ public partial class MigrationClearService
                 _addressIds.Add(x.PickupAddressId.Value);
         }
 
-        var downloadIds = _downloadIds;
-
         var fromItems = await _dataProvider.GetTable<OrderItem>()
             .Where(oi => ids.Contains(oi.OrderId) && oi.LicenseDownloadId > 0)
             .Select(oi => oi.LicenseDownloadId.Value)
             .ToListAsync();
 
-        downloadIds.UnionWith(fromItems);
-
-        downloadIds = _downloadIds;
+        _downloadIds.UnionWith(fromItems);
 
         var fromNotes = await _dataProvider.GetTable<OrderNote>()
             .Where(n => ids.Contains(n.OrderId) && n.DownloadId > 0)
             .Select(n => n.DownloadId)
             .ToListAsync();
 
-        downloadIds.UnionWith(fromNotes);
+        _downloadIds.UnionWith(fromNotes);
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
 
             // Build set of address IDs to keep (billing/shipping of kept customers)
             var customerAddresses = _dataProvider.GetTable<CustomerAddressMapping>();
-            var ids = await _dataProvider.GetTable<Customer>().Where(deletedCustomers).Select(p => p!.Id).ToListAsync();
+            var ids = await _dataProvider.GetTable<Customer>().Where(deletedCustomers).Select(p => p.Id).ToListAsync();
 
             _addressIds.UnionWith(await customerAddresses
                 .Where(m => ids.Contains(m.CustomerId))

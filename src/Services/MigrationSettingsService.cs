@@ -343,7 +343,7 @@ public partial class MigrationSettingsService
                 };
             }
 
-            return await CountAsync(name is null ? stepType : (MigrationStepType?)null, name, count);
+            return await CountAsync(name is null ? stepType : null, name, count);
         }
 
         //a headless store adds no pages, so only the CSV ones are counted there

@@ -567,7 +567,7 @@ public class MigrationUndoService
         var step = context.Step = await _runService.GetOrCreateStepAsync(run.Id, MigrationStepType.Undo);
         step.Status = MigrationStepStatus.Loading;
         step.StartedOnUtc ??= DateTime.UtcNow;
-        step.Expected ??= (await _mapService.SearchAsync(storeId, null, undoRunId <= 0 ? null : (int?)undoRunId, null, 0, 1)).TotalCount;
+        step.Expected ??= (await _mapService.SearchAsync(storeId, null, undoRunId <= 0 ? null : undoRunId, null, 0, 1)).TotalCount;
         step.LastError = null;
         await SaveProgressAsync(context);
 

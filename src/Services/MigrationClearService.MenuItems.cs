@@ -20,7 +20,7 @@ public partial class MigrationClearService
         var vendorType = (int)MenuItemType.Vendor;
         var topicType = (int)MenuItemType.Topic;
 
-        var itemsWithoutEntity = await _dataProvider.GetTable<Nop.Core.Domain.Menus.MenuItem>()
+        var itemsWithoutEntity = await _dataProvider.GetTable<MenuItem>()
         .Where(item =>
             item.EntityId > 0 &&
             (
@@ -38,7 +38,7 @@ public partial class MigrationClearService
 
             var menuItemId = item.Id;
 
-            var menuItemExists = await _dataProvider.GetTable<Nop.Core.Domain.Menus.MenuItem>()
+            var menuItemExists = await _dataProvider.GetTable<MenuItem>()
                 .AnyAsync(item => item.Id == menuItemId);
 
             if (!menuItemExists)

@@ -65,10 +65,10 @@ public partial class MigrationClearService
                     return;
                 }
 
-                if (map.NopEntityName == nameof(Nop.Core.Domain.Menus.Menu) && map.CreatedByPlugin)
+                if (map.NopEntityName == nameof(Menu) && map.CreatedByPlugin)
                 {
                     var menuId = map.NopEntityId;
-                    var deleted = await _dataProvider.BulkDeleteAsync<Nop.Core.Domain.Menus.Menu>(menu => menu.Id == menuId);
+                    var deleted = await _dataProvider.BulkDeleteAsync<Menu>(menu => menu.Id == menuId);
                     Count("menu deleted", deleted);
                 }
             });

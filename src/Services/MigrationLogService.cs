@@ -16,7 +16,7 @@ public class MigrationLogService
     protected readonly ZENDATRALogger _zendatraLogger;
 
     public MigrationLogService(ZENDATRALogger zendatraLogger,
-        Nop.Data.IRepository<MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain.MigrationLog> logRepository)
+        IRepository<MigrationLog> logRepository)
     {
         _zendatraLogger = zendatraLogger;
         _logRepository = logRepository;

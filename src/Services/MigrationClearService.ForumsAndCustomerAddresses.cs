@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
         }
 
 
-        async Task DeleteCustomerAddressesAsync(MigrationContext context)
+        async Task CollectCustomerReferencesAsync(MigrationContext context)
         {
             var (keptCustomers, deletedCustomers) = await BuildAdminSafeCustomerPredicatesAsync(context.Run.StartedByCustomerId);
             var kept = _dataProvider.GetTable<Customer>().Where(keptCustomers);

@@ -47,7 +47,7 @@ public partial class MigrationClearService
     /// <summary>
     /// Deletes migrated pages based on the stored maps.
     /// </summary>
-    private async Task ClearPagesTopicsUsingJsonAsync(MigrationContext context, List<MigrationMap> pageMaps)
+    private async Task ClearPagesTopicsFromMapsAsync(MigrationContext context, List<MigrationMap> pageMaps)
     {
         // Remove topics
         foreach (var map in pageMaps)
@@ -57,9 +57,9 @@ public partial class MigrationClearService
     /// <summary>
     /// Deletes migrated menus based on the stored maps.
     /// </summary>
-    private async Task ClearMenusUsingJsonAsync(MigrationContext context, List<MigrationMap> groupMaps)
+    private async Task ClearMenusFromMapsAsync(MigrationContext context, List<MigrationMap> menuMaps)
     {
-        foreach (var map in groupMaps)
+        foreach (var map in menuMaps)
             await ClearMenuAsync(context, map);
     }
 

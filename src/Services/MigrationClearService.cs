@@ -496,7 +496,7 @@ public partial class MigrationClearService
 
     protected async Task ClearCatalogAsync(MigrationContext context)
     {
-        await TryAsync(context, "Migrated customer address links cleared", async () => await DeleteCustomerAddressesAsync(context));
+        await TryAsync(context, "Migrated customer address links cleared", async () => await CollectCustomerReferencesAsync(context));
         await DeletePicturesAsync(context);
         await DeleteDownloadsAsync(context);
         await DeleteAddressesAsync(context);

@@ -1,4 +1,3 @@
-using SystemUri = System.Uri;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Domain;
 
@@ -24,7 +23,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace
 
         public static string GetBareHost(string url)
         {
-            if (string.IsNullOrWhiteSpace(url) || !SystemUri.TryCreate(url, UriKind.Absolute, out var parsed))
+            if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out var parsed))
                 return null;
 
             return parsed.Host.StartsWith("www.", StringComparison.OrdinalIgnoreCase)
@@ -71,7 +70,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace
             var customDomain = SquarespaceJson.StrAny(site, "customDomain", "domainName");
             if (string.IsNullOrEmpty(SiteUrl) && !string.IsNullOrEmpty(definedUrl))
                 SiteUrl = definedUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? definedUrl : "https://" + definedUrl;
-            else if (string.IsNullOrEmpty(SiteUrl) && !string.IsNullOrEmpty(customDomain) && SystemUri.CheckHostName(customDomain) == UriHostNameType.Dns)
+            else if (string.IsNullOrEmpty(SiteUrl) && !string.IsNullOrEmpty(customDomain) && Uri.CheckHostName(customDomain) == UriHostNameType.Dns)
                 SiteUrl = "https://" + customDomain + "/";
 
             SiteDetailsRead = !string.IsNullOrEmpty(Id) || !string.IsNullOrEmpty(Title);

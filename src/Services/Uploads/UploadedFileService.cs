@@ -63,7 +63,7 @@ public class UploadedFileService
         {
             var export = new WordPressExportReader();
 
-            (int Products, int Variants, int Images, int Categories) summary;
+            (int Posts, int Pages, int Comments, int Attachments) summary;
             try
             {
                 summary = export.Count(stream);
@@ -79,11 +79,11 @@ public class UploadedFileService
             if (!export.IsRss)
                 throw new InvalidDataException("This file is XML, but not a WXR export.");
 
-            info.ItemCounts = [summary.Products, summary.Variants, summary.Images, summary.Categories];
+            info.ItemCounts = [summary.Posts, summary.Pages, summary.Comments, summary.Attachments];
             info.SiteTitle = export.ChannelTitle;
             info.SiteUrl = export.ChannelLink ?? export.BaseSiteUrl;
 
-            if (summary.Products + summary.Variants == 0)
+            if (summary.Posts + summary.Pages == 0)
                 info.Warnings.Add("The file contains no products, pages, posts or attachments - Squarespace may have sent an export with no content.");
 
             return;

@@ -40,5 +40,5 @@ public class CsvVariant
     /// <summary>
     /// Gets the variant option pairs (option name, option selection), e.g. ("Weight", "Ounces").
     /// </summary>
-    public IList<(string Type, string SelectionAlt)> Options { get; } = new List<(string Type, string SelectionAlt)>();
+    public IList<(string Name, string Value)> Options { get; } = new List<(string Name, string Value)>();
 }

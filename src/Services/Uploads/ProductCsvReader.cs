@@ -289,11 +289,11 @@ public class ProductCsvReader
 
             for (var i = 1; i <= 6; i++)
             {
-                var type = Value($"optionname{i}");
-                var selectionAlt = Value($"optionvalue{i}");
+                var optionName = Value($"optionname{i}");
+                var optionValue = Value($"optionvalue{i}");
 
-                if (!string.IsNullOrWhiteSpace(type) && !string.IsNullOrWhiteSpace(selectionAlt))
-                    variant.Options.Add((type, selectionAlt));
+                if (!string.IsNullOrWhiteSpace(optionName) && !string.IsNullOrWhiteSpace(optionValue))
+                    variant.Options.Add((optionName, optionValue));
             }
 
             // Skip completely empty rows (no variant identity, no price)

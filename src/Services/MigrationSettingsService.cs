@@ -379,7 +379,7 @@ public partial class MigrationSettingsService
             null,
             product =>
             {
-                if (SquarespaceJson.TryGet(product, SquarespaceFields.Product.VariantsNamed, out var productVariants)
+                if (SquarespaceJson.TryGet(product, SquarespaceFields.Product.Variants, out var productVariants)
                     && productVariants.ValueKind == JsonValueKind.Array)
                     variants += Math.Max(1, productVariants.GetArrayLength());
                 else if (string.Equals(SquarespaceJson.Str(product, SquarespaceFields.Product.TypeField), SquarespaceTypes.PhysicalProduct, StringComparison.OrdinalIgnoreCase))

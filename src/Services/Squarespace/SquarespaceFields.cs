@@ -10,8 +10,8 @@ public static class SquarespaceFields
     public static class Product
     {
         public const string TypeField = "type";
-        public const string VariantsNamed = "variants";
-        public const string ImagesNamed = "images";
+        public const string Variants = "variants";
+        public const string Images = "images";
         public const string BasePrice = "basePrice";
         public const string SalePrice = "salePrice";
         public const string OnSale = "onSale";
@@ -22,9 +22,9 @@ public static class SquarespaceFields
     {
         public const string Attributes = "attributes";
         public const string NameField = "name";
-        public const string Name = "optionName";
+        public const string OptionName = "optionName";
         public const string ValueField = "value";
-        public const string Value = "optionValue";
+        public const string OptionValue = "optionValue";
     }
 
     public static class Image

@@ -64,7 +64,7 @@ public partial class ProductMigrator : EntityMigratorBase
         var settings = context.Settings;
         var missing = items.Where(item =>
                 !string.Equals(SquarespaceJson.Str(item, SquarespaceFields.Product.TypeField), SquarespaceTypes.GiftCardProduct, StringComparison.OrdinalIgnoreCase)
-                && !(SquarespaceJson.TryGet(item, SquarespaceFields.Product.VariantsNamed, out var variants) && variants.ValueKind == JsonValueKind.Array))
+                && !(SquarespaceJson.TryGet(item, SquarespaceFields.Product.Variants, out var variants) && variants.ValueKind == JsonValueKind.Array))
             .Select(item => SquarespaceJson.Str(item, SquarespaceFields.Id))
             .Where(id => !string.IsNullOrEmpty(id))
             .ToList();
@@ -130,7 +130,7 @@ public partial class ProductMigrator : EntityMigratorBase
         rows.Add(NewRow(context, SquarespaceEntityType.Product, parentKey, null, position, product.GetRawText()));
 
         var variantPosition = 0;
-        foreach (var variant in SquarespaceJson.Nodes(product, SquarespaceFields.Product.VariantsNamed))
+        foreach (var variant in SquarespaceJson.Nodes(product, SquarespaceFields.Product.Variants))
         {
             var variantId = SquarespaceJson.Str(variant, SquarespaceFields.Id);
             if (!string.IsNullOrEmpty(variantId))
@@ -140,7 +140,7 @@ public partial class ProductMigrator : EntityMigratorBase
         }
 
         var imagePosition = 0;
-        foreach (var image in SquarespaceJson.Nodes(product, SquarespaceFields.Product.ImagesNamed))
+        foreach (var image in SquarespaceJson.Nodes(product, SquarespaceFields.Product.Images))
         {
             var imageId = SquarespaceJson.Str(image, SquarespaceFields.Id);
             if (!string.IsNullOrEmpty(imageId))
@@ -179,8 +179,8 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             keys.Add(row.SourceKey);
             var json = SquarespaceJson.Parse(row.Json);
-            keys.AddRange(SquarespaceJson.Nodes(json, SquarespaceFields.Product.VariantsNamed).Select(variant => SquarespaceKey.For(SquarespaceEntityType.ProductVariant, SquarespaceJson.Str(variant, SquarespaceFields.Id))));
-            keys.AddRange(SquarespaceJson.Nodes(json, SquarespaceFields.Product.ImagesNamed).Select(image => GetImageKey(SquarespaceKey.Id(row.SourceKey), SquarespaceJson.Str(image, SquarespaceFields.Id))));
+            keys.AddRange(SquarespaceJson.Nodes(json, SquarespaceFields.Product.Variants).Select(variant => SquarespaceKey.For(SquarespaceEntityType.ProductVariant, SquarespaceJson.Str(variant, SquarespaceFields.Id))));
+            keys.AddRange(SquarespaceJson.Nodes(json, SquarespaceFields.Product.Images).Select(image => GetImageKey(SquarespaceKey.Id(row.SourceKey), SquarespaceJson.Str(image, SquarespaceFields.Id))));
         }
 
         await _services.MapService.GetManyAsync(context.StoreId, keys);
@@ -280,8 +280,8 @@ public partial class ProductMigrator : EntityMigratorBase
         }
 
         return attributes.EnumerateArray()
-            .Select(item => (Name: HtmlHelper.SingleLine(SquarespaceJson.StrAny(item, SquarespaceFields.Variant.NameField, SquarespaceFields.Variant.Name)),
-                Value: HtmlHelper.SingleLine(SquarespaceJson.StrAny(item, SquarespaceFields.Variant.ValueField, SquarespaceFields.Variant.Value))))
+            .Select(item => (Name: HtmlHelper.SingleLine(SquarespaceJson.StrAny(item, SquarespaceFields.Variant.NameField, SquarespaceFields.Variant.OptionName)),
+                Value: HtmlHelper.SingleLine(SquarespaceJson.StrAny(item, SquarespaceFields.Variant.ValueField, SquarespaceFields.Variant.OptionValue))))
             .Where(item => !string.IsNullOrWhiteSpace(item.Name) && !string.IsNullOrWhiteSpace(item.Value))
             .ToList();
     }

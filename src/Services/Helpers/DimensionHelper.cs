@@ -14,7 +14,7 @@ public class DimensionHelper
     protected readonly IMeasureService _measureService;
     protected readonly MeasureSettings _measureSettings;
     private decimal? _metersPerBaseUnit;
-    private bool _base_resolved;
+    private bool _metersPerBaseUnitCached;
 
     public DimensionHelper(IMeasureService measureService, MeasureSettings measureSettings)
     {
@@ -24,10 +24,10 @@ public class DimensionHelper
 
     protected async Task<decimal?> GetMetersPerBaseUnitAsync()
     {
-        if (_base_resolved)
+        if (_metersPerBaseUnitCached)
             return _metersPerBaseUnit;
 
-        _base_resolved = true;
+        _metersPerBaseUnitCached = true;
 
         var baseDimension = await _measureService.GetMeasureDimensionByIdAsync(_measureSettings.BaseDimensionId);
         if (baseDimension is not null && !string.IsNullOrEmpty(baseDimension.SystemKeyword)
@@ -57,7 +57,7 @@ public class DimensionHelper
         if (value == 0)
             return (0, true);
 
-        if (string.IsNullOrEmpty(unit) || !_dimensionKeywordMetersPerUnit.TryGetValue(unit, out var metersPerUnit))
+        if (string.IsNullOrEmpty(unit) || !_metersPerUnit.TryGetValue(unit, out var metersPerUnit))
             return (MoneyHelper.Round(value), false);
 
         var metersPerBaseUnit = await GetMetersPerBaseUnitAsync();
@@ -68,7 +68,7 @@ public class DimensionHelper
     }
 
     /// <summary>Meters per one unit, keyed by the Squarespace dimension unit codes.</summary>
-    private static readonly Dictionary<string, decimal> _dimensionKeywordMetersPerUnit = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, decimal> _metersPerUnit = new(StringComparer.OrdinalIgnoreCase)
     {
         ["met"] = 1m,
         ["m"] = 1m,

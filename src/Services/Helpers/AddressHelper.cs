@@ -68,15 +68,15 @@ public class AddressHelper
         var stateText = SquarespaceJson.StrAny(address, "stateCode", "state", "region");
         var state = country is null ? null : await GetStateAsync(country.Id, stateText, stateText);
 
-        var given = SquarespaceJson.Str(address, "firstName");
-        var sur = SquarespaceJson.Str(address, "lastName");
-        if (string.IsNullOrWhiteSpace(given) && string.IsNullOrWhiteSpace(sur))
-            (given, sur) = NameHelper.Split(NameHelper.FirstNotEmpty(SquarespaceJson.Str(address, "name"), fallbackName));
+        var firstName = SquarespaceJson.Str(address, "firstName");
+        var lastName = SquarespaceJson.Str(address, "lastName");
+        if (string.IsNullOrWhiteSpace(firstName) && string.IsNullOrWhiteSpace(lastName))
+            (firstName, lastName) = NameHelper.Split(NameHelper.FirstNotEmpty(SquarespaceJson.Str(address, "name"), fallbackName));
 
         return new Address
         {
-            FirstName = CommonHelper.EnsureMaximumLength(NameHelper.OrDash(given), 1000),
-            LastName = CommonHelper.EnsureMaximumLength(NameHelper.OrDash(sur), 1000),
+            FirstName = CommonHelper.EnsureMaximumLength(NameHelper.OrDash(firstName), 1000),
+            LastName = CommonHelper.EnsureMaximumLength(NameHelper.OrDash(lastName), 1000),
             Email = email,
             Company = SquarespaceJson.Str(address, "company"),
             CountryId = country?.Id,

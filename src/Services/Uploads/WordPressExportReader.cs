@@ -200,22 +200,22 @@ public class WordPressExportReader
         };
 
         using var reader = XmlReader.Create(stream, settings);
-        int itemParentDepth = -1;
-        bool emittedElement;
+        int rootDepth = -1;
+        bool readerAdvanced;
 
         do
         {
-            emittedElement = false;
+            readerAdvanced = false;
 
             if (reader.NodeType != XmlNodeType.Element)
             {
                 continue;
             }
 
-            if (itemParentDepth < 0)
+            if (rootDepth < 0)
             {
                 IsRss = reader.LocalName == "rss";
-                itemParentDepth = reader.Depth;
+                rootDepth = reader.Depth;
                 continue;
             }
 
@@ -239,7 +239,7 @@ public class WordPressExportReader
                 continue;
             }
 
-            if (reader.Depth != itemParentDepth + 2)
+            if (reader.Depth != rootDepth + 2)
             {
                 continue;
             }
@@ -250,32 +250,32 @@ public class WordPressExportReader
                     if (string.IsNullOrEmpty(reader.NamespaceURI) && ChannelTitle is null)
                     {
                         ChannelTitle = reader.ReadElementContentAsString().Trim();
-                        emittedElement = true;
+                        readerAdvanced = true;
                     }
                     break;
                 case "link":
                     if (string.IsNullOrEmpty(reader.NamespaceURI) && ChannelLink is null)
                     {
                         ChannelLink = reader.ReadElementContentAsString().Trim();
-                        emittedElement = true;
+                        readerAdvanced = true;
                     }
                     break;
                 case "base_site_url":
                     if (reader.NamespaceURI.StartsWith("http://wordpress.org/export/", StringComparison.OrdinalIgnoreCase))
                     {
                         BaseSiteUrl = reader.ReadElementContentAsString().Trim();
-                        emittedElement = true;
+                        readerAdvanced = true;
                     }
                     break;
                 case "base_blog_url":
                     if (reader.NamespaceURI.StartsWith("http://wordpress.org/export/", StringComparison.OrdinalIgnoreCase))
                     {
                         BaseBlogUrl = reader.ReadElementContentAsString().Trim();
-                        emittedElement = true;
+                        readerAdvanced = true;
                     }
                     break;
             }
         }
-        while (emittedElement || reader.Read());
+        while (readerAdvanced || reader.Read());
     }  
 }

@@ -148,7 +148,7 @@ public static class HtmlSanitizer
             && FoldUrlSignificantCharacters(attribute.Value).StartsWith("on", StringComparison.Ordinal);
     }
 
-    private static int ParseTagName(
+    private static int ParseTag(
         string html,
         int nameStart,
         List<TagAttribute> attributes,
@@ -262,8 +262,8 @@ public static class HtmlSanitizer
         var findIndex = html.IndexOf("</", index, StringComparison.Ordinal);
         while (findIndex >= 0)
         {
-            var selectedIndex = findIndex + 2 + tagName.Length;
-            if (selectedIndex > html.Length)
+            var nameEndIndex = findIndex + 2 + tagName.Length;
+            if (nameEndIndex > html.Length)
             {
                 break;
             }
@@ -276,8 +276,8 @@ public static class HtmlSanitizer
                     == tagName[nameIndex];
             }
 
-            if (isMatch && (selectedIndex == html.Length
-                || IsWhitespace(html[selectedIndex]) || html[selectedIndex] is '/' or '>'))
+            if (isMatch && (nameEndIndex == html.Length
+                || IsWhitespace(html[nameEndIndex]) || html[nameEndIndex] is '/' or '>'))
             {
                 return findIndex;
             }
@@ -296,7 +296,7 @@ public static class HtmlSanitizer
         }
 
         var parseIndex = index + 2;
-        var parsedIndex = ParseTagName(html, parseIndex, tempAttributes, out _, out _);
+        var parsedIndex = ParseTag(html, parseIndex, tempAttributes, out _, out _);
         if (parsedIndex >= 0)
         {
             return parsedIndex;
@@ -332,7 +332,7 @@ public static class HtmlSanitizer
         return hyphenStandardIndex + 3;
     }
 
-    private static void AppendTagSelection(
+    private static void AppendSanitizedTag(
         StringBuilder builder,
         string html,
         int start,
@@ -419,7 +419,7 @@ public static class HtmlSanitizer
 
             if (tagStart + 1 < html.Length && IsLetter(tagSecondChar))
             {
-                var nextIndex = ParseTagName(html, tagStart + 1, tempAttributes, out var nameEnd, out var isEmptyElement);
+                var nextIndex = ParseTag(html, tagStart + 1, tempAttributes, out var nameEnd, out var isEmptyElement);
                 if (nextIndex < 0)
                 {
                     break;
@@ -440,11 +440,11 @@ public static class HtmlSanitizer
 
                 if (VoidTags.Contains(tagName))
                 {
-                    AppendTagSelection(builder, html, tagStart, nextIndex, nameEnd, tempAttributes, isEmptyElement);
+                    AppendSanitizedTag(builder, html, tagStart, nextIndex, nameEnd, tempAttributes, isEmptyElement);
                     continue;
                 }
 
-                AppendTagSelection(builder, html, tagStart, nextIndex, nameEnd, tempAttributes, isEmptyElement);
+                AppendSanitizedTag(builder, html, tagStart, nextIndex, nameEnd, tempAttributes, isEmptyElement);
 
                 if (PreserveContentTags.Contains(tagName))
                 {
@@ -460,7 +460,7 @@ public static class HtmlSanitizer
             }
             else if (tagSecondChar == '/' && tagStart + 2 < html.Length && IsLetter(html[tagStart + 2]))
             {
-                var nextIndex = ParseTagName(html, tagStart + 2, tempAttributes, out var nameEnd, out _);
+                var nextIndex = ParseTag(html, tagStart + 2, tempAttributes, out var nameEnd, out _);
                 if (nextIndex < 0)
                 {
                     break;

@@ -85,12 +85,12 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace
 
         protected static TimeSpan GetRetryDelay(HttpResponseMessage response, int attempt)
         {
-            var headers = response?.Headers.RetryAfter;
+            var retryAfter = response?.Headers.RetryAfter;
 
-            if (headers?.Delta is { } delta && delta > TimeSpan.Zero)
+            if (retryAfter?.Delta is { } delta && delta > TimeSpan.Zero)
                 return delta > TimeSpan.FromMinutes(2) ? TimeSpan.FromMinutes(2) : delta;
 
-            if (headers?.Date is { } date && date > DateTimeOffset.UtcNow)
+            if (retryAfter?.Date is { } date && date > DateTimeOffset.UtcNow)
             {
                 var fromDate = date - DateTimeOffset.UtcNow;
                 return fromDate > TimeSpan.FromMinutes(2) ? TimeSpan.FromMinutes(2) : fromDate;

@@ -109,9 +109,9 @@ public static class SquarespaceJson
             case JsonValueKind.True: return true;
             case JsonValueKind.False: return false;
             case JsonValueKind.String:
-                return bool.TryParse(v.GetString(), out var b) ? b : (bool?)null;
+                return bool.TryParse(v.GetString(), out var b) ? b : null;
             case JsonValueKind.Number:
-                return v.TryGetInt32(out var i) ? i != 0 : (bool?)null;
+                return v.TryGetInt32(out var i) ? i != 0 : null;
             default:
                 return null;
         }

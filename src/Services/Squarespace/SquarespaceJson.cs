@@ -75,8 +75,7 @@ public static class SquarespaceJson
     public static decimal? MoneyN(this JsonElement element, string path)
     {
         // Object form first, deliberately.
-        var keyed = element.Dec(path + ".value");
-        return keyed ?? element.Dec(path);
+        return element.Dec(path + ".value") ?? element.Dec(path);
     }
 
     public static string? Currency(this JsonElement element, string path)

@@ -98,11 +98,11 @@ public static class SquarespaceKey
         if (string.IsNullOrWhiteSpace(key))
             return null;
         key = key.Trim();
-        if (key.Length <= 255)
+        if (key.Length <= SquarespaceMigrationDefaults.KeyMaxLength)
             return key;
 
         // 222 + the separator + the 32-character hash below = 255 exactly: the column is filled, not one short.
-        return key.Substring(0, 255 - 33) + ":" + Hash(key).Substring(0, 32);
+        return key.Substring(0, SquarespaceMigrationDefaults.KeyMaxLength - 33) + ":" + Hash(key).Substring(0, 32);
     }
 
     public static SquarespaceEntityType ToEntityType(string key, SquarespaceEntityType fallback)

@@ -242,11 +242,11 @@ var source = _imgSourceRegex.Match(tagValue);
 string replacement = null;
 
 //the src url is looked up first, then the source url
-if (src.Success && replacements.TryGetValue(WebUtility.HtmlDecode(src.Groups["url"].Value).Trim(), out var referenced))
-replacement = referenced;
+if (src.Success && replacements.TryGetValue(WebUtility.HtmlDecode(src.Groups["url"].Value).Trim(), out var srcReplacement))
+replacement = srcReplacement;
 
-if (replacement is null && source.Success && replacements.TryGetValue(WebUtility.HtmlDecode(source.Groups["url"].Value).Trim(), out var referenced2))
-replacement = referenced2;
+if (replacement is null && source.Success && replacements.TryGetValue(WebUtility.HtmlDecode(source.Groups["url"].Value).Trim(), out var sourceReplacement))
+replacement = sourceReplacement;
 
 if (replacement is null)
 return tagValue;

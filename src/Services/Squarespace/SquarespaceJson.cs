@@ -75,8 +75,7 @@ public static class SquarespaceJson
     public static decimal? MoneyN(this JsonElement element, string path)
     {
         // Object form first, deliberately.
-        var keyed = element.Dec(path + ".value");
-        return keyed ?? element.Dec(path);
+        return element.Dec(path + ".value") ?? element.Dec(path);
     }
 
     public static string? Currency(this JsonElement element, string path)
@@ -109,9 +108,9 @@ public static class SquarespaceJson
             case JsonValueKind.True: return true;
             case JsonValueKind.False: return false;
             case JsonValueKind.String:
-                return bool.TryParse(v.GetString(), out var b) ? b : (bool?)null;
+                return bool.TryParse(v.GetString(), out var b) ? b : null;
             case JsonValueKind.Number:
-                return v.TryGetInt32(out var i) ? i != 0 : (bool?)null;
+                return v.TryGetInt32(out var i) ? i != 0 : null;
             default:
                 return null;
         }

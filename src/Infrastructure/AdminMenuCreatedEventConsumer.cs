@@ -29,11 +29,11 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure
             if (!await _permissionService.AuthorizeAsync(StandardPermission.Configuration.MANAGE_PLUGINS))
                 return;
 
-            var firefoxMenuItem = rootMenuItem.ChildNodes.FirstOrDefault(x => x.SystemName == "ZENDATRA");
+            var zendatraMenuItem = rootMenuItem.ChildNodes.FirstOrDefault(x => x.SystemName == "ZENDATRA");
 
-            if (firefoxMenuItem == null)
+            if (zendatraMenuItem == null)
             {
-                firefoxMenuItem = new AdminMenuItem
+                zendatraMenuItem = new AdminMenuItem
                 {
                     Visible = true,
                     SystemName = "ZENDATRA",
@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure
                     IconClass = "fa-firefox-browser"
                 };
 
-                rootMenuItem.ChildNodes.Add(firefoxMenuItem);
+                rootMenuItem.ChildNodes.Add(zendatraMenuItem);
             }
 
             var pluginMenuItem = new AdminMenuItem
@@ -52,10 +52,10 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure
                 IconClass = "nav-icon fas fa-box-open"
             };
 
-            firefoxMenuItem.ChildNodes
+            zendatraMenuItem.ChildNodes
                 .Add(pluginMenuItem);
 
-            firefoxMenuItem.ChildNodes = firefoxMenuItem.ChildNodes
+            zendatraMenuItem.ChildNodes = zendatraMenuItem.ChildNodes
                 .OrderBy(p => p.Title)
                 .ToList();
 

@@ -187,7 +187,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit
                 ImportRedirects = true,
                 UrlMappingsText = string.Empty,
                 RedirectsEnabled = true,
-                RedirectStatusCode = 301,
+                RedirectStatusCode = SquarespaceMigrationDefaults.RecommendedMigrationStatusCode,
                 RedirectPreserveQueryString = true,
                 MaterializeProductRedirects = false,
 

@@ -46,7 +46,7 @@ public class SquarespaceRedirectMiddleware
             return false;
 
         var path = request.Path.Value;
-        if (string.IsNullOrEmpty(path) || path == "/" || path.Length > 2000)
+        if (string.IsNullOrEmpty(path) || path == "/" || path.Length > SquarespaceMigrationDefaults.PathMaxLength)
             return false;
 
         var firstSegment = path.TrimStart('/').Split('/')[0];

@@ -128,7 +128,7 @@ public class SquarespaceMigrationRedirectController : BaseAdminController
         {
             redirect.NopEntityName = null;
             redirect.NopEntityId = 0;
-            redirect.TargetUrl = CommonHelper.EnsureMaximumLength(model.TargetUrl?.Trim() ?? string.Empty, 2000, null);
+            redirect.TargetUrl = CommonHelper.EnsureMaximumLength(model.TargetUrl?.Trim() ?? string.Empty, SquarespaceMigrationDefaults.PathMaxLength, null);
         }
     }
 

@@ -186,8 +186,8 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
         }
         else
         {
-            model.SiteExportUpload = new UploadInfoModel { KindId = 1 };
-            model.ProductsCsvUpload = new UploadInfoModel { KindId = 2 };
+            model.SiteExportUpload = new UploadInfoModel { KindId = (int)UploadKind.SiteExport };
+            model.ProductsCsvUpload = new UploadInfoModel { KindId = (int)UploadKind.ProductsCsv };
         }
 
         foreach (var upload in new[] { model.SiteExportUpload, model.ProductsCsvUpload })
@@ -220,7 +220,7 @@ public partial class SquarespaceMigrationSettingsController : BaseAdminControlle
             return;
         }
 
-        if (file.Length > 200L * 1024 * 1024)
+        if (file.Length > SquarespaceMigrationDefaults.MaxUploadBytes)
         {
             _notificationService.ErrorNotification(string.Format(await ResourceAsync("MelveVo.SquarespaceMigration.Configuration.Uploads.TooLarge"), 200L));
             return;

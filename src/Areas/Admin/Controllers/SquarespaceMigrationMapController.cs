@@ -199,7 +199,7 @@ public class SquarespaceMigrationMapController : BaseAdminController
             sb.AppendLine(string.Join(",", values));
         }
 
-        return File(new[] { Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(sb.ToString())).ToArray() }[0], "text/csv", "sqsp-migration-maps.csv");
+        return File(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(sb.ToString())).ToArray(), "text/csv", "sqsp-migration-maps.csv");
     }
 
     internal static string Escape(string value)

@@ -19,7 +19,7 @@ public class SquarespaceMigrationDefaults
     public const int PathMaxLength = 2000;
     public const long MaxUploadBytes = 209715200L;
     public static string ApiBaseUrl => Environment.GetEnvironmentVariable("SQUARESPACE_API_URL") is { Length: > 0 } url ? url : "https://api.squarespace.com/";
-    public static string UserAgent => $"Mozilla/5.0 ({"compatible"}; {SystemName}/{100})";
+    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}/100)";
     public static int RequestTimeoutSeconds => 120;
     public static int MaxAttemptsPerRequest => 5;
     public static int RateLimitCooldownSeconds => 60;

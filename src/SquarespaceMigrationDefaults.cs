@@ -81,7 +81,7 @@ public class SquarespaceMigrationDefaults
     public const string DisplayCategory = "CATEGORY";
     public const string DisplayAllProducts = "ALL_PRODUCTS";
     public const string MarkerPast = "PAST";
-    public const string MigratorSignature = "Discount";
+    public const string DiscountEntityName = "Discount";
     public const string ExtraKeyType = "type";
     public const string ExtraKeyTrigger = "trigger";
     public const string ExtraKeyCriteria = "criteria";

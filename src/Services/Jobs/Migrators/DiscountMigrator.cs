@@ -340,7 +340,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
             if (isNew)
             {
                 await _discountService.InsertDiscountAsync(discount);
-                await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Discount, row.SourceKey, SquarespaceMigrationDefaults.MigratorSignature, discount.Id, context.Run.Id, true, discount.CouponCode ?? string.Empty, contentHash: string.Empty);
+                await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Discount, row.SourceKey, SquarespaceMigrationDefaults.DiscountEntityName, discount.Id, context.Run.Id, true, discount.CouponCode ?? string.Empty, contentHash: string.Empty);
             }
             else
             {
@@ -387,7 +387,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
                 [SquarespaceMigrationDefaults.ExtraKeyActive] = discount.IsActive
             };
 
-            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Discount, row.SourceKey, SquarespaceMigrationDefaults.MigratorSignature, discount.Id, context.Run.Id,
+            await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.Discount, row.SourceKey, SquarespaceMigrationDefaults.DiscountEntityName, discount.Id, context.Run.Id,
                 map?.CreatedByPlugin ?? true, discount.CouponCode ?? string.Empty, extraJson: extra.ToJsonString(), sourceModifiedUtc: SquarespaceJson.Date(json, "modifiedOn"), contentHash: hash);
 
             return isNew ? LoadResult.Inserted(discount.Id) : LoadResult.Updated(discount.Id);

@@ -78,8 +78,8 @@ public class SquarespaceMigrationDefaults
     public const string TriggerCodeRequired = "CODE_REQUIRED";
     public const string TriggerAutomatic = "AUTOMATIC";
     public const string DiscountRuleTypeSale = "SALE";
-    public const string DisplayCategory = "CATEGORY";
-    public const string DisplayAllProducts = "ALL_PRODUCTS";
+    public const string CriteriaCategory = "CATEGORY";
+    public const string CriteriaAllProducts = "ALL_PRODUCTS";
     public const string MarkerPast = "PAST";
     public const string DiscountEntityName = "Discount";
     public const string ExtraKeyType = "type";

@@ -263,14 +263,14 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
                     break;
 
                 case SquarespaceMigrationDefaults.DiscountTypePromotion:
-                    discount.DiscountType = (criteria == SquarespaceMigrationDefaults.DisplayCategory && productIds.Any() ? DiscountType.AssignedToSkus : DiscountType.AssignedToOrderSubTotal);
+                    discount.DiscountType = (criteria == SquarespaceMigrationDefaults.CriteriaCategory && productIds.Any() ? DiscountType.AssignedToSkus : DiscountType.AssignedToOrderSubTotal);
                     discount.UsePercentage = false;
                     discount.DiscountAmount = await ToPrimaryAsync(context, SquarespaceJson.MoneyN(json, "promotionValue") ?? SquarespaceJson.Money(json, "value"));
                     discount.DiscountPercentage = 0;
                     break;
 
                 default: // code promotions: a percentage off
-                    discount.DiscountType = (criteria == SquarespaceMigrationDefaults.DisplayCategory && productIds.Any() ? DiscountType.AssignedToSkus : DiscountType.AssignedToOrderSubTotal);
+                    discount.DiscountType = (criteria == SquarespaceMigrationDefaults.CriteriaCategory && productIds.Any() ? DiscountType.AssignedToSkus : DiscountType.AssignedToOrderSubTotal);
                     discount.UsePercentage = true;
                     decimal? pct = SquarespaceJson.Dec(json, "percentageOffForProducts");
                     decimal percentage = pct ?? SquarespaceJson.Dec(json, "value") ?? SquarespaceJson.Dec(json, "amountOff") ?? 0;
@@ -290,15 +290,15 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 
             var conditions = new List<string>();
 
-            if (criteria == SquarespaceMigrationDefaults.DisplayAllProducts)
+            if (criteria == SquarespaceMigrationDefaults.CriteriaAllProducts)
             {
                 conditions.Add(MigrationMessages.DiscountDescrSuffixWholeCatalog);
             }
-            else if (criteria == SquarespaceMigrationDefaults.DisplayCategory && !productIds.Any())
+            else if (criteria == SquarespaceMigrationDefaults.CriteriaCategory && !productIds.Any())
             {
                 conditions.Add(MigrationMessages.DiscountDescrSuffixCategoryRestrictionEmpty);
             }
-            else if (criteria is not ("ALL" or SquarespaceMigrationDefaults.DisplayCategory))
+            else if (criteria is not ("ALL" or SquarespaceMigrationDefaults.CriteriaCategory))
             {
                 conditions.Add(MigrationMessages.DiscountDescrPrefixUnknownApplicability + criteria);
             }
@@ -308,7 +308,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
                 conditions.Add(MigrationMessages.DiscountDescrSuffixSkip);
             }
 
-            if (template == SquarespaceMigrationDefaults.DiscountTypeSales && criteria == SquarespaceMigrationDefaults.DisplayCategory && productIds.Any())
+            if (template == SquarespaceMigrationDefaults.DiscountTypeSales && criteria == SquarespaceMigrationDefaults.CriteriaCategory && productIds.Any())
             {
                 conditions.Add(MigrationMessages.DiscountDescrSuffixSelProds);
             }

@@ -19,7 +19,7 @@ public class SquarespaceMigrationDefaults
     public const int PathMaxLength = 2000;
     public const long MaxUploadBytes = 209715200L;
     public static string ApiBaseUrl => Environment.GetEnvironmentVariable("SQUARESPACE_API_URL") is { Length: > 0 } url ? url : "https://api.squarespace.com/";
-    public static string UserAgent => $"Mozilla/5.0 ({"compatible"}; {SystemName}/{100})";
+    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}/100)";
     public static int RequestTimeoutSeconds => 120;
     public static int MaxAttemptsPerRequest => 5;
     public static int RateLimitCooldownSeconds => 60;
@@ -78,10 +78,10 @@ public class SquarespaceMigrationDefaults
     public const string TriggerCodeRequired = "CODE_REQUIRED";
     public const string TriggerAutomatic = "AUTOMATIC";
     public const string DiscountRuleTypeSale = "SALE";
-    public const string DisplayCategory = "CATEGORY";
-    public const string DisplayAllProducts = "ALL_PRODUCTS";
+    public const string CriteriaCategory = "CATEGORY";
+    public const string CriteriaAllProducts = "ALL_PRODUCTS";
     public const string MarkerPast = "PAST";
-    public const string MigratorSignature = "Discount";
+    public const string DiscountEntityName = "Discount";
     public const string ExtraKeyType = "type";
     public const string ExtraKeyTrigger = "trigger";
     public const string ExtraKeyCriteria = "criteria";

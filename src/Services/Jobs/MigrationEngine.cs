@@ -520,7 +520,7 @@ public class MigrationEngine
         }
         catch (OperationCanceledException)
         {
-            if ((await _runService.GetRequestsAsync(run.Id)).Item1
+            if ((await _runService.GetRequestsAsync(run.Id)).Cancel
                 || (context.CancellationToken.IsCancellationRequested && !_applicationLifetime.ApplicationStopping.IsCancellationRequested))
             {
                 run.Status = MigrationRunStatus.Cancelled;
@@ -567,7 +567,7 @@ public class MigrationEngine
             if (run.Status != MigrationRunStatus.Running)
             {
                 //keep a cancel request that arrived in the meantime
-                run.CancelRequested = (await _runService.GetRequestsAsync(run.Id)).Item1;
+                run.CancelRequested = (await _runService.GetRequestsAsync(run.Id)).Cancel;
                 run.PauseRequested = false;
 
                 try

@@ -401,7 +401,7 @@ public class MigrationEngine
         var currentHost = SiteInfo.GetBareHost(MigrationSettingsService.NormalizeSiteUrl(currentSettings.SiteUrl));
         var runHost = SiteInfo.GetBareHost(run.SiteUrl);
 
-        if (resumed && run.Mode is MigrationRunMode.Import or 0 && !string.IsNullOrEmpty(runHost)
+        if (resumed && run.Mode is MigrationRunMode.Import or MigrationRunMode.Preview && !string.IsNullOrEmpty(runHost)
             && !string.IsNullOrEmpty(currentHost)
             && !string.Equals(runHost, currentHost, StringComparison.OrdinalIgnoreCase))
         {

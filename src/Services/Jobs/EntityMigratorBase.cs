@@ -706,8 +706,8 @@ public abstract class EntityMigratorBase : IEntityMigrator
             return null;
         }
 
-        var local2 = MigrationRedirectService.NormalizePath(uri.AbsolutePath);
-        return local2 == "/" ? null : local2;
+        var localPath = MigrationRedirectService.NormalizePath(uri.AbsolutePath);
+        return localPath == "/" ? null : localPath;
     }
 
     #endregion

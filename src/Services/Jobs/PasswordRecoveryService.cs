@@ -39,20 +39,20 @@ public class PasswordRecoveryService
     {
         var key = SquarespaceMigrationDefaults.PasswordRecoveryPendingAttribute;
 
-        var take = await _genericAttributeRepository.Table
+        var pendingAttributes = await _genericAttributeRepository.Table
             .Where(attribute => attribute.KeyGroup == nameof(Customer)
                 && attribute.Key == key)
             .OrderBy(attribute => attribute.Id)
             .Take(Math.Max(1, batchSize))
             .ToListAsync();
 
-        if (!take.Any())
+        if (!pendingAttributes.Any())
         return 0;
 
         var defaultLanguageId = (await _languageService.GetAllLanguagesAsync()).FirstOrDefault()?.Id ?? 0;
         var sent = 0;
 
-        foreach (var attribute in take)
+        foreach (var attribute in pendingAttributes)
         {
             var customer = await _customerService.GetCustomerByIdAsync(attribute.EntityId);
             var eligible = customer is not null

@@ -401,7 +401,7 @@ public class MigrationEngine
         var currentHost = SiteInfo.GetBareHost(MigrationSettingsService.NormalizeSiteUrl(currentSettings.SiteUrl));
         var runHost = SiteInfo.GetBareHost(run.SiteUrl);
 
-        if (resumed && run.Mode is MigrationRunMode.Import or 0 && !string.IsNullOrEmpty(runHost)
+        if (resumed && run.Mode is MigrationRunMode.Import or MigrationRunMode.Preview && !string.IsNullOrEmpty(runHost)
             && !string.IsNullOrEmpty(currentHost)
             && !string.Equals(runHost, currentHost, StringComparison.OrdinalIgnoreCase))
         {
@@ -520,7 +520,7 @@ public class MigrationEngine
         }
         catch (OperationCanceledException)
         {
-            if ((await _runService.GetRequestsAsync(run.Id)).Item1
+            if ((await _runService.GetRequestsAsync(run.Id)).Cancel
                 || (context.CancellationToken.IsCancellationRequested && !_applicationLifetime.ApplicationStopping.IsCancellationRequested))
             {
                 run.Status = MigrationRunStatus.Cancelled;
@@ -567,7 +567,7 @@ public class MigrationEngine
             if (run.Status != MigrationRunStatus.Running)
             {
                 //keep a cancel request that arrived in the meantime
-                run.CancelRequested = (await _runService.GetRequestsAsync(run.Id)).Item1;
+                run.CancelRequested = (await _runService.GetRequestsAsync(run.Id)).Cancel;
                 run.PauseRequested = false;
 
                 try

@@ -231,7 +231,7 @@ public class CategoryMigrator : EntityMigratorBase
                 $"Store page '{name}' is disabled in Squarespace and was imported as an unpublished category.",
                 entityType: SquarespaceEntityType.StorePage, sourceKey: row.SourceKey, nopEntityId: category.Id);
 
-        var meta = new JsonObject { ["title"] = (JsonNode)name, ["enabled"] = (JsonNode)isEnabled };
+        var meta = new JsonObject { ["title"] = name, ["enabled"] = isEnabled };
 
         await _services.MapService.SaveAsync(context.StoreId, SquarespaceEntityType.StorePage, row.SourceKey, nameof(Category),
             category.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, 0, null, hash, meta.ToJsonString(),
@@ -419,7 +419,7 @@ public class CategoryMigrator : EntityMigratorBase
 
         var rows = pages
             .Select((page, index) => NewRow(context, SquarespaceEntityType.StorePage,
-                SquarespaceKey.For("storePage", SquarespaceJson.Str(page, "id")), null, (int)index, page.GetRawText()))
+                SquarespaceKey.For("storePage", SquarespaceJson.Str(page, "id")), null, index, page.GetRawText()))
             .Where(row => row.SourceKey != SquarespaceKey.For("storePage", string.Empty))
             .ToList();
 

@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
             {
                 return JsonNode.Parse(map.ExtraJson) is JsonObject extra
                     && extra[SquarespaceMigrationDefaults.ExtraKeyActive] is JsonValue active
-                    && active.TryGetValue(out bool value) ? (bool?)value : null;
+                    && active.TryGetValue(out bool value) ? value : null;
             }
             catch (JsonException)
             {

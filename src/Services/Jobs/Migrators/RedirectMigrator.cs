@@ -94,7 +94,7 @@ public class RedirectMigrator : EntityMigratorBase
     protected async Task<LoadResult> LoadMappingAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var from = SquarespaceJson.Str(json, "from");
-        var statusCode = SquarespaceJson.Int(json, "statusCode") ?? 301;
+        var statusCode = SquarespaceJson.Int(json, "statusCode") ?? SquarespaceMigrationDefaults.RecommendedMigrationStatusCode;
         var wildcard = SquarespaceJson.Bool(json, "isWildcard");
 
         if (string.IsNullOrWhiteSpace(from))

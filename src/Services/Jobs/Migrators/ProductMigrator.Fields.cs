@@ -65,7 +65,7 @@ public partial class ProductMigrator : EntityMigratorBase
             // Multi-variant items can't fit multiple prices on the one product row, so the
             // displayed price is the lowest variant price.
             price = variants.Select(variant => GetPrice(variant.Get("pricing").GetValueOrDefault())
-                .Item1).DefaultIfEmpty(price).Min();
+                .Price).DefaultIfEmpty(price).Min();
             compare = decimal.Zero;
         }
         product.Price = price;

@@ -19,7 +19,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (values.Any() || !isGiftCard)
             return values;
 
-        var amount = GetPrice(SquarespaceJson.Get(variant, "pricing").GetValueOrDefault()).Item1;
+        var amount = GetPrice(SquarespaceJson.Get(variant, "pricing").GetValueOrDefault()).Price;
         var label = amount > 0
             ? amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
             : HtmlHelper.SingleLine(SquarespaceJson.Str(variant, "title") ?? SquarespaceJson.Str(variant, "sku"));

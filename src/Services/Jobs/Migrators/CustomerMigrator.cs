@@ -135,7 +135,7 @@ public class CustomerMigrator : EntityMigratorBase
     /// </summary>
     protected async Task SetPasswordAsync(MigrationContext context, Customer customer)
     {
-        var someRandomValue = context.Settings.PasswordMode == PasswordMode.FixedPasswordFromSetting
+        var password = context.Settings.PasswordMode == PasswordMode.FixedPasswordFromSetting
             && !string.IsNullOrEmpty(context.Settings.FixedPassword)
             ? context.Settings.FixedPassword
             : Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
@@ -150,15 +150,15 @@ public class CustomerMigrator : EntityMigratorBase
         switch (_customerSettings.DefaultPasswordFormat)
         {
             case PasswordFormat.Clear:
-                customerPassword.Password = someRandomValue;
+                customerPassword.Password = password;
                 break;
             case PasswordFormat.Encrypted:
-                customerPassword.Password = _encryptionService.EncryptText(someRandomValue);
+                customerPassword.Password = _encryptionService.EncryptText(password);
                 break;
             case PasswordFormat.Hashed:
                 var saltKey = _encryptionService.CreateSaltKey(Nop.Services.Customers.NopCustomerServicesDefaults.PasswordSaltKeySize);
                 customerPassword.PasswordSalt = saltKey;
-                customerPassword.Password = _encryptionService.CreatePasswordHash(someRandomValue, saltKey, _customerSettings.HashedPasswordFormat);
+                customerPassword.Password = _encryptionService.CreatePasswordHash(password, saltKey, _customerSettings.HashedPasswordFormat);
                 break;
         }
 
@@ -552,9 +552,9 @@ public class CustomerMigrator : EntityMigratorBase
             }
 
             {
-                var issues = SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0;
+                var orderCount = SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0;
 
-                existing.AdminComment = $"Migrated from Squarespace — profile id: {id}, isGuest: {isGuest}, hasOrders: {hasOrders}, numberOfIssues: {issues}, orderCount: {SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0}, total spent: {SquarespaceJson.Money(json, "transactionsSummary.totalOrderAmount").ToString(SquarespaceMigrationDefaults.MoneyFormat, System.Globalization.CultureInfo.InvariantCulture)} "
+                existing.AdminComment = $"Migrated from Squarespace — profile id: {id}, isGuest: {isGuest}, hasOrders: {hasOrders}, numberOfIssues: {orderCount}, orderCount: {SquarespaceJson.Int(json, "transactionsSummary.orderCount") ?? 0}, total spent: {SquarespaceJson.Money(json, "transactionsSummary.totalOrderAmount").ToString(SquarespaceMigrationDefaults.MoneyFormat, System.Globalization.CultureInfo.InvariantCulture)} "
                     + (SquarespaceJson.Currency(json, "transactionsSummary.totalOrderAmount") ?? string.Empty).TrimEnd()
                     + (noEmail ? ", no e-mail address" : string.Empty);
             }
@@ -604,11 +604,11 @@ public class CustomerMigrator : EntityMigratorBase
 
         #endregion
 
-        var billingMatch = ReadNewsletterFlag(map) || map?.NopEntityName == SquarespaceMigrationDefaults.OrderEntityName && map.CreatedByPlugin;
+        var newsletter = ReadNewsletterFlag(map) || map?.NopEntityName == SquarespaceMigrationDefaults.OrderEntityName && map.CreatedByPlugin;
         if (settings.ImportNewsletterSubscriptions && !noEmail && SquarespaceJson.Bool(json, "acceptsMarketing", false))
         {
             var (_, newsletterCreated) = await SubscribeAsync(context, existing.Email, existing.LanguageId ?? context.DefaultLanguage?.Id ?? 0, SquarespaceJson.Date(json, "createdOn") ?? now);
-            billingMatch |= newsletterCreated;
+            newsletter |= newsletterCreated;
         }
 
         if (needsPassword && !noEmail && settings.PasswordMode == PasswordMode.RandomPasswordAndQueuePasswordRecovery
@@ -625,7 +625,7 @@ public class CustomerMigrator : EntityMigratorBase
                 ["hasOrders"] = hasOrders,
                 ["numberOfIssues"] = SquarespaceJson.Int(json, "transactionsSummary.orderCount"),
                 ["emailMissing"] = noEmail,
-                ["newsletter"] = billingMatch
+                ["newsletter"] = newsletter
             }.ToJsonString());
 
         return isNew ? LoadResult.Inserted(existing.Id) : LoadResult.Updated(existing.Id);

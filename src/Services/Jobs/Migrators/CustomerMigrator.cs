@@ -245,8 +245,7 @@ public class CustomerMigrator : EntityMigratorBase
         if (profileMap?.NopEntityName == SquarespaceMigrationDefaults.OrderEntityName)
             return LoadResult.Skipped("Newsletter subscription already imported.", profileMap.NopEntityId);
 
-        var store = context.DefaultLanguage;
-        var (subscription, created) = await SubscribeAsync(context, email, store?.Id ?? 0, SquarespaceJson.Date(json, "createdOn") ?? DateTime.UtcNow);
+        var (subscription, created) = await SubscribeAsync(context, email, context.DefaultLanguage?.Id ?? 0, SquarespaceJson.Date(json, "createdOn") ?? DateTime.UtcNow);
         if (subscription is null)
             return LoadResult.Skipped("Invalid e-mail address.", 0);
 

@@ -158,26 +158,26 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
         {
             SquarespaceMigrationSettings settings = context.Settings;
             string? name = HtmlHelper.SingleLine(SquarespaceJson.Str(json, "name"));
-            string template = SquarespaceJson.Str(json, "type")?.ToUpperInvariant() ?? string.Empty;
+            string type = SquarespaceJson.Str(json, "type")?.ToUpperInvariant() ?? string.Empty;
             string trigger = SquarespaceJson.Str(json, "trigger")?.ToUpperInvariant() ?? string.Empty;
             string criteria = SquarespaceJson.Str(json, "criteria")?.ToUpperInvariant() ?? "ALL";
             string? code = HtmlHelper.Code(SquarespaceJson.StrAny(json, "code", "codeCompact", "codeCompacted", "key"));
 
             name ??= code ?? row.SourceKey;
 
-            if (template.StartsWith("FREE_SHIPPING", StringComparison.Ordinal))
+            if (type.StartsWith("FREE_SHIPPING", StringComparison.Ordinal))
             {
-                await WarnAsync(context, $"Discount \"{name}\" type {template}: Squarespace promotes free shipping, but per-merchant shipping rate rewards have no generic nopCommerce equivalent — not imported to nopCommerce (review and migrate manually if needed).", SquarespaceEntityType.Discount, row.SourceKey);
-                return LoadResult.Skipped(template + " (not supported)");
+                await WarnAsync(context, $"Discount \"{name}\" type {type}: Squarespace promotes free shipping, but per-merchant shipping rate rewards have no generic nopCommerce equivalent — not imported to nopCommerce (review and migrate manually if needed).", SquarespaceEntityType.Discount, row.SourceKey);
+                return LoadResult.Skipped(type + " (not supported)");
             }
 
-            if (template is not (SquarespaceMigrationDefaults.DiscountTypePromotion or SquarespaceMigrationDefaults.DiscountTypeCode or SquarespaceMigrationDefaults.DiscountTypeSales))
+            if (type is not (SquarespaceMigrationDefaults.DiscountTypePromotion or SquarespaceMigrationDefaults.DiscountTypeCode or SquarespaceMigrationDefaults.DiscountTypeSales))
             {
-                await WarnAsync(context, $"Discount \"{name}\": unknown Squarespace type \"{template}\" — skipped.", SquarespaceEntityType.Discount, row.SourceKey);
-                return LoadResult.Skipped(template + " (not supported)");
+                await WarnAsync(context, $"Discount \"{name}\": unknown Squarespace type \"{type}\" — skipped.", SquarespaceEntityType.Discount, row.SourceKey);
+                return LoadResult.Skipped(type + " (not supported)");
             }
 
-            if (template == SquarespaceMigrationDefaults.DiscountTypePromotion && IsCurrencyBlocked(context))
+            if (type == SquarespaceMigrationDefaults.DiscountTypePromotion && IsCurrencyBlocked(context))
             {
                 return LoadResult.Skipped("not in selected store currency (store-wide promotion)");
             }
@@ -253,7 +253,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
                 .Concat(SquarespaceJson.Arr(json, "sitewideDiscounts").Select(product => SquarespaceJson.Str(product, "productId")))
                 .Where(id => !string.IsNullOrEmpty(id)).Distinct().ToList();
 
-            switch (template)
+            switch (type)
             {
                 case SquarespaceMigrationDefaults.DiscountTypeSales:
                     discount.DiscountType = DiscountType.AssignedToShipping;
@@ -303,12 +303,12 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
                 conditions.Add(MigrationMessages.DiscountDescrPrefixUnknownApplicability + criteria);
             }
 
-            if (template == SquarespaceMigrationDefaults.DiscountTypeSales && SquarespaceJson.Get(json, "sitewideDiscounts") != null)
+            if (type == SquarespaceMigrationDefaults.DiscountTypeSales && SquarespaceJson.Get(json, "sitewideDiscounts") != null)
             {
                 conditions.Add(MigrationMessages.DiscountDescrSuffixSkip);
             }
 
-            if (template == SquarespaceMigrationDefaults.DiscountTypeSales && criteria == SquarespaceMigrationDefaults.DisplayCategory && productIds.Any())
+            if (type == SquarespaceMigrationDefaults.DiscountTypeSales && criteria == SquarespaceMigrationDefaults.DisplayCategory && productIds.Any())
             {
                 conditions.Add(MigrationMessages.DiscountDescrSuffixSelProds);
             }
@@ -323,7 +323,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
                 conditions.Add(MigrationMessages.DiscountDescrPrefixCodeAlreadyExists + discount.CouponCode + MigrationMessages.DiscountDescrSuffixApplies);
             }
 
-            if (template != SquarespaceMigrationDefaults.DiscountTypeSales && (discount.UsePercentage ? discount.DiscountPercentage : discount.DiscountAmount) <= decimal.Zero)
+            if (type != SquarespaceMigrationDefaults.DiscountTypeSales && (discount.UsePercentage ? discount.DiscountPercentage : discount.DiscountAmount) <= decimal.Zero)
             {
                 conditions.Add(MigrationMessages.DiscountDescrSuffixZeroValue);
             }
@@ -356,9 +356,9 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
             {
                 int missing = 0;
 
-                foreach (string api in productIds)
+                foreach (string productId in productIds)
                 {
-                    int nopProductId = await _services.MapService.GetNopIdAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Product, api));
+                    int nopProductId = await _services.MapService.GetNopIdAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Product, productId));
 
                     if (nopProductId == 0)
                     {
@@ -380,7 +380,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 
             JsonObject extra = new JsonObject
             {
-                [SquarespaceMigrationDefaults.ExtraKeyType] = template,
+                [SquarespaceMigrationDefaults.ExtraKeyType] = type,
                 [SquarespaceMigrationDefaults.ExtraKeyTrigger] = trigger,
                 [SquarespaceMigrationDefaults.ExtraKeyCriteria] = criteria,
                 [SquarespaceMigrationDefaults.ExtraKeyCode] = code,

@@ -305,7 +305,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 
             if (type == SquarespaceMigrationDefaults.DiscountTypeSales && SquarespaceJson.Get(json, "sitewideDiscounts") != null)
             {
-                conditions.Add(MigrationMessages.DiscountDescrSuffixSkip);
+                conditions.Add(MigrationMessages.DiscountDescrSuffixSalePricesNotImported);
             }
 
             if (type == SquarespaceMigrationDefaults.DiscountTypeSales && criteria == SquarespaceMigrationDefaults.DisplayCategory && productIds.Any())
@@ -320,7 +320,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
 
             if (isNew && discount.RequiresCouponCode && (await _discountService.GetAllDiscountsAsync(couponCode: discount.CouponCode, showHidden: true, isActive: null)).Any())
             {
-                conditions.Add(MigrationMessages.DiscountDescrPrefixCodeAlreadyExists + discount.CouponCode + MigrationMessages.DiscountDescrSuffixApplies);
+                conditions.Add(MigrationMessages.DiscountDescrPrefixCodeAlreadyExists + discount.CouponCode + MigrationMessages.DiscountDescrSuffixCodeAlreadyExists);
             }
 
             if (type != SquarespaceMigrationDefaults.DiscountTypeSales && (discount.UsePercentage ? discount.DiscountPercentage : discount.DiscountAmount) <= decimal.Zero)

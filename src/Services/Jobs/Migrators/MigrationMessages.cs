@@ -10,11 +10,11 @@ public static class MigrationMessages
     public static string DiscountDescrSuffixWholeCatalog => "it applies to all products";
     public static string DiscountDescrSuffixCategoryRestrictionEmpty => "it is restricted to products, but names none";
     public static string DiscountDescrPrefixUnknownApplicability => "it applies to an unknown selection: ";
-    public static string DiscountDescrSuffixSkip => "its sale prices per product are not imported";
+    public static string DiscountDescrSuffixSalePricesNotImported => "its sale prices per product are not imported";
     public static string DiscountDescrSuffixSelProds => "it applies to selected products only";
     public static string DiscountDescrSuffixNoCode => "it requires a code, but has none";
     public static string DiscountDescrPrefixCodeAlreadyExists => "the code ";
-    public static string DiscountDescrSuffixApplies => " is already used by another discount";
+    public static string DiscountDescrSuffixCodeAlreadyExists => " is already used by another discount";
     public static string DiscountDescrSuffixZeroValue => "its value is zero";
     public static string DiscountDescrPrefixImportedInactiveBecause => "Imported inactive because: ";
     public static string DiscountDescrConditionSeparator => "; ";

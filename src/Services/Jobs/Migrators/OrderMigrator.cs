@@ -264,10 +264,10 @@ public class OrderMigrator : EntityMigratorBase
 
     protected async Task<Customer> GetCustomerAsync(MigrationContext context, JsonElement order)
     {
-        var modified = order.StrAny("customerId", "ownerId");
-        if (!string.IsNullOrEmpty(modified))
+        var customerId = order.StrAny("customerId", "ownerId");
+        if (!string.IsNullOrEmpty(customerId))
         {
-            var map = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Profile, modified));
+            var map = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.Profile, customerId));
             var customer = map?.NopEntityName == SquarespaceMigrationDefaults.CustomerEntityName
                 ? await _customerService.GetCustomerByIdAsync(map.NopEntityId)
                 : null;
@@ -888,7 +888,7 @@ public class OrderMigrator : EntityMigratorBase
 
             var checkoutFields = json.Arr("formSubmission").Select(field => $"{HtmlHelper.Encode(field.Str("label"))}: {HtmlHelper.Encode(field.Str("value"))}").ToList();
 
-            var balance = itemsExclusive > 0 && taxTotal > 0 ? Math.Round(taxTotal * 100 / itemsExclusive, 4) : 0;
+            var taxRate = itemsExclusive > 0 && taxTotal > 0 ? Math.Round(taxTotal * 100 / itemsExclusive, 4) : 0;
 
             order = new Order
             {
@@ -915,7 +915,7 @@ public class OrderMigrator : EntityMigratorBase
                 OrderShippingExclTax = shippingTotal,
                 PaymentMethodAdditionalFeeInclTax = 0,
                 PaymentMethodAdditionalFeeExclTax = 0,
-                TaxRates = taxTotal > 0 ? balance.ToString("0.####", CultureInfo.InvariantCulture) + ":" + taxTotal.ToString("0.####", CultureInfo.InvariantCulture) + ";" : string.Empty,
+                TaxRates = taxTotal > 0 ? taxRate.ToString("0.####", CultureInfo.InvariantCulture) + ":" + taxTotal.ToString("0.####", CultureInfo.InvariantCulture) + ";" : string.Empty,
                 OrderTax = taxTotal,
                 OrderDiscount = 0,
                 OrderTotal = orderTotal,

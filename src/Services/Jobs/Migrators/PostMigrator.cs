@@ -130,15 +130,15 @@ public class PostMigrator : EntityMigratorBase
         foreach (var row in rows.OrderBy(row => row.SortOrder))
         {
             var comment = SquarespaceJson.Parse(row.Json);
-            var approved = SquarespaceJson.Str(comment, "status")?.ToLowerInvariant();
+            var status = SquarespaceJson.Str(comment, "status")?.ToLowerInvariant();
 
-            if (approved is "rejected" or "deleted" or "spam" or "trash")
+            if (status is "rejected" or "deleted" or "spam" or "trash")
             {
                 skipped++;
                 continue;
             }
 
-            var isApproved = approved is "approved" or "ham" or "status" or "1";
+            var isApproved = status is "approved" or "ham" or "status" or "1";
 
             var map = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
             var existing = map == null ? null : await _blogService.GetBlogCommentByIdAsync(map.NopEntityId);
@@ -184,7 +184,7 @@ public class PostMigrator : EntityMigratorBase
             var meta = new JsonObject
             {
                 ["authorDisplayName"] = author,
-                ["status"] = approved,
+                ["status"] = status,
                 ["externalAvatarUrl"] = SquarespaceJson.Str(comment, "externalAvatarUrl")
             };
 

@@ -58,7 +58,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         // Price from the first variant, else from the item itself.
         var (price, compare) = firstVariant.ValueKind == JsonValueKind.Object
-            && firstVariant.TryGet("pricing", out var dv) ? GetPrice(dv)
+            && firstVariant.TryGet("pricing", out var variantPricing) ? GetPrice(variantPricing)
             : json.TryGet("pricing", out var top) ? GetPrice(top) : (decimal.Zero, decimal.Zero);
         if (!singleVariant)
         {
@@ -113,7 +113,7 @@ public partial class ProductMigrator : EntityMigratorBase
             await LogAsync(context, MigrationLogLevel.Info,
                 "Stock isn't migrated: products with stock limits are imported as unlimited (no in-stock limit).");
         }
-        var anyOutOfStockVariant = variants.Any()
+        var allVariantsUnlimited = variants.Any()
             && variants.All(variant => variant.Bool("stock.unlimited") || !HasStock(variant));
 
         if (singleVariant)
@@ -144,7 +144,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.ManufacturerPartNumber = null;
             if (!keepStock)
             {
-                product.ManageInventoryMethod = anyOutOfStockVariant || product.IsGiftCard
+                product.ManageInventoryMethod = allVariantsUnlimited || product.IsGiftCard
                     ? ManageInventoryMethod.DontManageStock
                     : ManageInventoryMethod.ManageStockByAttributes;   // per-variant stock comes from the combos
                 product.BackorderMode = BackorderMode.NoBackorders;

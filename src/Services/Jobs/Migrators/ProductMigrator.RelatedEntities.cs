@@ -23,17 +23,17 @@ public partial class ProductMigrator : EntityMigratorBase
 		List<(string SquarespaceKey, JsonElement Json, string Url, int Position, MigrationMap Existing)> list = new();
 		int position = 0;
 
-		foreach (JsonElement m in images)
+		foreach (JsonElement image in images)
 		{
-			string id = SquarespaceJson.Str(m, "id");
-			string url = SquarespaceJson.StrAny(m, "fullResolutionUrl", "socialUrl", "canonicalUrl", "url");
+			string id = SquarespaceJson.Str(image, "id");
+			string url = SquarespaceJson.StrAny(image, "fullResolutionUrl", "socialUrl", "canonicalUrl", "url");
 			position++;
 
 			if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(url))
 			{
 				string key = GetImageKey(productId, id);
 				squarespaceKeys.Add(key);
-				list.Add((key, m, url, SquarespaceJson.Int(m, "orderIndex") ?? position,
+				list.Add((key, image, url, SquarespaceJson.Int(image, "orderIndex") ?? position,
 					await _services.MapService.GetAsync(context.StoreId, key)));
 			}
 		}
@@ -157,13 +157,13 @@ public partial class ProductMigrator : EntityMigratorBase
 		foreach (ProductAttributeMapping mapping in mappings.ToList())
 			if (!keptMappingIds.Contains(mapping.Id))
 			{
-				MigrationMap variantMap = await _services.MapService.GetByNopIdAsync(context.StoreId,
+				MigrationMap optionMap = await _services.MapService.GetByNopIdAsync(context.StoreId,
 					SquarespaceEntityType.ProductOption, mapping.Id, nameof(ProductAttribute));
 
-				if (variantMap != null && variantMap.ParentNopEntityId == product.Id)
+				if (optionMap != null && optionMap.ParentNopEntityId == product.Id)
 				{
 					await _productAttributeService.DeleteProductAttributeMappingAsync(mapping);
-					await _services.MapService.DeleteAsync(variantMap);
+					await _services.MapService.DeleteAsync(optionMap);
 					removed++;
 				}
 			}

@@ -137,7 +137,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         #region Weight adjustments only for exactly one variant option
 
-        var inventoryMethod = mappingsByName.Count == 1;
+        var singleOption = mappingsByName.Count == 1;
 
         #endregion
 
@@ -149,8 +149,8 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             var variant = variants[index];
 
-            var sourceKey = SquarespaceJson.Str(variant, "id")!;
-            var variantKey = SquarespaceKey.For(SquarespaceEntityType.ProductVariant, sourceKey);
+            var variantId = SquarespaceJson.Str(variant, "id")!;
+            var variantKey = SquarespaceKey.For(SquarespaceEntityType.ProductVariant, variantId);
 
             if (DateTime.UtcNow - context.LastHeartbeatUtc > SquarespaceMigrationDefaults.HeartbeatInterval)
             {
@@ -174,7 +174,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
             if (!complete || string.IsNullOrEmpty(attributesXml))
             {
-                await WarnAsync(context, $"Variant '{SquarespaceJson.Str(variant, "sku") ?? sourceKey}' on product '{product.Name}' has no complete Squarespace option selection supported by nopCommerce, so it was skipped.", SquarespaceEntityType.ProductVariant, variantKey, product.Id);
+                await WarnAsync(context, $"Variant '{SquarespaceJson.Str(variant, "sku") ?? variantId}' on product '{product.Name}' has no complete Squarespace option selection supported by nopCommerce, so it was skipped.", SquarespaceEntityType.ProductVariant, variantKey, product.Id);
                 continue;
             }
 
@@ -243,7 +243,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
             }
 
-            if (inventoryMethod && attributeValue != null)
+            if (singleOption && attributeValue != null)
             {
                 var weightAdjustment = await GetWeightAsync(context, variant) - product.Weight;
                 if (attributeValue.WeightAdjustment != weightAdjustment)

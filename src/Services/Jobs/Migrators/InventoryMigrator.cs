@@ -111,7 +111,7 @@ public class InventoryMigrator(
         return LoadResult.Updated(product.Id);
     }
 
-    #region MigrationStepBase
+    #region EntityMigratorBase
 
     public override MigrationStepType StepType => MigrationStepType.Inventory;
 

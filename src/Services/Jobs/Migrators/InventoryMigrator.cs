@@ -26,8 +26,8 @@ public class InventoryMigrator(
     /// </summary>
     protected async Task<LoadResult> LoadItemAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
-        var key = SquarespaceJson.Str(json, "variantId") ?? SquarespaceKey.Id(row.SourceKey);
-        var map = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.ProductVariant, key));
+        var variantId = SquarespaceJson.Str(json, "variantId") ?? SquarespaceKey.Id(row.SourceKey);
+        var map = await _services.MapService.GetAsync(context.StoreId, SquarespaceKey.For(SquarespaceEntityType.ProductVariant, variantId));
         if (map == null)
         {
             // The variant was never imported: count it for the warning after loading.

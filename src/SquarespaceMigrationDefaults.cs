@@ -80,7 +80,7 @@ public class SquarespaceMigrationDefaults
     public const string DiscountRuleTypeSale = "SALE";
     public const string CriteriaCategory = "CATEGORY";
     public const string CriteriaAllProducts = "ALL_PRODUCTS";
-    public const string MarkerPast = "PAST";
+    public const string DiscountStatusPast = "PAST";
     public const string DiscountEntityName = "Discount";
     public const string ExtraKeyType = "type";
     public const string ExtraKeyTrigger = "trigger";

@@ -183,7 +183,7 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Jobs.Migrator
             }
 
             DateTime? validTo = SquarespaceJson.Date(json, "disabledOn"); // Squarespace deactivation date
-            bool expired = string.Equals(SquarespaceJson.Str(json, "status"), SquarespaceMigrationDefaults.MarkerPast, StringComparison.OrdinalIgnoreCase) || (validTo != null && validTo.Value < DateTime.UtcNow);
+            bool expired = string.Equals(SquarespaceJson.Str(json, "status"), SquarespaceMigrationDefaults.DiscountStatusPast, StringComparison.OrdinalIgnoreCase) || (validTo != null && validTo.Value < DateTime.UtcNow);
 
             if (expired && !settings.ImportExpiredDiscounts)
             {

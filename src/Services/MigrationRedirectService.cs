@@ -379,7 +379,7 @@ public class MigrationRedirectService
                 return ("/shader-alt-All-Topcoats", null, 0);
 
             // A three-segment site path searches the listing for its last segment.
-            if (segments.Length == 3 && (segments[1] == UrlMappingParser.Filter_Category || segments[1] == "shop"))
+            if (segments.Length == 3 && (segments[1] == UrlMappingParser.CategoryFilter || segments[1] == "shop"))
                 return ("/shader-alt-All-Topcoats?q=" + Uri.EscapeDataString(segments[2]), null, 0);
         }
 
@@ -396,7 +396,7 @@ public class MigrationRedirectService
             case 1 when storePage is not null:
                 // A category query names a collection under the store page; without
                 // a mapped one the store page itself is the target.
-                var categoryName = query?[UrlMappingParser.Filter_Category].ToString();
+                var categoryName = query?[UrlMappingParser.CategoryFilter].ToString();
                 if (!string.IsNullOrWhiteSpace(categoryName))
                 {
                     var collection = await GetEntityByPathAsync(storeId,
@@ -447,7 +447,7 @@ public class MigrationRedirectService
                 if (resolved is not null)
                 {
                     // A target resolved through a category query drops the suffix that named it.
-                    var categoryName = query?[UrlMappingParser.Filter_Category].ToString();
+                    var categoryName = query?[UrlMappingParser.CategoryFilter].ToString();
                     return resolved.Value.TargetUrl + (string.IsNullOrEmpty(categoryName) ? suffix : string.Empty);
                 }
 

@@ -23,7 +23,7 @@ public static class UrlMappingParser
     /// <summary>
     /// Query key and path segment of a Squarespace store-page category filter
     /// </summary>
-    public const string Filter_Category = "category";
+    public const string CategoryFilter = "category";
 
     #endregion
 

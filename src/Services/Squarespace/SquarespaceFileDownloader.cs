@@ -5,7 +5,7 @@ using MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Infrastructure;
 namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services.Squarespace;
 
 /// <summary>
-/// Downloads an image for the File phase. The source URL is fetched first; when that yields no usable image
+/// Downloads an image. The source URL is fetched first; when that yields no usable image
 /// and the URL points to a Squarespace image CDN host, the download is retried with an explicit
 /// <c>?format=…</c> rendition.
 /// </summary>

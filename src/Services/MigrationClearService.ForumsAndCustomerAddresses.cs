@@ -94,10 +94,10 @@ namespace MelveVo.Plugin.Misc.SquarespaceMigrationToolkit.Services
                 .ToListAsync();
 
 
-            foreach (var x in customers)
+            foreach (var customer in customers)
             {
-                if (x.BillingAddressId is > 0)  _addressIds.Add(x.BillingAddressId.Value);
-                if (x.ShippingAddressId is > 0) _addressIds.Add(x.ShippingAddressId.Value);
+                if (customer.BillingAddressId is > 0)  _addressIds.Add(customer.BillingAddressId.Value);
+                if (customer.ShippingAddressId is > 0) _addressIds.Add(customer.ShippingAddressId.Value);
             }
         }
     }

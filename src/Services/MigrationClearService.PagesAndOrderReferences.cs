@@ -74,14 +74,14 @@ public partial class MigrationClearService
             .Select(o => new { o.BillingAddressId, o.ShippingAddressId, o.PickupAddressId })
             .ToListAsync();
 
-        foreach (var x in addresses)
+        foreach (var order in addresses)
         {
-            _addressIds.Add(x.BillingAddressId);
-            if (x.ShippingAddressId > 0)
-                _addressIds.Add(x.ShippingAddressId.Value);
+            _addressIds.Add(order.BillingAddressId);
+            if (order.ShippingAddressId > 0)
+                _addressIds.Add(order.ShippingAddressId.Value);
 
-            if (x.PickupAddressId > 0)
-                _addressIds.Add(x.PickupAddressId.Value);
+            if (order.PickupAddressId > 0)
+                _addressIds.Add(order.PickupAddressId.Value);
         }
 
         var fromItems = await _dataProvider.GetTable<OrderItem>()

@@ -368,8 +368,7 @@ public class MigrationRedirectService
             return resolved;
 
         // A store page maps to a category: its products resolve under it.
-        found = await GetEntityBySlugAsync(storeId, SquarespaceEntityType.StorePage, segments[0]);
-        var storePage = found;
+        var storePage = await GetEntityBySlugAsync(storeId, SquarespaceEntityType.StorePage, segments[0]);
         var storePageCategoryId = storePage?.EntityName == nameof(Category) ? storePage.EntityId : 0;
 
         if (await GetEntityBySlugAsync(storeId, SquarespaceEntityType.Site, segments[0]) is not null && storePage is null)

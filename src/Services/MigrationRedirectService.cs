@@ -512,10 +512,10 @@ public class MigrationRedirectService
         }
 
         // A path the migration map knows resolves to its entity's current path.
-        var catalog = await GetEntityByPathAsync(storeId, normalized);
-        var entityPath = catalog is null
+        var mappedEntity = await GetEntityByPathAsync(storeId, normalized);
+        var entityPath = mappedEntity is null
             ? null
-            : await GetEntityPathAsync(catalog.EntityName, catalog.EntityId);
+            : await GetEntityPathAsync(mappedEntity.EntityName, mappedEntity.EntityId);
 
         if (!string.IsNullOrEmpty(entityPath))
         {

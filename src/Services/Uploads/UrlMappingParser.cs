@@ -61,7 +61,7 @@ public static class UrlMappingParser
 
             var from = match.Groups[1].Value;
             var to = match.Groups[2].Value;
-            var statusCode = match.Groups[3].Success ? int.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture) : 301;
+            var statusCode = match.Groups[3].Success ? int.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture) : SquarespaceMigrationDefaults.RecommendedMigrationStatusCode;
 
             if (statusCode is not (301 or 302))
             {

@@ -34,9 +34,9 @@ public static class SquarespaceJson
 
     public static string? Str(this JsonElement element, string path)
     {
-        if (!TryGet(element, path, out var v))
+        if (!TryGet(element, path, out var found))
             return null;
-        var text = v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
+        var text = found.ValueKind == JsonValueKind.String ? found.GetString() : found.GetRawText();
         return string.IsNullOrEmpty(text) ? null : text;
     }
 
@@ -45,9 +45,9 @@ public static class SquarespaceJson
     {
         foreach (var path in paths)
         {
-            var v = element.Str(path);
-            if (!string.IsNullOrWhiteSpace(v))
-                return v;
+            var value = element.Str(path);
+            if (!string.IsNullOrWhiteSpace(value))
+                return value;
         }
         return null;
     }
@@ -57,12 +57,12 @@ public static class SquarespaceJson
     /// </summary>
     public static decimal? Dec(this JsonElement element, string path)
     {
-        if (!TryGet(element, path, out var v))
+        if (!TryGet(element, path, out var found))
             return null;
-        if (v.ValueKind == JsonValueKind.Number && v.TryGetDecimal(out var number))
+        if (found.ValueKind == JsonValueKind.Number && found.TryGetDecimal(out var number))
             return number;
-        if (v.ValueKind == JsonValueKind.String &&
-            decimal.TryParse(v.GetString(), NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var parsed))
+        if (found.ValueKind == JsonValueKind.String &&
+            decimal.TryParse(found.GetString(), NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var parsed))
             return parsed;
         return null;
     }
@@ -83,34 +83,34 @@ public static class SquarespaceJson
 
     public static int? Int(this JsonElement element, string path)
     {
-        var d = element.Dec(path);
-        if (d is null) return null;
-        if (d.Value > int.MaxValue) return int.MaxValue;
-        if (d.Value < int.MinValue) return int.MinValue;
-        return (int)Math.Round(d.Value);
+        var number = element.Dec(path);
+        if (number is null) return null;
+        if (number.Value > int.MaxValue) return int.MaxValue;
+        if (number.Value < int.MinValue) return int.MinValue;
+        return (int)Math.Round(number.Value);
     }
 
     public static long? Long(this JsonElement element, string path)
     {
-        var d = element.Dec(path);
-        if (d is null) return null;
-        if (d.Value > long.MaxValue) return long.MaxValue;
-        if (d.Value < long.MinValue) return long.MinValue;
-        return (long)Math.Round(d.Value);
+        var number = element.Dec(path);
+        if (number is null) return null;
+        if (number.Value > long.MaxValue) return long.MaxValue;
+        if (number.Value < long.MinValue) return long.MinValue;
+        return (long)Math.Round(number.Value);
     }
 
     public static bool? BoolN(this JsonElement element, string path)
     {
-        if (!TryGet(element, path, out var v))
+        if (!TryGet(element, path, out var found))
             return null;
-        switch (v.ValueKind)
+        switch (found.ValueKind)
         {
             case JsonValueKind.True: return true;
             case JsonValueKind.False: return false;
             case JsonValueKind.String:
-                return bool.TryParse(v.GetString(), out var b) ? b : null;
+                return bool.TryParse(found.GetString(), out var parsed) ? parsed : null;
             case JsonValueKind.Number:
-                return v.TryGetInt32(out var i) ? i != 0 : null;
+                return found.TryGetInt32(out var number) ? number != 0 : null;
             default:
                 return null;
         }
@@ -144,20 +144,20 @@ public static class SquarespaceJson
     }
 
     public static IEnumerable<JsonElement> Arr(this JsonElement element, string path)
-        => element.TryGet(path, out var v) && v.ValueKind == JsonValueKind.Array
-            ? v.EnumerateArray().ToList()
+        => element.TryGet(path, out var found) && found.ValueKind == JsonValueKind.Array
+            ? found.EnumerateArray().ToList()
             : Array.Empty<JsonElement>();
 
     /// <summary>Array, or an object wrapping the array under one of a few known keys. Squarespace does emit both.</summary>
     public static IList<JsonElement> Nodes(this JsonElement element, string path)
     {
-        if (!element.TryGet(path, out var v))
+        if (!element.TryGet(path, out var found))
             return new List<JsonElement>();
-        if (v.ValueKind == JsonValueKind.Array)
-            return v.EnumerateArray().ToList();
+        if (found.ValueKind == JsonValueKind.Array)
+            return found.EnumerateArray().ToList();
         foreach (var wrapper in new[] { "products", "items" })
         {
-            if (v.TryGet(wrapper, out var wrapped) && wrapped.ValueKind == JsonValueKind.Array)
+            if (found.TryGet(wrapper, out var wrapped) && wrapped.ValueKind == JsonValueKind.Array)
                 return wrapped.EnumerateArray().ToList();
         }
         return new List<JsonElement>();

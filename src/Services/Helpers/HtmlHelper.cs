@@ -83,20 +83,20 @@ var sb = new StringBuilder(html.Length);
 var dropping = new Stack<bool>();
 var last = 0;
 
-foreach (Match m in _tagTokenRegex.Matches(html))
+foreach (Match token in _tagTokenRegex.Matches(html))
 {
-sb.Append(html, last, m.Index - last);
-last = m.Index + m.Length;
+sb.Append(html, last, token.Index - last);
+last = token.Index + token.Length;
 
-if (m.Value.StartsWith("</", StringComparison.Ordinal))
+if (token.Value.StartsWith("</", StringComparison.Ordinal))
 {
 var drop = dropping.Count > 0 && dropping.Pop();
 if (!drop)
-sb.Append(m.Value);
+sb.Append(token.Value);
 continue;
 }
 
-var classAttr = _unwrapClassAttrRegex.Match(m.Value);
+var classAttr = _unwrapClassAttrRegex.Match(token.Value);
 var classes = classAttr.Success ? classAttr.Groups["v"].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
 var isBlock = classes.Any(name => name.StartsWith("sqs-block-________", StringComparison.OrdinalIgnoreCase))
     && classes.All(name => _blockVocabulary.Contains(name, StringComparer.OrdinalIgnoreCase)
@@ -107,10 +107,10 @@ var isBlock = classes.Any(name => name.StartsWith("sqs-block-________", StringCo
         || name.StartsWith("ypcf_amarkup", StringComparison.OrdinalIgnoreCase)
         || name is "sqs-block-________" or "sqs-card-product" or "sqs-card-product-compact");
 
-if (!HtmlSanitizer.VoidTags.Contains(m.Groups["name"].Value.ToLowerInvariant()))
+if (!HtmlSanitizer.VoidTags.Contains(token.Groups["name"].Value.ToLowerInvariant()))
 dropping.Push(isBlock);
 if (!isBlock)
-sb.Append(m.Value);
+sb.Append(token.Value);
 }
 
 sb.Append(html, last, html.Length - last);

@@ -295,8 +295,7 @@ public static class HtmlSanitizer
             return html.Length;
         }
 
-        var parseIndex = index + 2;
-        var parsedIndex = ParseTag(html, parseIndex, tempAttributes, out _, out _);
+        var parsedIndex = ParseTag(html, index + 2, tempAttributes, out _, out _);
         if (parsedIndex >= 0)
         {
             return parsedIndex;

@@ -233,10 +233,10 @@ public class SquarespaceMigrationRunController : BaseAdminController
         string optionsJson)
     {
         var settings = await _settingsService.LoadAsync(storeId);
-        var operator_ = await _workContext.GetCurrentCustomerAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
         var run = await _runService.CreateRunAsync(storeId,
             MigrationSettingsService.NormalizeSiteUrl(settings.SiteUrl),
-            mode, steps, optionsJson, operator_.Id);
+            mode, steps, optionsJson, customer.Id);
 
         if (await _jobRunner.TryStartAsync(run.Id))
             return run;

@@ -160,7 +160,7 @@ public class SchemaMigration : Migration
 			StepTable,
 			RunTable
 		};
-		foreach (var t in tables)
-			if (Schema.Table(t).Column("Id").Exists()) Delete.Table(t);
+		foreach (var table in tables)
+			if (Schema.Table(table).Column("Id").Exists()) Delete.Table(table);
 	}
 }

@@ -48,7 +48,7 @@ public class MigrationContext
     {
         // A cached entry is reused only when it is a T. A null or differently typed entry makes
         // the factory run again and overwrite it.
-        if (Bag.TryGetValue(key, out var v) && v is T t) return t;
+        if (Bag.TryGetValue(key, out var cached) && cached is T typed) return typed;
         var value = await factory();
         Bag[key] = value!;
         return value;

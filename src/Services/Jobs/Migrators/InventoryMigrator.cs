@@ -31,7 +31,7 @@ public class InventoryMigrator(
         if (map == null)
         {
             // The variant was never imported: count it for the warning after loading.
-            context.Bag[SquarespaceMigrationDefaults.BagMissingProductCounts] = context.Bag.TryGetValue(SquarespaceMigrationDefaults.BagMissingProductCounts, out var n) && n is int i ? i + 1 : 1;
+            context.Bag[SquarespaceMigrationDefaults.BagMissingProductCounts] = context.Bag.TryGetValue(SquarespaceMigrationDefaults.BagMissingProductCounts, out var cached) && cached is int missing ? missing + 1 : 1;
             return LoadResult.Skipped("product not imported");
         }
 
@@ -147,7 +147,7 @@ public class InventoryMigrator(
     /// </summary>
     public override async Task PostLoadAsync(MigrationContext context)
     {
-        if (context.Bag.TryGetValue(SquarespaceMigrationDefaults.BagMissingProductCounts, out var n) && n is int count && count > 0)
+        if (context.Bag.TryGetValue(SquarespaceMigrationDefaults.BagMissingProductCounts, out var cached) && cached is int count && count > 0)
         {
             await LogAsync(context, MigrationLogLevel.Warning,
                 $"{count} source inventory entries belong to products that were not imported (e.g. gift cards or downloads) and were skipped.");

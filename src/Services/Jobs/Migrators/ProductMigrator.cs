@@ -258,7 +258,7 @@ public partial class ProductMigrator : EntityMigratorBase
             : SquarespaceTypes.ServiceProduct;
     }
 
-    public static IList<(string Name, string Option)> GetVariantAttributes(JsonElement variant)
+    public static IList<(string Name, string Value)> GetVariantAttributes(JsonElement variant)
     {
         if (!SquarespaceJson.TryGet(variant, SquarespaceFields.Variant.Attributes, out var attributes))
         {

@@ -106,9 +106,9 @@ public partial class ProductMigrator : EntityMigratorBase
         }
         product.AdminComment = comment;
 
-        var hasLimitedStock = !product.IsGiftCard && variants.Any(variant => !HasStock(variant));
-        var keepStock = !isNew & hasLimitedStock;
-        if (hasLimitedStock && context.WarnedOnce.Add("StockNotMigrated"))
+        var anyVariantWithoutStock = !product.IsGiftCard && variants.Any(variant => !HasStock(variant));
+        var keepStock = !isNew & anyVariantWithoutStock;
+        if (anyVariantWithoutStock && context.WarnedOnce.Add("StockNotMigrated"))
         {
             await LogAsync(context, MigrationLogLevel.Info,
                 "Stock isn't migrated: products with stock limits are imported as unlimited (no in-stock limit).");

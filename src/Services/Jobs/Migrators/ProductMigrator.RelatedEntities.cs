@@ -62,7 +62,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
 			if (!pictures.TryGetValue(image.SquarespaceKey, out int pictureId))
 			{
-				(byte[] Bytes, string Title, string Description) download = downloads.TryGetValue(image.Url, out var d) ? d : (null, null, "Image downloader did not return this image.");
+				(byte[] Bytes, string Title, string Description) download = downloads.TryGetValue(image.Url, out var downloaded) ? downloaded : (null, null, "Image downloader did not return this image.");
 
 				if (download.Bytes == null)
 				{

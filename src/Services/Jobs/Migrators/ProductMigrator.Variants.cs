@@ -113,8 +113,7 @@ public partial class ProductMigrator : EntityMigratorBase
             var current = valueNames.ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var stale in existingValues.Where(value => !current.Contains(value.Name)).ToList())
             {
-                var mappingId = productAttributeMapping.Id;
-                if (existingCombinations.Any(combination => _productAttributeParser.ParseValues(combination.AttributesXml, mappingId).Contains(stale.Id.ToString(CultureInfo.InvariantCulture))))
+                if (existingCombinations.Any(combination => _productAttributeParser.ParseValues(combination.AttributesXml, productAttributeMapping.Id).Contains(stale.Id.ToString(CultureInfo.InvariantCulture))))
                 {
                     continue;
                 }
